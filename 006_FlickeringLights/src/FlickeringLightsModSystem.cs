@@ -44,6 +44,8 @@ namespace
 
             _patched = true;
         }
+
+        public override void Dispose() => FlickeringLightsConfigDialog.Reset();
     }
 
     public static class FlickerGetLightHsvPatch

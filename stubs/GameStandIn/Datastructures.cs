@@ -1,0 +1,134 @@
+// Stand-in for the game's Vintagestory.API.Datastructures: tree attributes that store and clone, JSON values over JToken.
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Datastructures
+{
+    public interface IAttribute { }
+
+    public interface ITreeAttribute : IEnumerable<KeyValuePair<string, object>>
+    {
+        object this[string key] { get; set; }
+        int Count { get; }
+        bool HasAttribute(string key);
+        void RemoveAttribute(string key);
+        void SetInt(string key, int value);
+        int GetInt(string key, int defaultValue = 0);
+        int? TryGetInt(string key);
+        void SetLong(string key, long value);
+        long GetLong(string key, long defaultValue = 0);
+        void SetFloat(string key, float value);
+        float GetFloat(string key, float defaultValue = 0);
+        float? TryGetFloat(string key);
+        void SetDouble(string key, double value);
+        double GetDouble(string key, double defaultValue = 0);
+        void SetBool(string key, bool value);
+        bool GetBool(string key, bool defaultValue = false);
+        bool? TryGetBool(string key);
+        bool GetAsBool(string key, bool defaultValue = false);
+        void SetString(string key, string value);
+        string GetString(string key, string defaultValue = null);
+        void SetBytes(string key, byte[] value);
+        byte[] GetBytes(string key, byte[] defaultValue = null);
+        void SetItemstack(string key, ItemStack stack);
+        ItemStack GetItemstack(string key, ItemStack defaultValue = null);
+        ITreeAttribute GetTreeAttribute(string key);
+        ITreeAttribute GetOrAddTreeAttribute(string key);
+        ITreeAttribute Clone();
+    }
+
+    public class TreeAttribute : ITreeAttribute, IAttribute
+    {
+        protected readonly Dictionary<string, object> values = new();
+
+        public object this[string key] { get => values.GetValueOrDefault(key); set => values[key] = value; }
+        public int Count => values.Count;
+        public bool HasAttribute(string key) => values.ContainsKey(key);
+        public void RemoveAttribute(string key) { values.Remove(key); OnModified(key); }
+        protected virtual void OnModified(string key) { }
+        void Set(string key, object value) { values[key] = value; OnModified(key); }
+
+        public void SetInt(string key, int value) => Set(key, value);
+        public int GetInt(string key, int defaultValue = 0) => TryGetInt(key) ?? defaultValue;
+        public int? TryGetInt(string key) => values.TryGetValue(key, out var v) && v is int i ? i : null;
+        public void SetLong(string key, long value) => Set(key, value);
+        public long GetLong(string key, long defaultValue = 0) => values.TryGetValue(key, out var v) && v is long l ? l : defaultValue;
+        public void SetFloat(string key, float value) => Set(key, value);
+        public float GetFloat(string key, float defaultValue = 0) => TryGetFloat(key) ?? defaultValue;
+        public float? TryGetFloat(string key) => values.TryGetValue(key, out var v) && v is float f ? f : null;
+        public void SetDouble(string key, double value) => Set(key, value);
+        public double GetDouble(string key, double defaultValue = 0) => values.TryGetValue(key, out var v) && v is double d ? d : defaultValue;
+        public void SetBool(string key, bool value) => Set(key, value);
+        public bool GetBool(string key, bool defaultValue = false) => TryGetBool(key) ?? defaultValue;
+        public bool? TryGetBool(string key) => values.TryGetValue(key, out var v) && v is bool b ? b : null;
+        public bool GetAsBool(string key, bool defaultValue = false) => values.TryGetValue(key, out var v) ? v switch
+        {
+            bool b => b, int i => i != 0, string s => s == "true" || s == "1", _ => defaultValue
+        } : defaultValue;
+        public void SetString(string key, string value) => Set(key, value);
+        public string GetString(string key, string defaultValue = null) => values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
+        public void SetBytes(string key, byte[] value) => Set(key, value);
+        public byte[] GetBytes(string key, byte[] defaultValue = null) => values.TryGetValue(key, out var v) && v is byte[] b ? b : defaultValue;
+        public void SetItemstack(string key, ItemStack stack) => Set(key, stack?.Clone());
+        public ItemStack GetItemstack(string key, ItemStack defaultValue = null) => values.TryGetValue(key, out var v) && v is ItemStack s ? s : defaultValue;
+        public ITreeAttribute GetTreeAttribute(string key) => values.GetValueOrDefault(key) as ITreeAttribute;
+        public ITreeAttribute GetOrAddTreeAttribute(string key)
+        {
+            if (GetTreeAttribute(key) is { } t) return t;
+            var n = new TreeAttribute();
+            values[key] = n;
+            return n;
+        }
+
+        public virtual ITreeAttribute Clone()
+        {
+            var t = new TreeAttribute();
+            CopyInto(t);
+            return t;
+        }
+
+        protected void CopyInto(TreeAttribute t)
+        {
+            foreach (var (k, v) in values)
+                t.values[k] = v switch { ITreeAttribute a => a.Clone(), ItemStack s => s.Clone(), byte[] b => (byte[])b.Clone(), _ => v };
+        }
+
+        /// <summary>Points every stack in this tree at the given world's own block or item of the same id.</summary>
+        public void ResolveStacks(IWorldAccessor world)
+        {
+            foreach (var v in values.Values)
+                if (v is ItemStack s) s.ResolveBlockOrItem(world);
+                else if (v is TreeAttribute t) t.ResolveStacks(world);
+        }
+
+        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => values.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => values.GetEnumerator();
+    }
+
+    /// <summary>A tree attribute whose changes are marked for sending to the other side.</summary>
+    public class SyncedTreeAttribute : TreeAttribute
+    {
+        public bool Dirty;
+        protected override void OnModified(string key) => Dirty = true;
+        public void MarkPathDirty(string path) => Dirty = true;
+    }
+
+    public class JsonObject
+    {
+        readonly JToken token;
+        public JsonObject(JToken token) { this.token = token; }
+        public JToken Token => token;
+        public JsonObject this[string key] => new JsonObject((token as JObject)?[key]);
+        public bool Exists => token != null && token.Type != JTokenType.Null;
+        public bool KeyExists(string key) => (token as JObject)?[key] != null;
+        public string AsString(string defaultValue = null) => Exists ? token.ToString() : defaultValue;
+        public bool AsBool(bool defaultValue = false) => Exists && token.Type is JTokenType.Boolean or JTokenType.String ? (bool)token : defaultValue;
+        public int AsInt(int defaultValue = 0) => Exists && token.Type is JTokenType.Integer or JTokenType.Float ? (int)token : defaultValue;
+        public float AsFloat(float defaultValue = 0) => Exists && token.Type is JTokenType.Integer or JTokenType.Float ? (float)token : defaultValue;
+        public double AsDouble(double defaultValue = 0) => Exists && token.Type is JTokenType.Integer or JTokenType.Float ? (double)token : defaultValue;
+        public JsonObject[] AsArray() => token is JArray a ? a.Select(t => new JsonObject(t)).ToArray() : null;
+        public T AsObject<T>(T defaultValue = default) => Exists ? token.ToObject<T>() : defaultValue;
+        public override string ToString() => token?.ToString(Formatting.None);
+    }
+}
