@@ -108,7 +108,7 @@ namespace GameStandIn
             api.Host.Queue(api.Side, () => api.Host.Other(api.Side).DeliverChannelMessage(ChannelName, type, data, player));
         }
 
-        public void SendPacket<T>(T message) => Send(message, api.Host.ClientPlayer);
+        public void SendPacket<T>(T message) => Send(message, api.Host.ServerPlayer);
         public void SendPacket<T>(T message, params IServerPlayer[] players) { foreach (var p in players) Send(message, p); }
         public void BroadcastPacket<T>(T message, params IServerPlayer[] exceptPlayers)
         {

@@ -240,13 +240,13 @@ namespace GameStandIn
         }
 
         /// <summary>Puts a stack of the block or item with that code into a hotbar slot (10 is the offhand) on both sides.</summary>
-        public ItemStack GiveStack(int slot, string code, int quantity = 1, Action<ItemStack> setup = null)
+        public ItemStack GiveStack(int slot, string code, int quantity = 1, Action<ItemStack, IWorldAccessor> setup = null)
         {
             ItemStack Make(GameWorld w)
             {
                 CollectibleObject c = (CollectibleObject)w.GetItem(new AssetLocation(code)) ?? w.GetBlock(new AssetLocation(code));
                 var s = new ItemStack(c, quantity);
-                setup?.Invoke(s);
+                setup?.Invoke(s, w);
                 return s;
             }
             ServerPlayer.Inventories.Hotbar[slot].Itemstack = Make(ServerWorld);
