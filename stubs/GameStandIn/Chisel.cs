@@ -101,6 +101,7 @@ namespace Vintagestory.GameContent
             base.ToTreeAttributes(tree);
             tree.SetBytes("cuboids", VoxelCuboids.SelectMany(BitConverter.GetBytes).ToArray());
             tree.SetString("materials", string.Join(",", BlockIds));
+            if (AvailMaterialQuantities != null) tree.SetString("availMaterialQuantities", string.Join(",", AvailMaterialQuantities));
         }
 
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
@@ -110,6 +111,7 @@ namespace Vintagestory.GameContent
             VoxelCuboids = Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToUInt32(bytes, i * 4)).ToList();
             var mats = tree.GetString("materials");
             BlockIds = string.IsNullOrEmpty(mats) ? new int[0] : mats.Split(',').Select(int.Parse).ToArray();
+            AvailMaterialQuantities = tree.GetString("availMaterialQuantities")?.Split(',').Select(int.Parse).ToArray();
             selectionBoxes = null;
         }
     }
@@ -296,9 +298,10 @@ namespace Vintagestory.GameContent
             var block = world.BlockAccessor.GetBlock(blockSel.Position);
             if (world.Side != EnumAppSide.Server || block.BlockId == 0 || block.Attributes?["canChisel"].AsBool() != true && block.DrawType != EnumDrawType.Cube) return;
             var chiseled = world.GetBlock(new AssetLocation("chiseledblock"));
-            world.BlockAccessor.ExchangeBlock(chiseled.BlockId, blockSel.Position);
+            world.BlockAccessor.SetBlock(chiseled.BlockId, blockSel.Position);
             be = world.BlockAccessor.GetBlockEntity<BlockEntityChisel>(blockSel.Position);
             be.BlockIds = new[] { block.BlockId };
+            be.AvailMaterialQuantities = new[] { 16 * 16 * 16 };
             be.VoxelCuboids.Add(BlockEntityMicroBlock.ToUint(0, 0, 0, 16, 16, 16, 0));
             be.MarkDirty(true);
         }

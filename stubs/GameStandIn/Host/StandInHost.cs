@@ -144,6 +144,9 @@ namespace GameStandIn
             var sw = ServerWorld; var cw = ClientWorld;
             foreach (var pos in sw.dirtyBlocks.ToList())
             {
+                var liveModData = sw.GetChunkAtBlockPos(pos).LiveModData;
+                cw.GetChunkAtBlockPos(pos).LiveModData = liveModData.ToDictionary(kv => kv.Key,
+                    kv => JsonConvert.DeserializeObject(JsonConvert.SerializeObject(kv.Value), kv.Value.GetType()));
                 int id = sw.GetBlockId(pos);
                 if (id == 0) cw.blockIds.Remove(pos); else cw.blockIds[pos] = id;
                 var sbe = sw.GetBlockEntity(pos);
@@ -252,6 +255,16 @@ namespace GameStandIn
             ServerPlayer.Inventories.Hotbar[slot].Itemstack = Make(ServerWorld);
             ClientPlayer.Inventories.Hotbar[slot].Itemstack = Make(ClientWorld);
             return ServerPlayer.Inventories.Hotbar[slot].Itemstack;
+        }
+
+        /// <summary>Picks a tool mode of the held item: set on the client, sent to the server as the engine's packet.</summary>
+        public void PickToolMode(int mode)
+        {
+            var slot = ClientPlayer.InventoryManager.ActiveHotbarSlot;
+            var pos = ClientPlayer.CurrentBlockSelection?.Position ?? new BlockPos(0, 0, 0);
+            slot.Itemstack.Collectible.SetToolMode(slot, ClientPlayer, ClientPlayer.CurrentBlockSelection, mode);
+            Client.SendPacketClient(new Packet_Client { Id = 27, ToolMode = new Packet_ToolMode { Mode = mode, X = pos.X, Y = pos.Y, Z = pos.Z } });
+            Tick(0);
         }
 
         public void SelectSlot(int slot) => ServerPlayer.Inventories.ActiveHotbarSlotNumber = ClientPlayer.Inventories.ActiveHotbarSlotNumber = slot;
