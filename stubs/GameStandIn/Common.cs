@@ -101,9 +101,15 @@ namespace Vintagestory.API.Common
         void UnregisterCallback(long listenerId);
     }
 
+    public interface IModLoader
+    {
+        T GetModSystem<T>(bool withInheritance = true) where T : ModSystem;
+    }
+
     public interface ICoreAPI
     {
         EnumAppSide Side { get; }
+        IModLoader ModLoader { get; }
         IWorldAccessor World { get; }
         ILogger Logger { get; }
         IAssetManager Assets { get; }

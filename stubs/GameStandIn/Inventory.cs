@@ -193,7 +193,7 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < quantitySlots; i++) slots[i] = onNewSlot?.Invoke(i, this) ?? new ItemSlotSurvival(this);
         }
         public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api, Func<int, InventoryGeneric, ItemSlot> onNewSlot = null)
-            : this(quantitySlots, invId.Substring(0, invId.IndexOf('-')), invId.Substring(invId.IndexOf('-') + 1), api, onNewSlot) { }
+            : this(quantitySlots, invId?.Split('-', 2)[0], invId?.Split('-', 2).ElementAtOrDefault(1), api, onNewSlot) { }
 
         public override int Count => slots.Length;
         public override ItemSlot this[int slotId] { get => slotId >= 0 && slotId < slots.Length ? slots[slotId] : null; set => slots[slotId] = value; }

@@ -183,7 +183,7 @@ namespace GameStandIn
         public void DrawSvg(IAsset svgAsset, Cairo.ImageSurface intoSurface, Cairo.Matrix matrix, int posx, int posy, int width, int height, int? color) { }
     }
 
-    public abstract class CoreApiBase : ICoreAPI
+    public abstract class CoreApiBase : ICoreAPI, IModLoader
     {
         internal readonly StandInHost Host;
         internal readonly Dictionary<string, Type> BlockClasses = new(), ItemClasses = new(), BlockEntityClasses = new(),
@@ -201,6 +201,8 @@ namespace GameStandIn
         }
 
         public EnumAppSide Side { get; }
+        public IModLoader ModLoader => this;
+        public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem => Systems.OfType<T>().FirstOrDefault();
         public ILogger Logger { get; }
         public IWorldAccessor World => GameWorld;
         public IAssetManager Assets => Host.Assets;
@@ -283,5 +285,36 @@ namespace GameStandIn
             pos = pos.Copy();
             Host.Queue(Side, () => Host.Server.GameWorld.GetBlockEntity(pos)?.OnReceivedClientPacket(Host.ServerPlayer, packetId, data));
         }
+    }
+}
+
+namespace GameStandIn
+{
+    /// <summary>Records what is rendered: each mesh with the model matrix and texture set on the shader at the time.</summary>
+    public class RenderApi : IRenderAPI
+    {
+        class Shader : IStandardShaderProgram
+        {
+            public int Tex2D { get; set; }
+            public float[] ModelMatrix { get; set; }
+            public float[] ViewMatrix { get; set; }
+            public float[] ProjectionMatrix { get; set; }
+            public int NormalShaded { get; set; }
+            public float ExtraGodray { get; set; }
+            public float SsaoAttn { get; set; }
+            public float AlphaTest { get; set; }
+            public float OverlayOpacity { get; set; }
+            public int AddRenderFlags { get; set; }
+            public void Stop() { }
+        }
+
+        readonly Shader shader = new();
+        public readonly List<RenderedMesh> Rendered = new();
+        public float[] CameraMatrixOriginf { get; } = new float[16];
+        public float[] CurrentProjectionMatrix { get; } = new float[16];
+        public void GlDisableCullFace() { }
+        public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
+        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => shader;
+        public void RenderMesh(MeshRef meshRef) => Rendered.Add(new RenderedMesh(meshRef, (float[])shader.ModelMatrix?.Clone(), shader.Tex2D));
     }
 }

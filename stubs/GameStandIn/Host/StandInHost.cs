@@ -20,7 +20,7 @@ namespace GameStandIn
         public long ElapsedMs { get; private set; }
         public readonly TreeAttribute WorldConfig = new();
         public readonly AssetManager Assets = new();
-        public IRenderAPI RenderApi;
+        public readonly RenderApi RenderApi = new();
         public ITesselatorAPI Tesselator;
         public readonly ServerCoreApi Server;
         public readonly ClientCoreApi Client;
@@ -54,11 +54,13 @@ namespace GameStandIn
 
         static void RegisterGameClasses(CoreApiBase api)
         {
-            foreach (var t in new[] { typeof(Block), typeof(BlockLantern), typeof(BlockGroundStorage), typeof(BlockChisel), typeof(BlockWattleFence) })
+            foreach (var t in new[] { typeof(Block), typeof(BlockLantern), typeof(BlockGroundStorage), typeof(BlockChisel), typeof(BlockWattleFence), typeof(BlockGenericTypedContainer) })
                 api.RegisterBlockClass(t.Name, t);
             foreach (var t in new[] { typeof(Item), typeof(ItemChisel) }) api.RegisterItemClass(t.Name, t);
             api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
             api.RegisterBlockEntityClass("Chisel", typeof(BlockEntityChisel));
+            api.RegisterBlockEntityClass("GenericTypedContainer", typeof(BlockEntityGenericTypedContainer));
+            api.RegisterBlockEntityBehaviorClass("Animatable", typeof(BEBehaviorAnimatable));
             api.RegisterBlockBehaviorClass("Decor", typeof(BlockBehaviorDecor));
             api.RegisterCollectibleBehaviorClass("HeldBag", typeof(CollectibleBehaviorHeldBag));
         }
@@ -343,6 +345,12 @@ namespace GameStandIn
                 }
             });
             Tick(0);
+        }
+
+        /// <summary>Renders a frame: every renderer the client registered draws (into the recording render API).</summary>
+        public void RenderFrame(float deltaTime = 0.016f)
+        {
+            foreach (var (renderer, stage) in Client.EventApi.Renderers.ToList()) renderer.OnRenderFrame(deltaTime, stage);
         }
 
         // ---------------- on an open dialog ----------------

@@ -1,0 +1,7 @@
+using Vintagestory.GameContent;
+
+namespace ContainersBundle;
+
+public class BlockCBContainer : BlockGenericTypedContainer
+{
+}

@@ -1,0 +1,5 @@
+namespace ContainersBundle;
+
+public class BlockEntityLabeledGenericTypedContainer : BlockEntityCBLabeledContainer
+{
+}

@@ -1,0 +1,116 @@
+using ContainersBundle;
+using GameStandIn;
+using Newtonsoft.Json;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using Xunit;
+
+public class ContainersBundleTests
+{
+    static readonly BlockPos Ground = new(0, 0, 0);
+
+    static string ConfigFile(string data) => Path.Combine(data, "ModConfig", "ContainersBundleConfig.json");
+
+    internal static StandInHost Start(string data = null, string configText = null)
+    {
+        data ??= Path.Combine(Path.GetTempPath(), "cb-" + Guid.NewGuid().ToString("N"));
+        if (configText != null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile(data)));
+            File.WriteAllText(ConfigFile(data), configText);
+        }
+        var host = new StandInHost(data);
+        host.Start("003_ContainersBundle");
+        host.SetBlock("soil", Ground);
+        host.MovePlayer(0.5, 1, -1.5);
+        return host;
+    }
+
+    /// <summary>Places the block with that code on the ground by a right click and opens it by another.</summary>
+    internal static BlockPos PlaceAndOpen(StandInHost host, string code, int x = 0)
+    {
+        var ground = new BlockPos(x, 0, 0);
+        host.SetBlock("soil", ground);
+        host.GiveStack(0, "containersbundle:" + code);
+        host.AimAt(ground, BlockFacing.UP);
+        host.RightClick();
+        var pos = ground.UpCopy();
+        host.AimAt(pos, BlockFacing.NORTH);
+        host.RightClick();
+        return pos;
+    }
+
+    static ContainersBundleConfig Config(StandInHost host, bool client) =>
+        (client ? host.Client.Systems : host.Server.Systems).OfType<ContainersBundleModSystem>().Single().Config;
+
+    [Fact]
+    public void B1_ConfigIsReadOrWrittenAndSentToTheClient()
+    {
+        using (var host = Start())
+        {
+            var written = JsonConvert.DeserializeObject<ContainersBundleConfig>(File.ReadAllText(ConfigFile(host.DataPath)));
+            Assert.Equal(6, written.wickerBasketSlots);
+            Assert.Equal(JsonConvert.SerializeObject(Config(host, false)), JsonConvert.SerializeObject(Config(host, true)));
+        }
+
+        using (var host = Start(configText: "{ \"wickerBasketSlots\": 8, \"wickerBasketColumns\": 2 }"))
+        {
+            Assert.Equal(8, Config(host, true).wickerBasketSlots);
+            Assert.Equal(2, Config(host, true).wickerBasketColumns);
+            Assert.Contains("\"wickerBasketSlots\": 8", File.ReadAllText(ConfigFile(host.DataPath)));
+        }
+
+        using (var host = Start(configText: "{ not json"))
+        {
+            Assert.Equal(49, JsonConvert.DeserializeObject<ContainersBundleConfig>(File.ReadAllText(ConfigFile(host.DataPath))).exquisiteChestSlots);
+            Assert.Equal(6, Config(host, true).wickerBasketSlots);
+        }
+    }
+
+    [Fact]
+    public void B2_EachContainerKindOpensWithTheConfigsSize()
+    {
+        using var host = Start(configText: "{ \"wickerBasketSlots\": 8, \"wickerBasketColumns\": 2 }");
+        var kinds = new[] { ("wickerbasket", 8, 2), ("woodenbox", 10, 4), ("longcrate", 12, 4), ("linencrate", 24, 6), ("cupboard", 36, 9), ("exquisitechest", 49, 7) };
+        int x = 0;
+        foreach (var (code, slots, columns) in kinds)
+        {
+            var pos = PlaceAndOpen(host, code, x += 2);
+            var grid = host.TopDialog.SingleComposer.Elements.OfType<GuiElementItemSlotGrid>().Single();
+            Assert.Equal((slots, columns), (grid.Inventory.Count, grid.Columns));
+            var serverInventory = host.ServerWorld.GetBlockEntity<BlockEntityCBContainer>(pos).Inventory;
+            Assert.Equal(slots, serverInventory.Count);
+            Assert.Contains(serverInventory.InventoryID, host.ServerPlayer.Inventories.Opened.Keys);
+            host.CloseByTitleBar();
+            Assert.Empty(host.ServerPlayer.Inventories.Opened);
+        }
+    }
+
+    [Fact]
+    public void B5_ContentsLevelFollowsHowFullTheContainerIs()
+    {
+        using var host = Start();
+        PlaceAndOpen(host, "woodenbox");
+        var renderer = host.Client.EventApi.Renderers.Keys.Single(r => r.GetType().Name == "CBContainerContentsRenderer");
+        int Level() => (int)renderer.GetType().GetField("filledLevel").GetValue(renderer);
+        Assert.Equal(0, Level());
+
+        host.GiveStack(1, "stick", 64);
+        host.ClickSlot(1, hotbar: true);
+        host.ClickSlot(0);
+        Assert.Equal(10, Level());
+        host.GiveStack(1, "stick", 64);
+        host.ClickSlot(1, hotbar: true);
+        host.ClickSlot(5);
+        Assert.Equal(20, Level());
+
+        host.ClickSlot(0);
+        host.ClickSlot(1, hotbar: true);
+        host.ClickSlot(5);
+        host.ClickSlot(2, hotbar: true);
+        Assert.Equal(0, Level());
+        Assert.Equal(64, host.ServerPlayer.Inventories.Hotbar[2].StackSize);
+    }
+}
