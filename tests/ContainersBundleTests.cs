@@ -113,4 +113,79 @@ public class ContainersBundleTests
         Assert.Equal(0, Level());
         Assert.Equal(64, host.ServerPlayer.Inventories.Hotbar[2].StackSize);
     }
+
+    static BlockPos Place(StandInHost host, string code, int x)
+    {
+        var ground = new BlockPos(x, 0, 0);
+        host.SetBlock("soil", ground);
+        host.GiveStack(0, "containersbundle:" + code);
+        host.AimAt(ground, BlockFacing.UP);
+        host.RightClick();
+        return ground.UpCopy();
+    }
+
+    [Fact]
+    public void B3_LabelsAreWrittenAndDrawnWithTheirKindsOffsets()
+    {
+        using var host = Start();
+        var kinds = new[] { ("lblstationarybasket", new Vec3f(0.5f, 0.225f, 0.15375f)), ("labeledtrunk", new Vec3f(0, 0.35f, 0.0925f)), ("cupboardwithlabel", new Vec3f(0.5f, 1.665f, -0.0175f)) };
+        var expected = new Dictionary<BlockPos, Vec3f>();
+        foreach (var (code, offset) in kinds)
+        {
+            var pos = Place(host, code, expected.Count * 3);
+            host.GiveStack(0, "charcoal");
+            host.AimAt(pos, BlockFacing.NORTH);
+            host.KeyDown(GlKeys.ShiftLeft);
+            host.RightClick();
+            host.KeyUp(GlKeys.ShiftLeft);
+            host.TypeText("Tools");
+            host.ClickButton("Save");
+            Assert.Equal("Tools", host.ServerWorld.GetBlockEntity<BlockEntityCBLabeledContainer>(pos).text);
+            Assert.Equal("Tools", host.ClientWorld.GetBlockEntity<BlockEntityCBLabeledContainer>(pos).text);
+            expected[pos] = offset;
+        }
+
+        List<BlockPos> Drawn()
+        {
+            host.RenderApi.Rendered.Clear();
+            host.RenderFrame();
+            var cam = host.ClientPlayer.Entity.CameraPos;
+            var drawn = new List<BlockPos>();
+            foreach (var mesh in host.RenderApi.Rendered)
+            {
+                var o = new Matrixf { Values = mesh.ModelMatrix }.TransformPoint(0, 0, 0);
+                var pos = expected.Keys.Single(p => Math.Abs(o.X + cam.X - p.X - 0.5) < 1 && Math.Abs(o.Z + cam.Z - p.Z) < 1);
+                Assert.Equal(expected[pos].X, (float)(o.X + cam.X - pos.X), 0.001f);
+                Assert.Equal(expected[pos].Y, (float)(o.Y + cam.Y - pos.Y), 0.001f);
+                Assert.Equal(expected[pos].Z, (float)(o.Z + cam.Z - pos.Z), 0.001f);
+                drawn.Add(pos);
+            }
+            return drawn;
+        }
+
+        Assert.Equal(3, Drawn().Count);
+        var cupboard = expected.Keys.Last();
+        host.AimAt(cupboard, BlockFacing.NORTH);
+        host.RightClick();
+        Assert.DoesNotContain(cupboard, Drawn());
+        Assert.Equal(2, Drawn().Count);
+        host.CloseByTitleBar();
+        Assert.Contains(cupboard, Drawn());
+
+        host.MovePlayer(0.5, 1, -26);
+        Assert.Empty(Drawn());
+    }
+
+    [Fact]
+    public void B4_LabeledCupboardHelpOffersWritingWithEveryPigment()
+    {
+        using var host = Start();
+        var pos = Place(host, "cupboardwithlabel", 0);
+        host.AimAt(pos, BlockFacing.NORTH);
+        var help = host.ClientWorld.GetBlock(pos).GetPlacedBlockInteractionHelp(host.ClientWorld, host.ClientPlayer.CurrentBlockSelection, host.ClientPlayer);
+        Assert.Equal(("blockhelp-sign-write", "shift", EnumMouseButton.Right), (help[0].ActionLangCode, help[0].HotKeyCode, help[0].MouseButton));
+        var pigments = host.ClientWorld.Collectibles.Where(c => c.Attributes?["pigment"].Exists == true).Select(c => c.Code);
+        Assert.Equal(pigments, help[0].Itemstacks.Select(s => s.Collectible.Code));
+        Assert.Equal("blockhelp-chest-open", help[1].ActionLangCode);
+    }
 }

@@ -337,6 +337,9 @@ namespace Vintagestory.API.Client
         protected bool opened;
         public Dictionary<string, GuiComposer> Composers = new();
 
+        public event Action OnOpened;
+        public event Action OnClosed;
+
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
 
         public GuiComposer SingleComposer
@@ -355,6 +358,7 @@ namespace Vintagestory.API.Client
             opened = true;
             if (!capi.Gui.OpenedGuis.Contains(this)) capi.Gui.OpenedGuis.Add(this);
             OnGuiOpened();
+            OnOpened?.Invoke();
             return true;
         }
 
@@ -364,6 +368,7 @@ namespace Vintagestory.API.Client
             opened = false;
             capi.Gui.OpenedGuis.Remove(this);
             OnGuiClosed();
+            OnClosed?.Invoke();
             return true;
         }
 

@@ -90,6 +90,7 @@ namespace Vintagestory.GameContent
     public class BlockEntityGenericTypedContainer : BlockEntityOpenableContainer
     {
         public string type = "normal-generic";
+        public float MeshAngle;
         public int quantitySlots = 16;
         public int quantityColumns = 4;
         protected InventoryGeneric inventory;
@@ -118,16 +119,25 @@ namespace Vintagestory.GameContent
             base.OnBlockPlaced(byItemStack);
         }
 
+        /// <summary>On the client: toggles the dialog; an animatable lid or door opens while it is open.</summary>
         public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
         {
-            if (Api.Side == EnumAppSide.Client)
-                toggleInventoryDialogClient(byPlayer, () => new GuiDialogBlockEntityInventory(DialogTitle, Inventory, Pos, quantityColumns, (ICoreClientAPI)Api));
+            if (Api.Side != EnumAppSide.Client) return true;
+            var animUtil = GetBehavior<BEBehaviorAnimatable>()?.animUtil;
+            toggleInventoryDialogClient(byPlayer, () =>
+            {
+                var dialog = new GuiDialogBlockEntityInventory(DialogTitle, Inventory, Pos, quantityColumns, (ICoreClientAPI)Api);
+                dialog.OnClosed += () => animUtil?.StopAnimation("lidopen");
+                return dialog;
+            });
+            if (invDialog != null) animUtil?.StartAnimation(new AnimationMetaData { Code = "lidopen", Animation = "lidopen" });
             return true;
         }
 
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
         {
             type = tree.GetString("type", type);
+            MeshAngle = tree.GetFloat("meshAngle", MeshAngle);
             base.FromTreeAttributes(tree, worldForResolving);
         }
 
@@ -135,11 +145,21 @@ namespace Vintagestory.GameContent
         {
             base.ToTreeAttributes(tree);
             tree.SetString("type", type);
+            tree.SetFloat("meshAngle", MeshAngle);
         }
     }
 
     public class BlockGenericTypedContainer : Block
     {
+        /// <summary>The container faces the player who places it, in quarter turns.</summary>
+        public override bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
+        {
+            base.DoPlaceBlock(world, byPlayer, blockSel, byItemStack);
+            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityGenericTypedContainer be && byPlayer != null)
+                be.MeshAngle = (float)Math.Round((byPlayer.Entity.Pos.Yaw + GameMath.PI) / GameMath.PIHALF) * GameMath.PIHALF % GameMath.TWOPI;
+            return true;
+        }
+
         public override WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) =>
             new[] { new WorldInteraction { ActionLangCode = "blockhelp-chest-open", MouseButton = EnumMouseButton.Right } };
     }
@@ -148,7 +168,6 @@ namespace Vintagestory.GameContent
     {
         public InventoryBase Inventory;
         public BlockPos BlockEntityPosition;
-        public event Action OnClosed;
 
         public GuiDialogBlockEntity(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPos, ICoreClientAPI capi) : base(dialogTitle, capi)
         {
@@ -157,8 +176,6 @@ namespace Vintagestory.GameContent
         }
 
         protected void DoSendPacket(object p) => capi.Network.SendPacketClient(p);
-
-        public override void OnGuiClosed() => OnClosed?.Invoke();
     }
 
     public class GuiDialogBlockEntityInventory : GuiDialogBlockEntity
@@ -172,6 +189,45 @@ namespace Vintagestory.GameContent
                 .AddDialogTitleBar(dialogTitle, () => TryClose())
                 .AddItemSlotGrid(inventory, DoSendPacket, cols, bounds, "slotgrid")
                 .Compose();
+        }
+    }
+
+    public class TextAreaConfig
+    {
+        public int MaxWidth = 160;
+        public int MaxLines = 1;
+    }
+
+    /// <summary>Lets the player write a block entity's text; Save sends it to the server as block-entity packet 1000.</summary>
+    public class GuiDialogBlockEntityTextInput : GuiDialogGeneric
+    {
+        public Action<string> OnTextChanged;
+        public Action OnCloseCancel;
+        readonly BlockPos blockEntityPos;
+        bool saved;
+
+        public GuiDialogBlockEntityTextInput(string DialogTitle, BlockPos blockEntityPos, string text, ICoreClientAPI capi, TextAreaConfig signConfig) : base(DialogTitle, capi)
+        {
+            this.blockEntityPos = blockEntityPos;
+            SingleComposer = capi.Gui.CreateCompo("blockentitytexteditordialog", ElementStdBounds.AutosizedMainDialog)
+                .AddDialogTitleBar(DialogTitle, () => TryClose())
+                .AddTextInput(ElementBounds.Fixed(0, 30, signConfig.MaxWidth, 20), t => OnTextChanged?.Invoke(t), CairoFont.WhiteSmallText(), "text")
+                .AddSmallButton("Cancel", () => TryClose(), ElementBounds.Fixed(0, 60, 80, 20))
+                .AddSmallButton("Save", OnSave, ElementBounds.Fixed(100, 60, 80, 20))
+                .Compose();
+            SingleComposer.GetTextInput("text").Text = text ?? "";
+        }
+
+        bool OnSave()
+        {
+            saved = true;
+            capi.Network.SendBlockEntityPacket(blockEntityPos, 1000, System.Text.Encoding.UTF8.GetBytes(SingleComposer.GetTextInput("text").GetText()));
+            return TryClose();
+        }
+
+        public override void OnGuiClosed()
+        {
+            if (!saved) OnCloseCancel?.Invoke();
         }
     }
 
