@@ -56,7 +56,7 @@ namespace GameStandIn
         {
             foreach (var t in new[] { typeof(Block), typeof(BlockLantern), typeof(BlockGroundStorage), typeof(BlockChisel), typeof(BlockWattleFence), typeof(BlockGenericTypedContainer) })
                 api.RegisterBlockClass(t.Name, t);
-            foreach (var t in new[] { typeof(Item), typeof(ItemChisel) }) api.RegisterItemClass(t.Name, t);
+            foreach (var t in new[] { typeof(Item), typeof(ItemChisel), typeof(ItemAxe) }) api.RegisterItemClass(t.Name, t);
             api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
             api.RegisterBlockEntityClass("Chisel", typeof(BlockEntityChisel));
             api.RegisterBlockEntityClass("GenericTypedContainer", typeof(BlockEntityGenericTypedContainer));
