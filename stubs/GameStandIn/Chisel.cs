@@ -240,6 +240,8 @@ namespace Vintagestory.GameContent
             return new[] { stack };
         }
 
+        public override ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => GetDrops(world, pos, null)[0];
+
         public override void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ItemStack byItemStack = null)
         {
             base.OnBlockPlaced(world, blockPos, byItemStack);
@@ -289,14 +291,16 @@ namespace Vintagestory.GameContent
             var world = byEntity.World;
             var player = world.PlayerByUid((byEntity as EntityPlayer)?.PlayerUID);
             var be = world.BlockAccessor.GetBlockEntity<BlockEntityChisel>(blockSel.Position);
-            handling = EnumHandHandling.PreventDefault;
             if (be != null)
             {
+                handling = EnumHandHandling.PreventDefault;
                 if (world.Side == EnumAppSide.Client) be.OnBlockInteract(player, blockSel, isBreak);
                 return;
             }
             var block = world.BlockAccessor.GetBlock(blockSel.Position);
-            if (world.Side != EnumAppSide.Server || block.BlockId == 0 || block.Attributes?["canChisel"].AsBool() != true && block.DrawType != EnumDrawType.Cube) return;
+            if (block.BlockId == 0 || block.Attributes?["canChisel"].AsBool() != true && block.DrawType != EnumDrawType.Cube) return;
+            handling = EnumHandHandling.PreventDefault;
+            if (world.Side != EnumAppSide.Server) return;
             var chiseled = world.GetBlock(new AssetLocation("chiseledblock"));
             world.BlockAccessor.SetBlock(chiseled.BlockId, blockSel.Position);
             be = world.BlockAccessor.GetBlockEntity<BlockEntityChisel>(blockSel.Position);

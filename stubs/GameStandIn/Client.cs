@@ -94,6 +94,23 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ILoadedSound LoadSound(SoundParams param);
+    }
+
+    public class SoundParams
+    {
+        public AssetLocation Location;
+        public bool ShouldLoop;
+        public Vec3f Position;
+        public bool DisposeOnFinish = true;
+        public float Volume = 1;
+    }
+
+    public interface ILoadedSound : IDisposable
+    {
+        bool IsPlaying { get; }
+        void Start();
+        void Stop();
     }
 
     public interface IGuiAPI

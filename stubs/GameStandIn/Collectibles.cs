@@ -73,6 +73,7 @@ namespace Vintagestory.API.Common
         public CollectibleBehavior[] CollectibleBehaviors = new CollectibleBehavior[0];
         public string Class;
         public Dictionary<string, string> Variant = new();
+        public object GrindingProps;
         protected ICoreAPI api;
 
         public virtual EnumItemClass ItemClass => EnumItemClass.Item;
@@ -364,9 +365,13 @@ namespace Vintagestory.API.Common
         }
 
         public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
-        public virtual void OnBlockUnloaded() { }
+        public virtual void OnBlockUnloaded()
+        {
+            foreach (var id in TickHandlers.ToArray()) UnregisterGameTickListener(id);
+        }
         public virtual void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) { }
         public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
+        public virtual void CreateBehaviors(Block block, IWorldAccessor worldForResolve) { }
         public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
     }

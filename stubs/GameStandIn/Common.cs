@@ -163,6 +163,7 @@ namespace Vintagestory.API.Common
     public interface IPlayer
     {
         string PlayerUID { get; }
+        int ClientId { get; }
         string PlayerName { get; }
         EntityPlayer Entity { get; }
         IPlayerInventoryManager InventoryManager { get; }
@@ -210,6 +211,7 @@ namespace Vintagestory.API.Common
         Random Rand { get; }
         long ElapsedMilliseconds { get; }
         IPlayer[] AllOnlinePlayers { get; }
+        IPlayer[] AllPlayers { get; }
         IPlayer PlayerByUid(string playerUid);
         Block GetBlock(int blockId);
         Block GetBlock(AssetLocation code);

@@ -91,7 +91,7 @@ namespace Vintagestory.API.Datastructures
         protected void CopyInto(TreeAttribute t)
         {
             foreach (var (k, v) in values)
-                t.values[k] = v switch { ITreeAttribute a => a.Clone(), ItemStack s => s.Clone(), byte[] b => (byte[])b.Clone(), _ => v };
+                t.values[k] = v switch { ITreeAttribute a => a.Clone(), ItemStack s => s.Clone(), byte[] b => (byte[])b.Clone(), IntArrayAttribute ia => new IntArrayAttribute((int[])ia.value.Clone()), _ => v };
         }
 
         /// <summary>Points every stack in this tree at the given world's own block or item of the same id.</summary>
@@ -104,6 +104,12 @@ namespace Vintagestory.API.Datastructures
 
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => values.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => values.GetEnumerator();
+    }
+
+    public class IntArrayAttribute : IAttribute
+    {
+        public int[] value;
+        public IntArrayAttribute(int[] value) { this.value = value; }
     }
 
     /// <summary>A tree attribute whose changes are marked for sending to the other side.</summary>

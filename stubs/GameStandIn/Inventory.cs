@@ -99,8 +99,7 @@ namespace Vintagestory.API.Common
 
         protected InventoryBase(string inventoryID, ICoreAPI api)
         {
-            int i = inventoryID.IndexOf('-');
-            className = inventoryID.Substring(0, i); instanceID = inventoryID.Substring(i + 1); Api = api;
+            className = inventoryID?.Split('-', 2)[0]; instanceID = inventoryID?.Split('-', 2).ElementAtOrDefault(1); Api = api;
         }
 
         public string ClassName => className;
@@ -110,11 +109,22 @@ namespace Vintagestory.API.Common
         public virtual bool RemoveOnClose => false;
         public virtual bool Empty => this.All(s => s.Empty);
 
+        /// <summary>Sets the id and api of an inventory made without them, and resolves the stacks it loaded.</summary>
         public virtual void LateInitialize(string inventoryID, ICoreAPI api)
         {
             int i = inventoryID.IndexOf('-');
             className = inventoryID.Substring(0, i); instanceID = inventoryID.Substring(i + 1); Api = api;
+            AfterBlocksLoaded(api.World);
         }
+
+        public virtual void AfterBlocksLoaded(IWorldAccessor world)
+        {
+            foreach (var slot in this) slot.Itemstack?.ResolveBlockOrItem(world);
+        }
+
+        public ItemSlot[] Slots => this.ToArray();
+
+        public InventoryNetworkUtil InvNetworkUtil => new(this);
 
         public virtual bool CanPlayerAccess(IPlayer player, EntityPos position) => true;
 
@@ -167,7 +177,7 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < slots.Length; i++)
             {
                 var s = t?.GetItemstack(i.ToString())?.Clone();
-                s?.ResolveBlockOrItem(Api.World);
+                if (Api != null) s?.ResolveBlockOrItem(Api.World);
                 slots[i].Itemstack = s;
             }
             return slots;
@@ -180,6 +190,24 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < slots.Length; i++) if (!slots[i].Empty) t.SetItemstack(i.ToString(), slots[i].Itemstack);
             tree["slots"] = t;
         }
+    }
+
+    /// <summary>Applies an inventory packet that came as a block-entity packet: data holds the clicked slot's id.</summary>
+    public class InventoryNetworkUtil
+    {
+        readonly InventoryBase inventory;
+        public InventoryNetworkUtil(InventoryBase inventory) { this.inventory = inventory; }
+        public void HandleClientPacket(IPlayer player, int packetId, byte[] data)
+        {
+            if (data?.Length >= 4 && inventory.CanPlayerAccess(player, player.Entity.Pos)) inventory.ActivateSlot(BitConverter.ToInt32(data, 0), player.InventoryManager.MouseItemSlot);
+        }
+    }
+
+    /// <summary>A slot that only gives: nothing can be put into it by hand.</summary>
+    public class ItemSlotOutput : ItemSlot
+    {
+        public ItemSlotOutput(InventoryBase inventory) : base(inventory) { }
+        public override bool CanHold(ItemSlot sourceSlot) => false;
     }
 
     /// <summary>An inventory of plain slots, kept in its tree as "slots".</summary>

@@ -26,6 +26,7 @@ namespace Vintagestory.API.MathTools
         public BlockPos UpCopy(int dy = 1) => AddCopy(0, dy, 0);
         public BlockPos DownCopy(int dy = 1) => AddCopy(0, -dy, 0);
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
+        public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
         public bool Equals(BlockPos other) => other != null && other.X == X && other.Y == Y && other.Z == Z && other.dimension == dimension;
         public override bool Equals(object obj) => Equals(obj as BlockPos);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
@@ -54,6 +55,7 @@ namespace Vintagestory.API.MathTools
         public float X, Y, Z;
         public Vec3f() { }
         public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+        public Vec3f Add(float x, float y, float z) { X += x; Y += y; Z += z; return this; }
     }
 
     public class Vec3i

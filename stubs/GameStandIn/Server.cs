@@ -23,6 +23,7 @@ namespace Vintagestory.API.Server
     {
         new IServerNetworkChannel RegisterChannel(string channelName);
         IServerNetworkChannel GetChannel(string channelName);
+        void SendBlockEntityPacket(IServerPlayer player, Vintagestory.API.MathTools.BlockPos pos, int packetId, byte[] data = null);
     }
 
     public interface IServerEventAPI : IEventAPI

@@ -247,6 +247,12 @@ namespace GameStandIn
         INetworkChannel INetworkAPI.RegisterChannel(string channelName) => RegisterChannel(channelName);
         IServerNetworkChannel IServerNetworkAPI.RegisterChannel(string channelName) => RegisterChannel(channelName);
         IServerNetworkChannel IServerNetworkAPI.GetChannel(string channelName) => GetChannel(channelName);
+
+        public void SendBlockEntityPacket(IServerPlayer player, BlockPos pos, int packetId, byte[] data = null)
+        {
+            pos = pos.Copy();
+            Host.Queue(Side, () => Host.ClientWorld.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data));
+        }
     }
 
     public class ClientCoreApi : CoreApiBase, ICoreClientAPI, IClientNetworkAPI

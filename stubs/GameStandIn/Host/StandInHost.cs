@@ -322,6 +322,54 @@ namespace GameStandIn
             Tick(0);
         }
 
+        /// <summary>Holds the right mouse button on the aimed block for ms of game time: the interaction starts, steps every
+        /// 100 ms on both sides while the block wants it, and stops on release.</summary>
+        public void HoldRightClick(int ms)
+        {
+            var csel = ClientPlayer.CurrentBlockSelection;
+            var ssel = ServerPlayer.CurrentBlockSelection;
+            RightClick();
+            float secondsUsed = 0;
+            for (bool holding = true; holding && secondsUsed * 1000 < ms; secondsUsed += 0.1f)
+            {
+                float used = secondsUsed;
+                holding = ClientWorld.GetBlock(csel.Position).OnBlockInteractStep(used, ClientWorld, ClientPlayer, csel);
+                Queue(EnumAppSide.Client, () => ServerWorld.GetBlock(ssel.Position).OnBlockInteractStep(used, ServerWorld, ServerPlayer, ssel));
+                Tick(100);
+            }
+            ClientWorld.GetBlock(csel.Position).OnBlockInteractStop(secondsUsed, ClientWorld, ClientPlayer, csel);
+            Queue(EnumAppSide.Client, () => ServerWorld.GetBlock(ssel.Position).OnBlockInteractStop(secondsUsed, ServerWorld, ServerPlayer, ssel));
+            Tick(0);
+        }
+
+        /// <summary>Pick block: a copy of the aimed block as its pick-block stack goes into the active hotbar slot.</summary>
+        public void PickBlock()
+        {
+            var sel = ServerPlayer.CurrentBlockSelection;
+            var slot = ServerPlayer.InventoryManager.ActiveHotbarSlot;
+            slot.Itemstack = ServerWorld.GetBlock(sel.Position).OnPickBlock(ServerWorld, sel.Position);
+            slot.MarkDirty();
+            Tick(0);
+        }
+
+        /// <summary>Saves every server block entity to its tree and loads it into a new one, as a restart of the world does
+        /// (the tree is read before Initialize); the client gets the loaded state.</summary>
+        public void SaveAndReload()
+        {
+            var sw = ServerWorld;
+            foreach (var (pos, be) in sw.blockEntities.ToList())
+            {
+                var tree = new TreeAttribute();
+                be.ToTreeAttributes(tree);
+                be.OnBlockUnloaded();
+                var loaded = sw.CreateBlockEntity(sw.GetBlock(pos).EntityClass, pos);
+                loaded.FromTreeAttributes(tree.Clone(), sw);
+                loaded.Initialize(Server);
+                sw.MarkBlockEntityDirty(pos);
+            }
+            Tick(0);
+        }
+
         /// <summary>Left click: the held item's attack use, else breaking the aimed block with the held item on the server.</summary>
         public void LeftClick()
         {

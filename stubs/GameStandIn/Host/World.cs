@@ -48,6 +48,7 @@ namespace GameStandIn
         public Random Rand { get; } = new Random(1);
         public long ElapsedMilliseconds => api.Host.ElapsedMs;
         public IPlayer[] AllOnlinePlayers => players.ToArray();
+        public IPlayer[] AllPlayers => players.ToArray();
         public IPlayer PlayerByUid(string playerUid) => players.FirstOrDefault(p => p.PlayerUID == playerUid);
 
         public Block GetBlock(int blockId) => blockId >= 0 && blockId < BlockList.Count ? BlockList[blockId] : null;
@@ -182,10 +183,29 @@ namespace GameStandIn
         public ServerWorld(CoreApiBase api) : base(api) { }
     }
 
+    /// <summary>A sound that plays nothing; it records whether and how often it was started and stopped.</summary>
+    public class LoadedSound : ILoadedSound
+    {
+        public readonly SoundParams Params;
+        public int Starts, Stops;
+        public LoadedSound(SoundParams param) { Params = param; }
+        public bool IsPlaying { get; private set; }
+        public void Start() { IsPlaying = true; Starts++; }
+        public void Stop() { IsPlaying = false; Stops++; }
+        public void Dispose() => IsPlaying = false;
+    }
+
     public class ClientWorld : GameWorld, IClientWorldAccessor
     {
+        public readonly List<LoadedSound> LoadedSounds = new();
         public ClientWorld(CoreApiBase api) : base(api) { }
         public IClientPlayer Player => players.FirstOrDefault();
+        public ILoadedSound LoadSound(SoundParams param)
+        {
+            var sound = new LoadedSound(param);
+            LoadedSounds.Add(sound);
+            return sound;
+        }
     }
 
     public class WorldPlayerData : IWorldPlayerData
@@ -265,6 +285,7 @@ namespace GameStandIn
             Inventories = new PlayerInventoryManager(this, api);
         }
         public string PlayerUID { get; }
+        public int ClientId => 1;
         public string PlayerName { get; }
         public EntityPlayer Entity { get; }
         public IPlayerInventoryManager InventoryManager => Inventories;
