@@ -18,17 +18,11 @@ namespace Vintagestory.GameContent
     }
 
     /// <summary>Items laid on the ground: four cells, one selection box each (box index = slot).</summary>
-    public class BlockEntityGroundStorage : BlockEntity, IBlockEntityInteractable
+    public class BlockEntityGroundStorage : BlockEntityContainer, IBlockEntityInteractable
     {
-        readonly InventoryGeneric inventory;
-        public BlockEntityGroundStorage() { inventory = new InventoryGeneric(4, "groundstorage", "-", null); }
-        public InventoryBase Inventory => inventory;
-
-        public override void Initialize(ICoreAPI api)
-        {
-            base.Initialize(api);
-            inventory.LateInitialize("groundstorage-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
-        }
+        readonly InventoryGeneric inventory = new(4, null, null, null);
+        public override InventoryBase Inventory => inventory;
+        public override string InventoryClassName => "groundstorage";
 
         public Cuboidf[] GetSelectionBoxes() =>
             Enumerable.Range(0, 4).Select(i => new Cuboidf(i % 2 * 0.5f, 0, i / 2 * 0.5f, i % 2 * 0.5f + 0.5f, 0.25f, i / 2 * 0.5f + 0.5f)).ToArray();
@@ -44,25 +38,6 @@ namespace Vintagestory.GameContent
             else return false;
             MarkDirty();
             return true;
-        }
-
-        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
-        {
-            base.FromTreeAttributes(tree, worldAccessForResolve);
-            inventory.FromTreeAttributes(tree.GetTreeAttribute("inventory") ?? new TreeAttribute());
-        }
-
-        public override void ToTreeAttributes(ITreeAttribute tree)
-        {
-            base.ToTreeAttributes(tree);
-            var t = new TreeAttribute();
-            inventory.ToTreeAttributes(t);
-            tree["inventory"] = t;
-        }
-
-        public override void OnBlockBroken(IPlayer byPlayer = null)
-        {
-            if (Api.Side == EnumAppSide.Server) inventory.DropAll(Pos.ToVec3d().Add(0.5, 0.5, 0.5));
         }
     }
 

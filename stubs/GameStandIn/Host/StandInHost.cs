@@ -204,12 +204,19 @@ namespace GameStandIn
 
         // ---------------- a player's input ----------------
 
+        /// <summary>The held Shift and Ctrl become the player's controls on both sides; the key event that goes to dialogs.</summary>
+        KeyEvent KeyEventOf(GlKeys key)
+        {
+            var held = Client.InputApi.Held;
+            ClientPlayer.Entity.Controls.ShiftKey = ServerPlayer.Entity.Controls.ShiftKey = held.Contains(GlKeys.ShiftLeft);
+            ClientPlayer.Entity.Controls.CtrlKey = ServerPlayer.Entity.Controls.CtrlKey = held.Contains(GlKeys.ControlLeft);
+            return new KeyEvent { KeyCode = (int)key, ShiftPressed = held.Contains(GlKeys.ShiftLeft), CtrlPressed = held.Contains(GlKeys.ControlLeft) };
+        }
+
         public void KeyDown(GlKeys key)
         {
             Client.InputApi.Held.Add(key);
-            ClientPlayer.Entity.Controls.ShiftKey = ServerPlayer.Entity.Controls.ShiftKey = Client.InputApi.Held.Contains(GlKeys.ShiftLeft);
-            ClientPlayer.Entity.Controls.CtrlKey = ServerPlayer.Entity.Controls.CtrlKey = Client.InputApi.Held.Contains(GlKeys.ControlLeft);
-            var ev = new KeyEvent { KeyCode = (int)key, ShiftPressed = Client.InputApi.Held.Contains(GlKeys.ShiftLeft), CtrlPressed = Client.InputApi.Held.Contains(GlKeys.ControlLeft) };
+            var ev = KeyEventOf(key);
             foreach (var dlg in Client.GuiApi.OpenedGuis.ToList()) dlg.OnKeyDown(ev);
             foreach (var hk in Client.InputApi.HotKeys.Values.ToList())
                 if (hk.CurrentMapping.KeyCode == (int)key && hk.Handler != null && hk.Handler(hk.CurrentMapping)) break;
@@ -218,9 +225,7 @@ namespace GameStandIn
         public void KeyUp(GlKeys key)
         {
             Client.InputApi.Held.Remove(key);
-            ClientPlayer.Entity.Controls.ShiftKey = ServerPlayer.Entity.Controls.ShiftKey = Client.InputApi.Held.Contains(GlKeys.ShiftLeft);
-            ClientPlayer.Entity.Controls.CtrlKey = ServerPlayer.Entity.Controls.CtrlKey = Client.InputApi.Held.Contains(GlKeys.ControlLeft);
-            var ev = new KeyEvent { KeyCode = (int)key, ShiftPressed = Client.InputApi.Held.Contains(GlKeys.ShiftLeft), CtrlPressed = Client.InputApi.Held.Contains(GlKeys.ControlLeft) };
+            var ev = KeyEventOf(key);
             foreach (var dlg in Client.GuiApi.OpenedGuis.ToList()) dlg.OnKeyUp(ev);
         }
 
