@@ -1,7 +1,7 @@
 // Starts the stand-in host with every mod in the build, ticks a little, prints what each mod started and stops.
 using GameStandIn;
 
-string[] mods = { "001_BackpackGroundAccess", "002_BetterChisel", "003_ContainersBundle", "004_FallingTree", "006_FlickeringLights", "007_workbenchexpansionsrcblockentity" };
+string[] mods = { "001_BackpackGroundAccess", "002_BetterChisel", "003_ContainersBundle", "004_FallingTree", "005_VSRoofing", "006_FlickeringLights", "007_workbenchexpansionsrcblockentity" };
 var host = new StandInHost(echoLog: true);
 host.Start(mods);
 host.Tick(1000);

@@ -188,7 +188,7 @@ namespace VSRoofing
         /// <param name="pos">The position to retrieve the block entity to match.</param>
         /// <param name="cornerMatch">Determines how a corner should match.</param>
         /// <returns>An object containing the resulting slope's parameters. Returns null if the autoslope type does not match the context.</returns>
-        protected AutoSlopeInfo? GetMatchingAutoSlopeInfo(BlockPos pos, CornerMatch cornerMatch = CornerMatch.All, bool matchRidge = true)
+        protected AutoSlopeInfo? GetMatchingAutoSlopeInfo(BlockPos pos, CornerMatch cornerMatch = CornerMatch.All, bool matchRidge = true, bool excludeWeakCorner = false)
         {
             // A missing entity or a null Api leaves core null, both roof type tests then fail, and
             // the method returns null.
@@ -213,6 +213,8 @@ namespace VSRoofing
                 }
                 else if (core?.CornerInfo?.Direction == Block.Variant["side"]) //All good? Return CornerInfo
                 {
+                    // A weak corner is corner info left on a neighbour that is no corner any more
+                    if (excludeWeakCorner && core.RoofCornerType == AutoSlopeCornerType.None) goto continue_matching;
                     // CornerMatch.All accepts any corner type. Other values are tested as bit
                     // flags against the neighbour's corner type, and a rejected corner falls
                     // through to return null; Outer | Inner, for example, rejects an InnerRidge

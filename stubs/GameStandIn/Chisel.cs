@@ -23,6 +23,8 @@ namespace Vintagestory.GameContent
     public class BlockEntityMicroBlock : BlockEntity
     {
         public List<uint> VoxelCuboids = new();
+        public string BlockName = "";
+        public MeshData Mesh;
         public int[] BlockIds = new int[0];
         public int[] AvailMaterialQuantities;
         protected Cuboidf[] selectionBoxes;
@@ -32,6 +34,30 @@ namespace Vintagestory.GameContent
         /// <summary>Bits: x1 y1 z1 (4 each), x2-1 y2-1 z2-1 (4 each), material (8).</summary>
         public static uint ToUint(int minx, int miny, int minz, int maxx, int maxy, int maxz, int material) =>
             (uint)(minx | miny << 4 | minz << 8 | (maxx - 1) << 12 | (maxy - 1) << 16 | (maxz - 1) << 20 | material << 24);
+
+        public static uint ToUint(int minx, int miny, int minz, int maxx, int maxy, int maxz) => ToUint(minx, miny, minz, maxx, maxy, maxz, 0);
+
+        /// <summary>Adds the block as a material (no change when it is one already); dirty tells whether anything changed.</summary>
+        public int AddMaterial(Block block, out bool dirty)
+        {
+            int index = Array.IndexOf(BlockIds ?? new int[0], block.BlockId);
+            dirty = index < 0;
+            if (!dirty) return index;
+            BlockIds = (BlockIds ?? new int[0]).Append(block.BlockId).ToArray();
+            AvailMaterialQuantities = (AvailMaterialQuantities ?? new int[0]).Append(16 * 16 * 16).ToArray();
+            return BlockIds.Length - 1;
+        }
+
+        /// <summary>Merges the cuboids anew from the voxels they hold; the boxes are built again on demand.</summary>
+        public void RebuildCuboidList()
+        {
+            ConvertToVoxels(out var voxels, out var materials);
+            RebuildCuboidList(voxels, materials);
+            selectionBoxes = null;
+        }
+
+        /// <summary>The mesh is made again on the next tesselation.</summary>
+        public void MarkMeshDirty() => Mesh = null;
 
         public static void FromUint(uint val, CuboidWithMaterial tocuboid)
         {
@@ -116,11 +142,18 @@ namespace Vintagestory.GameContent
         }
     }
 
-    public class BlockEntityChisel : BlockEntityMicroBlock
+    public class BlockEntityChisel : BlockEntityMicroBlock, IRotatable
     {
+        /// <summary>Turns the voxels with the structure they are placed in, a quarter turn around Y at a time.</summary>
+        public virtual void OnTransformed(IWorldAccessor worldAccessor, ITreeAttribute tree, int degreeRotation, Dictionary<int, AssetLocation> oldBlockIdMapping, Dictionary<int, AssetLocation> oldItemIdMapping, EnumAxis? flipAxis)
+        {
+            for (int i = 0; i < GameMath.Mod(degreeRotation / 90, 4); i++) new RotateChiselMode().Apply(this, null, null, null, false, 0);
+        }
+
         public static bool ConstrainToAvailableMaterialQuantity = true;
+        public static bool ForceDetailingMode;
         int prevSize = -1;
-        Cuboidf[] selectionBoxesVoxels;
+        protected Cuboidf[] selectionBoxesVoxels;
 
         /// <summary>True on the client while its player holds a chisel.</summary>
         public bool DetailingMode => Api is ICoreClientAPI capi && capi.World.Player?.InventoryManager.ActiveHotbarSlot?.Itemstack?.Collectible is ItemChisel;

@@ -95,6 +95,8 @@ namespace Vintagestory.API.Client
     {
         IClientPlayer Player { get; }
         ILoadedSound LoadSound(SoundParams param);
+        ColorMapData? GetColorMapData(Block block, int posX, int posY, int posZ);
+        int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int rain, int temp, bool flipRb = true);
     }
 
     public class SoundParams
@@ -131,6 +133,7 @@ namespace Vintagestory.API.Client
         IGuiAPI Gui { get; }
         ISettings Settings { get; }
         IRenderAPI Render { get; }
+        IBlockTextureAtlasAPI BlockTextureAtlas { get; }
         ITesselatorAPI Tesselator { get; }
         long InWorldEllapsedMilliseconds { get; }
         void TriggerIngameError(object sender, string errorCode, string text);

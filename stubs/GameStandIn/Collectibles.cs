@@ -58,6 +58,9 @@ namespace Vintagestory.API.Common
         protected CollectibleBehavior(CollectibleObject collObj) { this.collObj = collObj; }
         public virtual void Initialize(JsonObject properties) { }
         public virtual void OnLoaded(ICoreAPI api) { }
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => null;
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) { }
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
     }
 
     public class CollectibleObject
@@ -74,6 +77,7 @@ namespace Vintagestory.API.Common
         public string Class;
         public Dictionary<string, string> Variant = new();
         public object GrindingProps;
+        public bool IsMissing;
         protected ICoreAPI api;
 
         public virtual EnumItemClass ItemClass => EnumItemClass.Item;
@@ -120,11 +124,25 @@ namespace Vintagestory.API.Common
             return true;
         }
 
-        public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => null;
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) =>
+            CollectibleBehaviors.Select(b => b.GetToolModes(slot, forPlayer, blockSel)).FirstOrDefault(m => m != null);
         public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => slot?.Itemstack?.Attributes.GetInt("toolMode") ?? 0;
-        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) => slot.Itemstack?.Attributes.SetInt("toolMode", toolMode);
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode)
+        {
+            slot.Itemstack?.Attributes.SetInt("toolMode", toolMode);
+            foreach (var b in CollectibleBehaviors) b.SetToolMode(slot, byPlayer, blockSelection, toolMode);
+        }
 
-        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
+        /// <summary>Right click with the item: its behaviours answer first.</summary>
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            foreach (var b in CollectibleBehaviors)
+            {
+                var bhHandling = EnumHandling.PassThrough;
+                b.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling, ref bhHandling);
+                if (bhHandling == EnumHandling.PreventSubsequent) return;
+            }
+        }
         public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
@@ -165,6 +183,51 @@ namespace Vintagestory.API.Common
         public BlockDropItemStack[] Drops;
         public bool IsLiquid => BlockMaterial == EnumBlockMaterial.Liquid;
         public int Replaceable;
+        public bool PlacedPriorityInteract;
+        public BlockSounds Sounds = new();
+        public int MaterialDensity = 600;
+        public int LightAbsorption;
+        public bool[] SideSolid = new bool[6];
+
+        public AssetLocation CodeWithParts(params string[] components) =>
+            new(Code.Domain, string.Join("-", Code.Path.Split('-')[..^components.Length].Concat(components)));
+        public AssetLocation CodeWithVariant(string type, string value) =>
+            new(Code.Domain, string.Join("-", Variant.Select(kv => kv.Key == type ? value : kv.Value).Prepend(FirstCodePart())));
+
+        /// <summary>The horizontal facing the player looks toward, then its opposite.</summary>
+        public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var facing = BlockFacing.HorizontalFromYaw(byPlayer?.Entity.Pos.Yaw ?? 0);
+            return new[] { facing, facing.Opposite };
+        }
+
+        public virtual void OnUnloaded(ICoreAPI api) { }
+        public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideSolid[faceIndex];
+        public virtual bool SideIsSolid(IBlockAccessor blockAccess, BlockPos pos, int faceIndex) => SideSolid[faceIndex];
+        public virtual bool DisplacesLiquids(IBlockAccessor blockAccess, BlockPos pos) => SideSolid.All(s => s);
+        public virtual float GetLiquidBarrierHeightOnSide(BlockFacing face, BlockPos pos) => SideSolid[face.Index] ? 1 : 0;
+        public virtual bool ShouldReceiveServerGameTicks(IWorldAccessor world, BlockPos pos, Random offThreadRandom, out object extra) { extra = null; return false; }
+        public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
+        public virtual float OnGettingBroken(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter) => remainingResistance - dt;
+        public virtual BlockSounds GetSounds(IBlockAccessor blockAccessor, BlockSelection blockSel, ItemStack stack = null) => Sounds;
+        public virtual Block GetSnowCoveredVariant(BlockPos pos, float snowLevel) => this;
+        public virtual bool AllowSnowCoverage(IWorldAccessor world, BlockPos blockPos) => SideSolid[BlockFacing.UP.Index];
+        public virtual void PerformSnowLevelUpdate(IBulkBlockAccessor ba, BlockPos pos, Block newBlock, float snowLevel) { }
+        public virtual Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => new() { R = 0, G = 0, B = 0, A = 0.5f };
+        public virtual AssetLocation GetRotatedBlockCode(int angle) => Code;
+        public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer) => "";
+        public virtual Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => GetCollisionBoxes(blockAccessor, pos);
+        public virtual int GetLightAbsorption(IBlockAccessor blockAccessor, BlockPos pos) => LightAbsorption;
+        public virtual int GetLightAbsorption(IWorldChunk chunk, BlockPos pos) => LightAbsorption;
+        public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type) => 0;
+        public virtual EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;
+        public virtual bool DoParticalSelection(IWorldAccessor world, BlockPos pos) => false;
+        public virtual bool DoEmitSideAo(IGeometryTester caller, BlockFacing facing) => SideSolid[facing.Index];
+        public virtual bool DoEmitSideAoByFlag(IGeometryTester caller, Vec3iAndFacingFlags vec, int flags) => false;
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => SideSolid[blockFace.Index];
+        public virtual void GetDecal(IWorldAccessor world, BlockPos pos, ITexPositionSource decalTexSource, ref MeshData decalModelData, ref MeshData blockModelData) { }
+        public virtual int GetColor(ICoreClientAPI capi, BlockPos pos) => GetColorWithoutTint(capi, pos);
+        public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => GetRandomColor(capi, pos, BlockFacing.UP);
 
         public override void OnLoaded(ICoreAPI api)
         {
@@ -276,7 +339,8 @@ namespace Vintagestory.API.Common
 
         public T GetBehavior<T>() where T : BlockBehavior => BlockBehaviors.OfType<T>().FirstOrDefault();
 
-        public bool HasBehavior<T>() where T : BlockBehavior => GetBehavior<T>() != null;
+        public bool HasBehavior<T>(bool withInheritance = false) where T : BlockBehavior =>
+            withInheritance ? GetBehavior<T>() != null : BlockBehaviors.Any(b => b.GetType() == typeof(T));
     }
 
     /// <summary>Lets a block entity answer a right click (the game's block classes forward to their entity).</summary>
@@ -355,6 +419,9 @@ namespace Vintagestory.API.Common
 
         /// <summary>Marks the entity for saving and sends its tree to the client.</summary>
         public virtual void MarkDirty(bool redrawOnClient = false) => Api?.World.BlockAccessor.MarkBlockEntityDirty(Pos);
+        public virtual void MarkDirty(bool redrawOnClient, IPlayer skipPlayer) => MarkDirty(redrawOnClient);
+        public virtual void OnPlacementBySchematic(Server.ICoreServerAPI api, IBlockAccessor blockAccessor, BlockPos pos, Dictionary<int, Dictionary<int, int>> replaceBlocks, int centerrockblockid, Block layerBlock, bool resolveImports) => Pos = pos.Copy();
+        public virtual void HistoryStateRestore() { }
 
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
 
@@ -389,6 +456,12 @@ namespace Vintagestory.API.Common
         public Item Item => Collectible as Item;
 
         public ItemStack() { }
+        public ItemStack(int id, EnumItemClass itemClass, int stacksize, TreeAttribute stackAttributes, IWorldAccessor resolveWorld)
+        {
+            Id = id; Class = itemClass; StackSize = stacksize; Attributes = stackAttributes ?? new TreeAttribute();
+            ResolveBlockOrItem(resolveWorld);
+        }
+
         public ItemStack(CollectibleObject collectible, int stacksize = 1)
         {
             Collectible = collectible; Class = collectible.ItemClass; Id = collectible.Id; StackSize = stacksize;

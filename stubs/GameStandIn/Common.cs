@@ -29,6 +29,7 @@ namespace Vintagestory.API.Common
         }
         public AssetLocation(string domain, string path) { Domain = domain; Path = path; }
         public static implicit operator AssetLocation(string code) => code == null ? null : new AssetLocation(code);
+        public static implicit operator string(AssetLocation location) => location?.ToString();
         public AssetLocation Clone() => new AssetLocation(Domain, Path);
         public AssetLocation WithPathPrefixOnce(string prefix) => Path.StartsWith(prefix) ? Clone() : new AssetLocation(Domain, prefix + Path);
         public AssetLocation WithPathAppendixOnce(string appendix) => Path.EndsWith(appendix) ? Clone() : new AssetLocation(Domain, Path + appendix);
@@ -177,12 +178,15 @@ namespace Vintagestory.API.Common
         T GetModdata<T>(string key, T defaultValue = default);
         void SetModdata<T>(string key, T data);
         void MarkModified();
+        BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos);
     }
 
     public interface IBlockAccessor
     {
         Block GetBlock(BlockPos pos);
         Block GetBlock(int x, int y, int z);
+        Block GetBlock(int blockId);
+        Block GetBlock(AssetLocation code);
         int GetBlockId(BlockPos pos);
         void SetBlock(int blockId, BlockPos pos);
         void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
@@ -213,6 +217,9 @@ namespace Vintagestory.API.Common
         IPlayer[] AllOnlinePlayers { get; }
         IPlayer[] AllPlayers { get; }
         IPlayer PlayerByUid(string playerUid);
+        ILandClaimAPI Claims { get; }
+        Item[] SearchItems(AssetLocation wildcard);
+        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         Block GetBlock(int blockId);
         Block GetBlock(AssetLocation code);
         Item GetItem(int itemId);

@@ -15,6 +15,7 @@ namespace Vintagestory.API.Datastructures
         void RemoveAttribute(string key);
         void SetInt(string key, int value);
         int GetInt(string key, int defaultValue = 0);
+        int GetAsInt(string key, int defaultValue = 0);
         int? TryGetInt(string key);
         void SetLong(string key, long value);
         long GetLong(string key, long defaultValue = 0);
@@ -51,6 +52,10 @@ namespace Vintagestory.API.Datastructures
 
         public void SetInt(string key, int value) => Set(key, value);
         public int GetInt(string key, int defaultValue = 0) => TryGetInt(key) ?? defaultValue;
+        public int GetAsInt(string key, int defaultValue = 0) => values.TryGetValue(key, out var v) ? v switch
+        {
+            int i => i, long l => (int)l, float f => (int)f, double d => (int)d, bool b => b ? 1 : 0, string s when int.TryParse(s, out var p) => p, _ => defaultValue
+        } : defaultValue;
         public int? TryGetInt(string key) => values.TryGetValue(key, out var v) && v is int i ? i : null;
         public void SetLong(string key, long value) => Set(key, value);
         public long GetLong(string key, long defaultValue = 0) => values.TryGetValue(key, out var v) && v is long l ? l : defaultValue;

@@ -66,6 +66,12 @@ namespace Vintagestory.API.Common.Entities
         public override EntityPos SidedPos => Pos;
         /// <summary>The eye's position, where the camera stands.</summary>
         public Vec3d CameraPos => Pos.XYZ.Add(0, 1.5, 0);
+
+        /// <summary>Calls handler with each slot of the player's hotbar (offhand included) until it returns false.</summary>
+        public void WalkInventory(OnInventorySlot handler)
+        {
+            foreach (var slot in Player.InventoryManager.GetHotbarInventory()) if (!handler(slot)) return;
+        }
     }
 
     /// <summary>A stack lying in the world; it falls onto the block below.</summary>

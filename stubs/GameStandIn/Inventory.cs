@@ -77,6 +77,7 @@ namespace Vintagestory.API.Common
         object ActivateSlot(int slotId, ItemSlot sourceSlot);
     }
 
+    public delegate bool OnInventorySlot(ItemSlot slot);
     public delegate void OnInventoryClosedDelegate(IPlayer player);
     public delegate void OnInventoryOpenedDelegate(IPlayer player);
 

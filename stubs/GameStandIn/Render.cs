@@ -41,8 +41,6 @@ namespace Vintagestory.API.Client
         void RenderMesh(MeshRef meshRef);
     }
 
-    public interface ITesselatorAPI { }
-    public interface ITerrainMeshPool { }
 
     /// <summary>A 4x4 column-major matrix whose chain methods really multiply.</summary>
     public class Matrixf
@@ -76,6 +74,18 @@ namespace Vintagestory.API.Client
             return Mul(new float[] { c, 0, -s, 0, 0, 1, 0, 0, s, 0, c, 0, 0, 0, 0, 1 });
         }
 
+        public Matrixf RotateX(float rad)
+        {
+            float c = MathF.Cos(rad), s = MathF.Sin(rad);
+            return Mul(new float[] { 1, 0, 0, 0, 0, c, s, 0, 0, -s, c, 0, 0, 0, 0, 1 });
+        }
+
+        public Matrixf RotateZ(float rad)
+        {
+            float c = MathF.Cos(rad), s = MathF.Sin(rad);
+            return Mul(new float[] { c, s, 0, 0, -s, c, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
+        }
+
         /// <summary>The point (x, y, z) moved by this matrix.</summary>
         public Vec3f TransformPoint(float x, float y, float z) => new(
             Values[0] * x + Values[4] * y + Values[8] * z + Values[12],
@@ -89,5 +99,7 @@ namespace Vintagestory.API.MathTools
     public class Vec4f
     {
         public float R, G, B, A;
+        public Vec4f() { }
+        public Vec4f(float r, float g, float b, float a) { R = r; G = g; B = b; A = a; }
     }
 }

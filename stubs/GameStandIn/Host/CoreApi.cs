@@ -275,6 +275,7 @@ namespace GameStandIn
         public ISettings Settings { get; }
         public IRenderAPI Render => Host.RenderApi;
         public ITesselatorAPI Tesselator => Host.Tesselator;
+        public IBlockTextureAtlasAPI BlockTextureAtlas { get; } = new TextureAtlas();
         public long InWorldEllapsedMilliseconds => Host.ElapsedMs;
 
         public void TriggerIngameError(object sender, string errorCode, string text) => IngameErrors.Add(errorCode + ": " + text);

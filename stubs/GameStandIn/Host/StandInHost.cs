@@ -21,7 +21,7 @@ namespace GameStandIn
         public readonly TreeAttribute WorldConfig = new();
         public readonly AssetManager Assets = new();
         public readonly RenderApi RenderApi = new();
-        public ITesselatorAPI Tesselator;
+        public readonly Tesselator Tesselator = new();
         public readonly ServerCoreApi Server;
         public readonly ClientCoreApi Client;
         public StandInPlayer ServerPlayer, ClientPlayer;

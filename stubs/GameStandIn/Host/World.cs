@@ -11,6 +11,8 @@ namespace GameStandIn
 {
     public class Chunk : IWorldChunk
     {
+        internal GameWorld World;
+        public BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos) => World.GetBlockEntity(pos);
         public Dictionary<string, object> LiveModData { get; set; } = new();
         public readonly Dictionary<string, object> ModData = new();
         public T GetModdata<T>(string key, T defaultValue = default) => ModData.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
@@ -20,8 +22,12 @@ namespace GameStandIn
 
     public record SoundPlayed(AssetLocation Location, Vec3d Pos, float Volume);
 
-    public abstract class GameWorld : IWorldAccessor, IBlockAccessor
+    public abstract class GameWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI
     {
+        public ILandClaimAPI Claims => this;
+        public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => true;
+        public Item[] SearchItems(AssetLocation wildcard) => ItemList.Where(i => WildcardUtil.Match(wildcard, i.Code)).ToArray();
+        public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null) => ParticlesSpawned += particlePropertiesProvider.Quantity;
         internal readonly CoreApiBase api;
         public readonly List<Block> BlockList = new();
         public readonly List<Item> ItemList = new();
@@ -115,7 +121,7 @@ namespace GameStandIn
         public IWorldChunk GetChunkAtBlockPos(BlockPos pos)
         {
             var key = (pos.X >> 5, pos.Y >> 5, pos.Z >> 5);
-            if (!chunks.TryGetValue(key, out var c)) chunks[key] = c = new Chunk();
+            if (!chunks.TryGetValue(key, out var c)) chunks[key] = c = new Chunk { World = this };
             return c;
         }
 
@@ -200,6 +206,9 @@ namespace GameStandIn
         public readonly List<LoadedSound> LoadedSounds = new();
         public ClientWorld(CoreApiBase api) : base(api) { }
         public IClientPlayer Player => players.FirstOrDefault();
+        /// <summary>The stand-in world has no climate: no colour map data, and colours stay as they are.</summary>
+        public ColorMapData? GetColorMapData(Block block, int posX, int posY, int posZ) => null;
+        public int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int rain, int temp, bool flipRb = true) => color;
         public ILoadedSound LoadSound(SoundParams param)
         {
             var sound = new LoadedSound(param);

@@ -1,0 +1,42 @@
+namespace VSRoofing
+{
+    public struct AutoSlopeInfo
+    {
+        public int Slope;
+
+        public AutoSlopePlacement Placement;
+    }
+
+    public struct AutoSlopeCornerInfo
+    {
+        public int Slope;
+
+        public AutoSlopePlacement Placement;
+
+        public string Direction;
+
+        public EaveVariant SideEaveVariant;
+
+        public static implicit operator AutoSlopeInfo(AutoSlopeCornerInfo corner)
+        {
+            return new AutoSlopeInfo { Slope = corner.Slope, Placement = corner.Placement };
+        }
+    }
+
+    public struct AutoRoofInfo
+    {
+        public bool LeftBeam;
+
+        public bool RightBeam;
+
+        public bool TopBeam;
+
+        public bool BottomBeam;
+
+        public bool CornerRightBeam;
+
+        public bool LeftEdge;
+
+        public bool RightEdge;
+    }
+}
