@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ProtoBuf;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -11,6 +12,7 @@ namespace VSRoofing
         public Vec3f End;
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class AutoRoofMaterialCollection
     {
         public ItemStack Primary;

@@ -1,5 +1,8 @@
+using ProtoBuf;
+
 namespace VSRoofing
 {
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public struct AutoSlopeInfo
     {
         public int Slope;
@@ -7,6 +10,7 @@ namespace VSRoofing
         public AutoSlopePlacement Placement;
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public struct AutoSlopeCornerInfo
     {
         public int Slope;
@@ -23,6 +27,7 @@ namespace VSRoofing
         }
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public struct AutoRoofInfo
     {
         public bool LeftBeam;

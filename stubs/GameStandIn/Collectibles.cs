@@ -443,11 +443,16 @@ namespace Vintagestory.API.Common
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
     }
 
+    [ProtoBuf.ProtoContract]
     public class ItemStack
     {
-        public EnumItemClass Class;
-        public int Id;
-        public int StackSize;
+        [ProtoBuf.ProtoMember(1)] public EnumItemClass Class;
+        [ProtoBuf.ProtoMember(2)] public int Id;
+        [ProtoBuf.ProtoMember(3)] public int StackSize;
+
+        /// <summary>The attributes on the wire; the block or item is resolved again by id where the stack arrives.</summary>
+        [ProtoBuf.ProtoMember(4)]
+        byte[] AttributeBytes { get => ((TreeAttribute)Attributes).ToBytes(); set => Attributes = TreeAttribute.FromBytes(value); }
         public CollectibleObject Collectible;
         public ITreeAttribute Attributes = new TreeAttribute();
         public ITreeAttribute TempAttributes = new TreeAttribute();

@@ -107,6 +107,61 @@ namespace Vintagestory.API.Datastructures
                 else if (v is TreeAttribute t) t.ResolveStacks(world);
         }
 
+        public byte[] ToBytes()
+        {
+            using var ms = new MemoryStream();
+            using var w = new BinaryWriter(ms);
+            Write(w);
+            return ms.ToArray();
+        }
+
+        public static TreeAttribute FromBytes(byte[] data)
+        {
+            using var r = new BinaryReader(new MemoryStream(data ?? new byte[0]));
+            return data == null || data.Length == 0 ? new TreeAttribute() : Read(r);
+        }
+
+        void Write(BinaryWriter w)
+        {
+            w.Write(values.Count);
+            foreach (var (k, v) in values)
+            {
+                w.Write(k);
+                switch (v)
+                {
+                    case int i: w.Write((byte)1); w.Write(i); break;
+                    case long l: w.Write((byte)2); w.Write(l); break;
+                    case float f: w.Write((byte)3); w.Write(f); break;
+                    case double d: w.Write((byte)4); w.Write(d); break;
+                    case bool b: w.Write((byte)5); w.Write(b); break;
+                    case string s: w.Write((byte)6); w.Write(s); break;
+                    case byte[] bytes: w.Write((byte)7); w.Write(bytes.Length); w.Write(bytes); break;
+                    case TreeAttribute t: w.Write((byte)8); t.Write(w); break;
+                    case ItemStack st: w.Write((byte)9); w.Write((int)st.Class); w.Write(st.Id); w.Write(st.StackSize); ((TreeAttribute)st.Attributes).Write(w); break;
+                    case IntArrayAttribute ia: w.Write((byte)10); w.Write(ia.value.Length); foreach (var x in ia.value) w.Write(x); break;
+                    default: w.Write((byte)0); break;
+                }
+            }
+        }
+
+        static TreeAttribute Read(BinaryReader r)
+        {
+            var t = new TreeAttribute();
+            for (int n = r.ReadInt32(); n > 0; n--)
+            {
+                string k = r.ReadString();
+                t.values[k] = r.ReadByte() switch
+                {
+                    1 => r.ReadInt32(), 2 => r.ReadInt64(), 3 => r.ReadSingle(), 4 => r.ReadDouble(), 5 => r.ReadBoolean(), 6 => r.ReadString(),
+                    7 => r.ReadBytes(r.ReadInt32()), 8 => Read(r),
+                    9 => new ItemStack { Class = (EnumItemClass)r.ReadInt32(), Id = r.ReadInt32(), StackSize = r.ReadInt32(), Attributes = Read(r) },
+                    10 => new IntArrayAttribute(Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadInt32()).ToArray()),
+                    _ => null
+                };
+            }
+            return t;
+        }
+
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => values.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => values.GetEnumerator();
     }

@@ -141,6 +141,7 @@ namespace GameStandIn
                     block.BlockMaterial = Get(o, "blockmaterial", EnumBlockMaterial.Stone);
                     block.DrawType = Get(o, "drawtype", EnumDrawType.Cube);
                     block.Replaceable = Get(o, "replaceable", 0);
+                    if (o["sounds"] is JObject sounds) block.Sounds = sounds.ToObject<BlockSounds>();
                     if (o["shape"] is JObject shape) block.Shape = new CompositeShape { Base = new AssetLocation(Get<string>(shape, "base")), rotateY = Get(shape, "rotateY", 0f) };
                     if (o["selectionBox"] is JObject sb) block.SelectionBoxes = new[] { sb.ToObject<Cuboidf>() };
                     if (o["collisionBox"] is JObject cb) block.CollisionBoxes = new[] { cb.ToObject<Cuboidf>() };
