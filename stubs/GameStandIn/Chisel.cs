@@ -126,7 +126,7 @@ namespace Vintagestory.GameContent
         {
             base.ToTreeAttributes(tree);
             tree.SetBytes("cuboids", VoxelCuboids.SelectMany(BitConverter.GetBytes).ToArray());
-            tree.SetString("materials", string.Join(",", BlockIds));
+            tree.SetString("materials", string.Join(",", BlockIds ?? new int[0]));
             if (AvailMaterialQuantities != null) tree.SetString("availMaterialQuantities", string.Join(",", AvailMaterialQuantities));
         }
 

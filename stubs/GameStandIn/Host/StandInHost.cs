@@ -406,6 +406,14 @@ namespace GameStandIn
             foreach (var (renderer, stage) in Client.EventApi.Renderers.ToList()) renderer.OnRenderFrame(deltaTime, stage);
         }
 
+        /// <summary>The weather lays snow of that level on the block at pos (the top block of its column).</summary>
+        public void SetSnowLevel(BlockPos pos, float snowLevel)
+        {
+            var block = ServerWorld.GetBlock(pos);
+            block.PerformSnowLevelUpdate(ServerWorld, pos, block.GetSnowCoveredVariant(pos, snowLevel), snowLevel);
+            Tick(0);
+        }
+
         // ---------------- on an open dialog ----------------
 
         public GuiDialog TopDialog => Client.GuiApi.OpenedGuis.LastOrDefault();

@@ -22,7 +22,7 @@ namespace GameStandIn
 
     public record SoundPlayed(AssetLocation Location, Vec3d Pos, float Volume);
 
-    public abstract class GameWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI
+    public abstract class GameWorld : IWorldAccessor, IBulkBlockAccessor, ILandClaimAPI
     {
         public ILandClaimAPI Claims => this;
         public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => true;
