@@ -155,7 +155,8 @@ namespace VSRoofing
             float length = MathF.Sqrt(dx * dx + dy * dy + dz * dz);
             mesh.Translate(0, offset, offset);
             mesh.Scale(new Vec3f(0, 0, 0), length, 1, 1);
-            mesh.Rotate(new Vec3f(0, 0, 0), 0, MathF.Atan2(-dz, dx), MathF.Atan2(dy, MathF.Sqrt(dx * dx + dz * dz)));
+            mesh.Rotate(new Vec3f(0, 0, 0), 0, 0, MathF.Atan2(dy, MathF.Sqrt(dx * dx + dz * dz)));
+            mesh.Rotate(new Vec3f(0, 0, 0), 0, MathF.Atan2(-dz, dx), 0);
             mesh.Translate(start);
             return mesh;
         }

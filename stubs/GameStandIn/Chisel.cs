@@ -122,6 +122,24 @@ namespace Vintagestory.GameContent
             selectionBoxes = boxes;
         }
 
+        /// <summary>The voxel cuboids as mesh: the corners of each.</summary>
+        public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator)
+        {
+            if (Mesh == null)
+            {
+                Mesh = new MeshData();
+                var c = new CuboidWithMaterial();
+                foreach (var v in VoxelCuboids)
+                {
+                    FromUint(v, c);
+                    foreach (var x in new[] { c.X1, c.X2 }) foreach (var y in new[] { c.Y1, c.Y2 }) foreach (var z in new[] { c.Z1, c.Z2 })
+                        Mesh.Xyz.AddRange(new[] { x / 16f, y / 16f, z / 16f });
+                }
+            }
+            mesher.AddMeshData(Mesh);
+            return true;
+        }
+
         public override void ToTreeAttributes(ITreeAttribute tree)
         {
             base.ToTreeAttributes(tree);

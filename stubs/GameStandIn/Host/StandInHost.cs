@@ -400,9 +400,27 @@ namespace GameStandIn
             Tick(0);
         }
 
-        /// <summary>Renders a frame: every renderer the client registered draws (into the recording render API).</summary>
+        /// <summary>What the client's block entities tesselated for the last frame, by position.</summary>
+        public readonly Dictionary<BlockPos, List<MeshData>> Tesselated = new();
+
+        class MeshPool : ITerrainMeshPool
+        {
+            public readonly List<MeshData> Meshes = new();
+            public void AddMeshData(MeshData data, int lodlevel = 1) => Meshes.Add(data);
+            public void AddMeshData(MeshData data, ColorMapData colormapdata, int lodlevel = 1) => Meshes.Add(data);
+        }
+
+        /// <summary>Renders a frame: the client's block entities tesselate, then every renderer the client registered draws
+        /// (into the recording render API).</summary>
         public void RenderFrame(float deltaTime = 0.016f)
         {
+            Tesselated.Clear();
+            foreach (var (pos, be) in ClientWorld.blockEntities.ToList())
+            {
+                var pool = new MeshPool();
+                be.OnTesselation(pool, Tesselator);
+                Tesselated[pos] = pool.Meshes;
+            }
             foreach (var (renderer, stage) in Client.EventApi.Renderers.ToList()) renderer.OnRenderFrame(deltaTime, stage);
         }
 
