@@ -66,12 +66,6 @@ namespace Vintagestory.GameContent
             tocuboid.Material = (byte)(val >> 24);
         }
 
-        public int VolumeOf(byte material)
-        {
-            var c = new CuboidWithMaterial();
-            return VoxelCuboids.Sum(v => { FromUint(v, c); return c.Material == material ? c.SizeXYZ : 0; });
-        }
-
         public void ConvertToVoxels(out bool[,,] voxels, out byte[,,] materials)
         {
             voxels = new bool[16, 16, 16];

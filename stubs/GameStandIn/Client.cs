@@ -12,7 +12,6 @@ namespace Vintagestory.API.Client
     public enum ElementSizing { Fixed, Percentual, FitToChildren }
     public enum EnumButtonStyle { None, MainMenu, Normal, Small }
     public enum EnumTextOrientation { Left, Right, Center, Justify }
-    public enum EnumDialogType { Dialog, HUD }
     public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
 
     public class KeyCombination
@@ -74,7 +73,6 @@ namespace Vintagestory.API.Client
 
     public interface IClientNetworkChannel : INetworkChannel
     {
-        bool Connected { get; }
         new IClientNetworkChannel RegisterMessageType<T>();
         new IClientNetworkChannel RegisterMessageType(Type type);
         IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler);
@@ -149,7 +147,6 @@ namespace Vintagestory.API.Client
         public static CairoFont WhiteDetailText() => new() { UnscaledFontsize = 12 };
         public static CairoFont SmallButtonText(EnumButtonStyle style = EnumButtonStyle.Normal) => new() { UnscaledFontsize = 14, Orientation = EnumTextOrientation.Center };
         public CairoFont WithFontSize(float size) { UnscaledFontsize = size; return this; }
-        public CairoFont WithOrientation(EnumTextOrientation o) { Orientation = o; return this; }
     }
 
     public static class GuiStyle
@@ -173,9 +170,7 @@ namespace Vintagestory.API.Client
         public ElementBounds WithFixedPadding(double pad) => WithFixedPadding(pad, pad);
         public ElementBounds WithFixedPadding(double x, double y) { fixedPaddingX = x; fixedPaddingY = y; return this; }
         public ElementBounds WithFixedWidth(double w) { fixedWidth = w; return this; }
-        public ElementBounds WithFixedHeight(double h) { fixedHeight = h; return this; }
         public ElementBounds WithFixedSize(double w, double h) { fixedWidth = w; fixedHeight = h; return this; }
-        public ElementBounds WithFixedOffset(double x, double y) { fixedX += x; fixedY += y; return this; }
         public ElementBounds RightCopy(double fixedDeltaX = 0, double fixedDeltaY = 0) { var b = FlatCopy(); b.fixedX += fixedWidth + 2 * fixedPaddingX + fixedDeltaX; b.fixedY += fixedDeltaY; return b; }
         public ElementBounds BelowCopy(double fixedDeltaX = 0, double fixedDeltaY = 0) { var b = FlatCopy(); b.fixedY += fixedHeight + 2 * fixedPaddingY + fixedDeltaY; b.fixedX += fixedDeltaX; return b; }
     }
@@ -258,9 +253,7 @@ namespace Vintagestory.API.Client
         readonly SelectionChangedDelegate onSelectionChanged;
         public GuiElementDropDown(ICoreClientAPI capi, string[] values, string[] names, int selectedIndex, SelectionChangedDelegate onSelectionChanged, ElementBounds bounds, CairoFont font, bool multiSelect)
             : base(capi, bounds) { Values = values; Names = names; SelectedIndex = selectedIndex; this.onSelectionChanged = onSelectionChanged; }
-        public string SelectedValue => SelectedIndex >= 0 && SelectedIndex < Values.Length ? Values[SelectedIndex] : null;
         public void SetSelectedValue(params string[] value) => SelectedIndex = Array.IndexOf(Values, value.FirstOrDefault());
-        public void SetSelectedIndex(int index) => SelectedIndex = index;
         internal void Pick(string value)
         {
             SelectedIndex = Array.IndexOf(Values, value);
@@ -322,7 +315,6 @@ namespace Vintagestory.API.Client
 
         public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar = true, double strokeWidth = 5, float alpha = 0.75f) => this;
         public GuiComposer AddDialogBG(ElementBounds bounds, bool withTitleBar = true, float alpha = 1) => this;
-        public GuiComposer AddInset(ElementBounds bounds, int depth = 4, float brightness = 0.85f) => this;
         public GuiComposer BeginChildElements(ElementBounds bounds) => this;
         public GuiComposer BeginChildElements() => this;
         public GuiComposer EndChildElements() => this;
@@ -333,18 +325,14 @@ namespace Vintagestory.API.Client
         public GuiComposer AddSlider(ActionConsumable<int> onNewSliderValue, ElementBounds bounds, string key = null) => Add(new GuiElementSlider(Api, onNewSliderValue, bounds), key);
         public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null) =>
             Add(new GuiElementTextButton(Api, text, CairoFont.SmallButtonText(style), CairoFont.SmallButtonText(style), onClick, bounds, style), key);
-        public GuiComposer AddButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null) => AddSmallButton(text, onClick, bounds, style, key);
-        public GuiComposer AddSwitch(Action<bool> onToggle, ElementBounds bounds, string key = null, double size = 30, double padding = 4) => Add(new GuiElementSwitch(Api, onToggle, bounds, size, padding), key);
         public GuiComposer AddTextInput(ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null) => Add(new GuiElementTextInput(Api, bounds, onTextChanged, font), key);
         public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, ElementBounds bounds, string key = null) => Add(new GuiElementItemSlotGrid(Api, inventory, sendPacket, columns, null, bounds), key);
         public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) => Add(new GuiElementItemSlotGrid(Api, inventory, sendPacket, columns, selectiveSlots, bounds), key);
         public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => Add(element, key);
 
         public GuiElement GetElement(string key) => byKey.GetValueOrDefault(key);
-        public GuiElementSlider GetSlider(string key) => GetElement(key) as GuiElementSlider;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
         public GuiElementTextInput GetTextInput(string key) => GetElement(key) as GuiElementTextInput;
-        public GuiElementSwitch GetSwitch(string key) => GetElement(key) as GuiElementSwitch;
 
         public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
         public void ReCompose() => Composed = true;
@@ -369,7 +357,6 @@ namespace Vintagestory.API.Client
         }
 
         public virtual string ToggleKeyCombinationCode => null;
-        public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
         public virtual bool IsOpened() => opened;
 
         public virtual bool TryOpen()

@@ -47,7 +47,6 @@ namespace Vintagestory.API.Common
     {
         public string ActionLangCode { get; set; }
         public string HotKeyCode { get; set; }
-        public string[] HotKeyCodes { get; set; }
         public EnumMouseButton MouseButton { get; set; }
         public ItemStack[] Itemstacks { get; set; }
     }
@@ -143,8 +142,6 @@ namespace Vintagestory.API.Common
                 if (bhHandling == EnumHandling.PreventSubsequent) return;
             }
         }
-        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
-        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
     }
 
@@ -181,7 +178,6 @@ namespace Vintagestory.API.Common
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
         public BlockDropItemStack[] Drops;
-        public bool IsLiquid => BlockMaterial == EnumBlockMaterial.Liquid;
         public int Replaceable;
         public bool PlacedPriorityInteract;
         public BlockSounds Sounds = new();
@@ -436,7 +432,6 @@ namespace Vintagestory.API.Common
         {
             foreach (var id in TickHandlers.ToArray()) UnregisterGameTickListener(id);
         }
-        public virtual void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) { }
         public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
         public virtual void CreateBehaviors(Block block, IWorldAccessor worldForResolve) { }
         public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { }
@@ -477,8 +472,6 @@ namespace Vintagestory.API.Common
             Class = Class, Id = Id, StackSize = StackSize, Collectible = Collectible,
             Attributes = Attributes.Clone(), TempAttributes = TempAttributes.Clone()
         };
-
-        public ItemStack GetEmptyClone() { var s = Clone(); s.StackSize = 0; return s; }
 
         public bool ResolveBlockOrItem(IWorldAccessor resolver)
         {

@@ -31,7 +31,6 @@ namespace Vintagestory.API.Common
         public static implicit operator AssetLocation(string code) => code == null ? null : new AssetLocation(code);
         public static implicit operator string(AssetLocation location) => location?.ToString();
         public AssetLocation Clone() => new AssetLocation(Domain, Path);
-        public AssetLocation WithPathPrefixOnce(string prefix) => Path.StartsWith(prefix) ? Clone() : new AssetLocation(Domain, prefix + Path);
         public AssetLocation WithPathAppendixOnce(string appendix) => Path.EndsWith(appendix) ? Clone() : new AssetLocation(Domain, Path + appendix);
         public string FirstCodePart() => Path.Split('-')[0];
         public bool Equals(AssetLocation other) => other != null && other.Domain == Domain && other.Path == Path;
@@ -98,8 +97,6 @@ namespace Vintagestory.API.Common
     {
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         void UnregisterGameTickListener(long listenerId);
-        long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
-        void UnregisterCallback(long listenerId);
     }
 
     public interface IModLoader
@@ -117,14 +114,12 @@ namespace Vintagestory.API.Common
         INetworkAPI Network { get; }
         IEventAPI Event { get; }
         Dictionary<string, object> ObjectCache { get; }
-        string DataBasePath { get; }
         void RegisterBlockClass(string className, Type blockType);
         void RegisterItemClass(string className, Type itemType);
         void RegisterBlockEntityClass(string className, Type blockentityType);
         void RegisterBlockBehaviorClass(string className, Type blockBehaviorType);
         void RegisterCollectibleBehaviorClass(string className, Type collectibleBehaviorType);
         void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType);
-        void RegisterEntity(string className, Type entity);
         T LoadModConfig<T>(string filename);
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
     }
@@ -154,11 +149,9 @@ namespace Vintagestory.API.Common
         int ActiveHotbarSlotNumber { get; set; }
         ItemSlot OffhandHotbarSlot { get; }
         ItemSlot MouseItemSlot { get; }
-        IEnumerable<IInventory> OpenedInventories { get; }
         IInventory GetHotbarInventory();
         object OpenInventory(IInventory inventory);
         object CloseInventory(IInventory inventory);
-        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
     }
 
     public interface IPlayer
@@ -190,7 +183,6 @@ namespace Vintagestory.API.Common
         int GetBlockId(BlockPos pos);
         void SetBlock(int blockId, BlockPos pos);
         void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
-        void ExchangeBlock(int blockId, BlockPos pos);
         void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f);
         BlockEntity GetBlockEntity(BlockPos position);
         T GetBlockEntity<T>(BlockPos position) where T : BlockEntity;
@@ -225,7 +217,6 @@ namespace Vintagestory.API.Common
         Item GetItem(int itemId);
         Item GetItem(AssetLocation code);
         void SpawnEntity(Entity entity);
-        Entity GetEntityById(long entityId);
         Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);

@@ -14,8 +14,6 @@ namespace Vintagestory.API.Config
             var text = Entries.GetValueOrDefault(full) ?? key;
             return args.Length > 0 ? string.Format(text, args) : text;
         }
-
-        public static bool HasTranslation(string key) => Entries.ContainsKey(key.Contains(':') ? key : "game:" + key);
     }
 }
 
@@ -38,6 +36,5 @@ namespace Vintagestory.API.Util
         }
 
         public static T TryGet<T>(ICoreAPI api, string key) => api.ObjectCache.TryGetValue(key, out var v) && v is T t ? t : default;
-        public static void Delete(ICoreAPI api, string key) => api.ObjectCache.Remove(key);
     }
 }

@@ -237,7 +237,6 @@ namespace Vintagestory.GameContent
         public Vec3f Rotation = new(0, 0, 0);
         public Vec3f Origin = new(0.5f, 0.5f, 0.5f);
         public Vec3f ScaleXYZ = new(1, 1, 1);
-        public static ModelTransform NoTransform => new();
         public ModelTransform Clone() => new()
         {
             Translation = new(Translation.X, Translation.Y, Translation.Z), Rotation = new(Rotation.X, Rotation.Y, Rotation.Z),
@@ -301,7 +300,6 @@ namespace Vintagestory.GameContent
     {
         public string Code;
         public string Animation;
-        public float AnimationSpeed = 1;
     }
 
     public interface IAnimator

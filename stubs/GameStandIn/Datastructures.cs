@@ -17,13 +17,9 @@ namespace Vintagestory.API.Datastructures
         int GetInt(string key, int defaultValue = 0);
         int GetAsInt(string key, int defaultValue = 0);
         int? TryGetInt(string key);
-        void SetLong(string key, long value);
-        long GetLong(string key, long defaultValue = 0);
         void SetFloat(string key, float value);
         float GetFloat(string key, float defaultValue = 0);
         float? TryGetFloat(string key);
-        void SetDouble(string key, double value);
-        double GetDouble(string key, double defaultValue = 0);
         void SetBool(string key, bool value);
         bool GetBool(string key, bool defaultValue = false);
         bool? TryGetBool(string key);
@@ -57,13 +53,9 @@ namespace Vintagestory.API.Datastructures
             int i => i, long l => (int)l, float f => (int)f, double d => (int)d, bool b => b ? 1 : 0, string s when int.TryParse(s, out var p) => p, _ => defaultValue
         } : defaultValue;
         public int? TryGetInt(string key) => values.TryGetValue(key, out var v) && v is int i ? i : null;
-        public void SetLong(string key, long value) => Set(key, value);
-        public long GetLong(string key, long defaultValue = 0) => values.TryGetValue(key, out var v) && v is long l ? l : defaultValue;
         public void SetFloat(string key, float value) => Set(key, value);
         public float GetFloat(string key, float defaultValue = 0) => TryGetFloat(key) ?? defaultValue;
         public float? TryGetFloat(string key) => values.TryGetValue(key, out var v) && v is float f ? f : null;
-        public void SetDouble(string key, double value) => Set(key, value);
-        public double GetDouble(string key, double defaultValue = 0) => values.TryGetValue(key, out var v) && v is double d ? d : defaultValue;
         public void SetBool(string key, bool value) => Set(key, value);
         public bool GetBool(string key, bool defaultValue = false) => TryGetBool(key) ?? defaultValue;
         public bool? TryGetBool(string key) => values.TryGetValue(key, out var v) && v is bool b ? b : null;
@@ -177,23 +169,17 @@ namespace Vintagestory.API.Datastructures
     {
         public bool Dirty;
         protected override void OnModified(string key) => Dirty = true;
-        public void MarkPathDirty(string path) => Dirty = true;
     }
 
     public class JsonObject
     {
         readonly JToken token;
         public JsonObject(JToken token) { this.token = token; }
-        public JToken Token => token;
         public JsonObject this[string key] => new JsonObject((token as JObject)?[key]);
         public bool Exists => token != null && token.Type != JTokenType.Null;
-        public bool KeyExists(string key) => (token as JObject)?[key] != null;
         public string AsString(string defaultValue = null) => Exists ? token.ToString() : defaultValue;
         public bool AsBool(bool defaultValue = false) => Exists && token.Type is JTokenType.Boolean or JTokenType.String ? (bool)token : defaultValue;
         public int AsInt(int defaultValue = 0) => Exists && token.Type is JTokenType.Integer or JTokenType.Float ? (int)token : defaultValue;
-        public float AsFloat(float defaultValue = 0) => Exists && token.Type is JTokenType.Integer or JTokenType.Float ? (float)token : defaultValue;
-        public double AsDouble(double defaultValue = 0) => Exists && token.Type is JTokenType.Integer or JTokenType.Float ? (double)token : defaultValue;
-        public JsonObject[] AsArray() => token is JArray a ? a.Select(t => new JsonObject(t)).ToArray() : null;
         public T AsObject<T>(T defaultValue = default) => Exists ? token.ToObject<T>() : defaultValue;
         public override string ToString() => token?.ToString(Formatting.None);
     }

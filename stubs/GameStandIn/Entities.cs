@@ -24,8 +24,6 @@ namespace Vintagestory.API.Common.Entities
     {
         public bool ShiftKey;
         public bool CtrlKey;
-        public bool Sneak;
-        public bool Sprint;
     }
 
     public abstract class Entity
@@ -56,7 +54,6 @@ namespace Vintagestory.API.Common.Entities
     public class EntityAgent : Entity
     {
         public EntityControls Controls = new();
-        public ItemSlot RightHandItemSlot => null;
     }
 
     public class EntityPlayer : EntityAgent

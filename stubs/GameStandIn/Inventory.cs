@@ -4,8 +4,6 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
-
     public class ItemSlot
     {
         protected ItemStack itemstack;
@@ -66,7 +64,6 @@ namespace Vintagestory.API.Common
 
     public interface IInventory : IEnumerable<ItemSlot>
     {
-        string ClassName { get; }
         string InventoryID { get; }
         int Count { get; }
         ItemSlot this[int slotId] { get; set; }
@@ -79,7 +76,6 @@ namespace Vintagestory.API.Common
 
     public delegate bool OnInventorySlot(ItemSlot slot);
     public delegate void OnInventoryClosedDelegate(IPlayer player);
-    public delegate void OnInventoryOpenedDelegate(IPlayer player);
 
     public abstract class InventoryBase : IInventory
     {
@@ -91,7 +87,6 @@ namespace Vintagestory.API.Common
 
         public event Action<int> SlotModified;
         public event OnInventoryClosedDelegate OnInventoryClosed;
-        public event OnInventoryOpenedDelegate OnInventoryOpened;
 
         protected InventoryBase(string className, string instanceID, ICoreAPI api)
         {
@@ -103,7 +98,6 @@ namespace Vintagestory.API.Common
             className = inventoryID?.Split('-', 2)[0]; instanceID = inventoryID?.Split('-', 2).ElementAtOrDefault(1); Api = api;
         }
 
-        public string ClassName => className;
         public string InventoryID => className + "-" + instanceID;
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }
@@ -154,7 +148,7 @@ namespace Vintagestory.API.Common
             return new Packet_ActivateInventorySlot { InventoryId = InventoryID, SlotId = slotId };
         }
 
-        public virtual void OnOpened(IPlayer player) { openedByPlayerGUIds.Add(player.PlayerUID); OnInventoryOpened?.Invoke(player); }
+        public virtual void OnOpened(IPlayer player) => openedByPlayerGUIds.Add(player.PlayerUID);
         public virtual void OnClosed(IPlayer player) { openedByPlayerGUIds.Remove(player.PlayerUID); OnInventoryClosed?.Invoke(player); }
 
         public virtual object Open(IPlayer player) { OnOpened(player); return null; }

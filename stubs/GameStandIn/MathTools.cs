@@ -90,7 +90,6 @@ namespace Vintagestory.API.MathTools
         public int Index { get; }
         public string Code { get; }
         public Vec3i Normali { get; }
-        public Vec3f Normalf => new Vec3f(Normali.X, Normali.Y, Normali.Z);
         public EnumAxis Axis { get; }
         public bool IsHorizontal => Index < 4;
         public BlockFacing Opposite => ALLFACES[Index < 4 ? (Index + 2) % 4 : 9 - Index];

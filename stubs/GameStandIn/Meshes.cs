@@ -26,8 +26,6 @@ namespace Vintagestory.API.Client
         public int VerticesCount => Xyz.Count / 3;
         public float[] xyz => Xyz.ToArray();
 
-        public MeshData() { }
-        public MeshData(int capacityVertices, int capacityIndices, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }
 
         MeshData Map(Func<float, float, float, (float, float, float)> f)
         {
@@ -113,7 +111,6 @@ namespace Vintagestory.API.Common
     {
         public string Name;
         public double[] From = new double[3], To = new double[3];
-        public Dictionary<string, ShapeElementFace> FacesResolved => Faces;
         public Dictionary<string, ShapeElementFace> Faces = new();
         public ShapeElement[] Children;
     }
@@ -122,7 +119,6 @@ namespace Vintagestory.API.Common
     {
         public ShapeElement[] Elements;
         public Dictionary<string, AssetLocation> Textures = new();
-        public int TextureWidth = 16, TextureHeight = 16;
 
         public static Shape TryGet(ICoreAPI api, AssetLocation shapePath) => api.Assets.TryGet(shapePath.WithPathAppendixOnce(".json"))?.ToObject<Shape>();
     }

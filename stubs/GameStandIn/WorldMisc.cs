@@ -11,7 +11,7 @@ namespace Vintagestory.API.Common
 
     public class BlockSounds
     {
-        public AssetLocation Place, Break, Hit, Walk, Inside;
+        public AssetLocation Place, Break;
         public virtual AssetLocation GetBreakSound(IPlayer player) => Break;
     }
 
@@ -20,7 +20,7 @@ namespace Vintagestory.API.Common
         void OnTransformed(IWorldAccessor worldAccessor, ITreeAttribute tree, int degreeRotation, Dictionary<int, AssetLocation> oldBlockIdMapping, Dictionary<int, AssetLocation> oldItemIdMapping, EnumAxis? flipAxis);
     }
 
-    public class Vec3iAndFacingFlags { public int X, Y, Z, FacingFlags, OppositeFlags; }
+    public class Vec3iAndFacingFlags { }
 
     public interface IGeometryTester
     {

@@ -30,7 +30,7 @@ namespace GameStandIn
 
     public class EventApi : IClientEventAPI, IServerEventAPI
     {
-        class Listener { public long Id; public Action<float> Handler; public int Interval; public long Next; public long Last; public bool Once; }
+        class Listener { public long Id; public Action<float> Handler; public int Interval; public long Next; public long Last; }
         readonly List<Listener> listeners = new();
         readonly Func<long> clock;
         long nextId = 1;
@@ -39,17 +39,14 @@ namespace GameStandIn
 
         public EventApi(Func<long> clock) { this.clock = clock; }
 
-        long Add(Action<float> handler, int interval, int delay, bool once)
+        public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
         {
-            var l = new Listener { Id = nextId++, Handler = handler, Interval = interval, Next = clock() + interval + delay, Last = clock(), Once = once };
+            var l = new Listener { Id = nextId++, Handler = onGameTick, Interval = millisecondInterval, Next = clock() + millisecondInterval + initialDelayOffsetMs, Last = clock() };
             listeners.Add(l);
             return l.Id;
         }
 
-        public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0) => Add(onGameTick, millisecondInterval, initialDelayOffsetMs, false);
         public void UnregisterGameTickListener(long listenerId) => listeners.RemoveAll(l => l.Id == listenerId);
-        public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => Add(onDelayedCallback, millisecondDelay, 0, true);
-        public void UnregisterCallback(long listenerId) => UnregisterGameTickListener(listenerId);
         public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers[renderer] = renderStage;
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.Remove(renderer);
 
@@ -64,7 +61,6 @@ namespace GameStandIn
                 float dt = (now - l.Last) / 1000f;
                 l.Last = now;
                 l.Next = now + Math.Max(1, l.Interval);
-                if (l.Once) listeners.Remove(l);
                 l.Handler(dt);
             }
         }
@@ -77,7 +73,6 @@ namespace GameStandIn
         internal readonly Dictionary<Type, Delegate> Handlers = new();
         readonly CoreApiBase api;
         public string ChannelName { get; }
-        public bool Connected => true;
 
         public Channel(CoreApiBase api, string name) { this.api = api; ChannelName = name; }
 
@@ -187,7 +182,7 @@ namespace GameStandIn
     {
         internal readonly StandInHost Host;
         internal readonly Dictionary<string, Type> BlockClasses = new(), ItemClasses = new(), BlockEntityClasses = new(),
-            BlockBehaviorClasses = new(), CollectibleBehaviorClasses = new(), BlockEntityBehaviorClasses = new(), EntityClasses = new();
+            BlockBehaviorClasses = new(), CollectibleBehaviorClasses = new(), BlockEntityBehaviorClasses = new();
         internal readonly Dictionary<string, Channel> Channels = new();
         public readonly EventApi EventApi;
         internal GameWorld GameWorld;
@@ -208,7 +203,6 @@ namespace GameStandIn
         public IAssetManager Assets => Host.Assets;
         public IEventAPI Event => EventApi;
         public Dictionary<string, object> ObjectCache { get; } = new();
-        public string DataBasePath => Host.DataPath;
 
         public INetworkAPI Network => (INetworkAPI)this;
 
@@ -223,7 +217,6 @@ namespace GameStandIn
         public void RegisterBlockBehaviorClass(string className, Type blockBehaviorType) => BlockBehaviorClasses[className] = blockBehaviorType;
         public void RegisterCollectibleBehaviorClass(string className, Type collectibleBehaviorType) => CollectibleBehaviorClasses[className] = collectibleBehaviorType;
         public void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType) => BlockEntityBehaviorClasses[className] = blockEntityBehaviorType;
-        public void RegisterEntity(string className, Type entity) => EntityClasses[className] = entity;
 
         string ConfigPath(string filename) => Path.Combine(Host.DataPath, "ModConfig", filename);
 

@@ -81,14 +81,6 @@ namespace GameStandIn
             TriggerNeighbourBlockUpdate(pos);
         }
 
-        public void ExchangeBlock(int blockId, BlockPos pos)
-        {
-            pos = pos.Copy();
-            blockIds[pos] = blockId;
-            if (blockEntities.TryGetValue(pos, out var be)) be.Block = GetBlock(blockId);
-            MarkBlockDirty(pos);
-        }
-
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f) => GetBlock(pos).OnBlockBroken(this, pos, byPlayer, dropQuantityMultiplier);
 
         public BlockEntity GetBlockEntity(BlockPos position) => position == null ? null : blockEntities.GetValueOrDefault(position);
@@ -146,8 +138,6 @@ namespace GameStandIn
             entity.ServerPos.SetPos(entity.Pos.XYZ);
             Entities[entity.EntityId] = entity;
         }
-
-        public Entity GetEntityById(long entityId) => Entities.GetValueOrDefault(entityId);
 
         public Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null) =>
             Entities.Values.Where(e => e.Alive && Math.Abs(e.Pos.X - position.X) <= horRange && Math.Abs(e.Pos.Z - position.Z) <= horRange
@@ -240,7 +230,6 @@ namespace GameStandIn
         public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
         public ItemSlot OffhandHotbarSlot => Hotbar[10];
         public ItemSlot MouseItemSlot => Mouse[0];
-        public IEnumerable<IInventory> OpenedInventories => Opened.Values;
         public IInventory GetHotbarInventory() => Hotbar;
 
         internal IInventory FindInventory(string id) =>
@@ -266,19 +255,6 @@ namespace GameStandIn
                 });
             }
             return null;
-        }
-
-        public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
-        {
-            foreach (var slot in Hotbar)
-            {
-                if (!slot.Empty) continue;
-                slot.Itemstack = itemstack.Clone();
-                itemstack.StackSize = 0;
-                slot.MarkDirty();
-                return true;
-            }
-            return false;
         }
     }
 
