@@ -5,6 +5,7 @@ using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
+using Vintagestory.API.Common.CommandAbbr;
 using Vintagestory.GameContent;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

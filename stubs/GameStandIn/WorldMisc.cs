@@ -86,3 +86,8 @@ namespace Vintagestory.API.Util
         public static T Deserialize<T>(byte[] data, T defaultValue) => data == null ? defaultValue : Deserialize<T>(data);
     }
 }
+
+// Namespaces of the game that mod files import without using anything from them.
+namespace Vintagestory.ServerMods { internal static class NamespaceMarker { } }
+namespace Vintagestory.GameContent.Mechanics { internal static class NamespaceMarker { } }
+namespace Vintagestory.API.Common.CommandAbbr { internal static class NamespaceMarker { } }
