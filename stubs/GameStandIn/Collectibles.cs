@@ -15,7 +15,6 @@ namespace Vintagestory.API.Common
     public class CompositeShape
     {
         public AssetLocation Base { get; set; }
-        public float rotateY { get; set; }
     }
 
     public class BlockSelection

@@ -104,16 +104,21 @@ namespace GameStandIn
             return JObject.Parse(text);
         }
 
+        /// <summary>The behaviours a type lists by registered name, each made for its owner and given its properties.</summary>
+        static T[] Behaviors<T>(JToken list, Dictionary<string, Type> classes, object owner, Action<T, JsonObject> initialize) =>
+            (list ?? new JArray()).Select(b =>
+            {
+                var behavior = (T)Activator.CreateInstance(classes[(string)b["name"]], owner);
+                initialize(behavior, new JsonObject(b["properties"]));
+                return behavior;
+            }).ToArray();
+
         static T Get<T>(JObject o, string key, T def = default) => o[key] is { } t && t.Type != JTokenType.Null ? t.ToObject<T>() : def;
 
         static void Fill(CoreApiBase api, CollectibleObject c, JObject o, string domain, string code, Dictionary<string, string> variant)
         {
-            c.CollectibleBehaviors = (o[c is Block ? "collectibleBehaviors" : "behaviors"] ?? new JArray()).Select(b =>
-            {
-                var bh = (CollectibleBehavior)Activator.CreateInstance(api.CollectibleBehaviorClasses[(string)b["name"]], c);
-                bh.Initialize(new JsonObject(b["properties"]));
-                return bh;
-            }).ToArray();
+            c.CollectibleBehaviors = Behaviors(o[c is Block ? "collectibleBehaviors" : "behaviors"], api.CollectibleBehaviorClasses, c,
+                (CollectibleBehavior b, JsonObject props) => b.Initialize(props));
             c.Code = new AssetLocation(domain, code);
             c.Class = Get<string>(o, "class");
             c.Variant = variant;
@@ -140,21 +145,12 @@ namespace GameStandIn
                     block.EntityClass = Get<string>(o, "entityClass");
                     block.BlockMaterial = Get(o, "blockmaterial", EnumBlockMaterial.Stone);
                     block.DrawType = Get(o, "drawtype", EnumDrawType.Cube);
-                    block.Replaceable = Get(o, "replaceable", 0);
                     if (o["sounds"] is JObject sounds) block.Sounds = sounds.ToObject<BlockSounds>();
-                    if (o["shape"] is JObject shape) block.Shape = new CompositeShape { Base = new AssetLocation(Get<string>(shape, "base")), rotateY = Get(shape, "rotateY", 0f) };
-                    if (o["selectionBox"] is JObject sb) block.SelectionBoxes = new[] { sb.ToObject<Cuboidf>() };
-                    if (o["collisionBox"] is JObject cb) block.CollisionBoxes = new[] { cb.ToObject<Cuboidf>() };
                     if (o["drops"] is JArray drops) block.Drops = drops.Select(x => new BlockDropItemStack
                     {
                         Type = Enum.Parse<EnumItemClass>(Get(x as JObject, "type", "block"), true), Code = new AssetLocation(Get<string>(x as JObject, "code")), Quantity = Get(x as JObject, "quantity", 1)
                     }).ToArray();
-                    block.BlockBehaviors = (o["behaviors"] ?? new JArray()).Select(b =>
-                    {
-                        var bh = (BlockBehavior)Activator.CreateInstance(api.BlockBehaviorClasses[(string)b["name"]], block);
-                        bh.Initialize(new JsonObject(b["properties"]));
-                        return bh;
-                    }).ToArray();
+                    block.BlockBehaviors = Behaviors(o["behaviors"], api.BlockBehaviorClasses, block, (BlockBehavior b, JsonObject props) => b.Initialize(props));
                     block.BlockEntityBehaviors = (o["entityBehaviors"] ?? new JArray())
                         .Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
                     world.BlockList.Add(block);
