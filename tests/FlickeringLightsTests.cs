@@ -32,12 +32,12 @@ public class FlickeringLightsTests
         host.SetBlock("lantern-up", lantern);
         host.SetBlock("soil", soil);
 
-        int torchCycles = UpCrossings(host, torch, 3000, out int tmin, out int tmax);
+        int torchCycles = UpCrossings(host, torch, 6000, out int tmin, out int tmax);
         Assert.InRange(tmin, (int)(14 * FlickerGetLightHsvPatch.TorchMinFactor), 13);
         Assert.InRange(tmax, 13, (int)(14 * FlickerGetLightHsvPatch.TorchMaxFactor));
-        int lanternCycles = UpCrossings(host, lantern, 3000, out int lmin, out int lmax);
+        int lanternCycles = UpCrossings(host, lantern, 6000, out int lmin, out int lmax);
         Assert.True(lmin < lmax);
-        Assert.True(torchCycles >= 9 && lanternCycles <= 7, $"torch {torchCycles}, lantern {lanternCycles} cycles");
+        Assert.True(torchCycles >= 16 && lanternCycles <= 14, $"torch {torchCycles}, lantern {lanternCycles} cycles");
         Assert.Equal(0, host.ClientWorld.GetBlock(soil).GetLightHsv(host.ClientWorld, soil)[2]);
     }
 

@@ -169,7 +169,6 @@ namespace Vintagestory.API.Common
     {
         Dictionary<string, object> LiveModData { get; set; }
         T GetModdata<T>(string key, T defaultValue = default);
-        void SetModdata<T>(string key, T data);
         void MarkModified();
         BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos);
     }

@@ -16,7 +16,6 @@ namespace GameStandIn
         public Dictionary<string, object> LiveModData { get; set; } = new();
         public readonly Dictionary<string, object> ModData = new();
         public T GetModdata<T>(string key, T defaultValue = default) => ModData.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
-        public void SetModdata<T>(string key, T data) => ModData[key] = data;
         public void MarkModified() { }
     }
 
