@@ -23,11 +23,10 @@ namespace Vintagestory.API.Common
         public BlockFacing Face { get; set; }
         public Vec3d HitPosition { get; set; }
         public int SelectionBoxIndex { get; set; }
-        public bool DidOffset { get; set; }
         public Block Block { get; set; }
         public BlockSelection() { }
         public BlockSelection(BlockPos pos, BlockFacing face, Block block) { Position = pos; Face = face; Block = block; }
-        public BlockSelection Clone() => new BlockSelection { Position = Position?.Copy(), Face = Face, HitPosition = HitPosition?.Clone(), SelectionBoxIndex = SelectionBoxIndex, DidOffset = DidOffset, Block = Block };
+        public BlockSelection Clone() => new BlockSelection { Position = Position?.Copy(), Face = Face, HitPosition = HitPosition?.Clone(), SelectionBoxIndex = SelectionBoxIndex, Block = Block };
     }
 
     public class SkillItem

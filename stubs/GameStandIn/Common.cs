@@ -72,9 +72,7 @@ namespace Vintagestory.API.Common
     {
         void Notification(string message, params object[] args);
         void Event(string message, params object[] args);
-        void Warning(string message, params object[] args);
         void Error(string message, params object[] args);
-        void Debug(string message, params object[] args);
         void VerboseDebug(string message, params object[] args);
     }
 

@@ -130,7 +130,7 @@ namespace Vintagestory.GameContent
                 dialog.OnClosed += () => animUtil?.StopAnimation("lidopen");
                 return dialog;
             });
-            if (invDialog != null) animUtil?.StartAnimation(new AnimationMetaData { Code = "lidopen", Animation = "lidopen" });
+            if (invDialog != null) animUtil?.StartAnimation(new AnimationMetaData { Code = "lidopen" });
             return true;
         }
 
@@ -231,18 +231,7 @@ namespace Vintagestory.GameContent
         }
     }
 
-    public class ModelTransform
-    {
-        public Vec3f Translation = new(0, 0, 0);
-        public Vec3f Rotation = new(0, 0, 0);
-        public Vec3f Origin = new(0.5f, 0.5f, 0.5f);
-        public Vec3f ScaleXYZ = new(1, 1, 1);
-        public ModelTransform Clone() => new()
-        {
-            Translation = new(Translation.X, Translation.Y, Translation.Z), Rotation = new(Rotation.X, Rotation.Y, Rotation.Z),
-            Origin = new(Origin.X, Origin.Y, Origin.Z), ScaleXYZ = new(ScaleXYZ.X, ScaleXYZ.Y, ScaleXYZ.Z)
-        };
-    }
+    public class ModelTransform { }
 
     /// <summary>Draws a chest's label text on a quad in front of it.</summary>
     public class ChestLabelRenderer : IRenderer
@@ -299,7 +288,6 @@ namespace Vintagestory.GameContent
     public class AnimationMetaData
     {
         public string Code;
-        public string Animation;
     }
 
     public interface IAnimator

@@ -7,7 +7,7 @@ namespace Vintagestory.API.Common.Entities
     public class EntityPos
     {
         public double X, Y, Z;
-        public float Yaw, Pitch;
+        public float Yaw;
         public int Dimension;
         public Vec3d Motion = new Vec3d();
         public EntityPos() { }
@@ -16,7 +16,7 @@ namespace Vintagestory.API.Common.Entities
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z), Dimension);
         public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
         public void SetPos(Vec3d v) => SetPos(v.X, v.Y, v.Z);
-        public EntityPos Copy() => new EntityPos(X, Y, Z) { Yaw = Yaw, Pitch = Pitch, Dimension = Dimension, Motion = Motion.Clone() };
+        public EntityPos Copy() => new EntityPos(X, Y, Z) { Yaw = Yaw, Dimension = Dimension, Motion = Motion.Clone() };
         public double DistanceTo(Vec3d v) => XYZ.DistanceTo(v);
     }
 

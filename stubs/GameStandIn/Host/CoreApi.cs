@@ -22,9 +22,7 @@ namespace GameStandIn
         }
         public void Notification(string message, params object[] args) => Log("Notification", message, args);
         public void Event(string message, params object[] args) => Log("Event", message, args);
-        public void Warning(string message, params object[] args) => Log("Warning", message, args);
         public void Error(string message, params object[] args) => Log("Error", message, args);
-        public void Debug(string message, params object[] args) => Log("Debug", message, args);
         public void VerboseDebug(string message, params object[] args) => Log("VerboseDebug", message, args);
     }
 
