@@ -15,12 +15,15 @@ namespace Vintagestory.GameContent
 
     public abstract class BlockEntityContainer : BlockEntity
     {
+        ITreeAttribute loadedInventory;
         public abstract InventoryBase Inventory { get; }
         public abstract string InventoryClassName { get; }
 
+        /// <summary>A tree read before Initialize (on loading the world) fills the inventory once it exists.</summary>
         public override void Initialize(ICoreAPI api)
         {
             base.Initialize(api);
+            if (loadedInventory != null) Inventory.FromTreeAttributes(loadedInventory);
             Inventory.LateInitialize(InventoryClassName + "-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
             Inventory.SlotModified += OnContainerSlotModified;
         }
@@ -33,7 +36,9 @@ namespace Vintagestory.GameContent
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
         {
             base.FromTreeAttributes(tree, worldForResolving);
-            if (tree.GetTreeAttribute("inventory") is { } inv && Inventory.Api != null) Inventory.FromTreeAttributes(inv);
+            if (tree.GetTreeAttribute("inventory") is not { } inv) return;
+            if (Inventory?.Api != null) Inventory.FromTreeAttributes(inv);
+            else loadedInventory = inv;
         }
 
         public override void ToTreeAttributes(ITreeAttribute tree)
