@@ -61,8 +61,6 @@ namespace VSRoofing
         private readonly ICoreClientAPI capi;
         private readonly List<AutoRoofMaterialCollection> materials;
         private readonly AutoRoofVariant variant;
-        private readonly BlockPos pos;
-        private readonly bool forInventory;
         private readonly int snowCovered;
 
         public string ColorTextureCode;
@@ -72,8 +70,6 @@ namespace VSRoofing
             this.capi = capi;
             this.materials = materials;
             this.variant = variant;
-            this.pos = pos;
-            this.forInventory = forInventory;
             this.snowCovered = snowCovered;
         }
 
@@ -83,9 +79,9 @@ namespace VSRoofing
         {
             get
             {
-                if (textureCode == "color" || textureCode.StartsWith("snow-"))
+                if (textureCode == "color")
                 {
-                    textureCode = textureCode == "color" ? ColorTextureCode ?? textureCode : textureCode;
+                    textureCode = ColorTextureCode ?? textureCode;
                 }
                 AssetLocation location = null;
                 if (variant == null)

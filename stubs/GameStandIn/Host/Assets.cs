@@ -135,12 +135,8 @@ namespace GameStandIn
             var air = new Block { Code = new AssetLocation("air"), BlockMaterial = EnumBlockMaterial.Air, DrawType = EnumDrawType.Empty, Replaceable = 9999 };
             air.SelectionBoxes = air.CollisionBoxes = new Cuboidf[0];
             world.BlockList.Add(air);
-            foreach (var (loc, type) in assets.PatchedTypes("blocktypes"))
-                foreach (var (code, variant) in Variants(type))
+            foreach (var (block, o) in Create<Block>(api, assets, "blocktypes", api.BlockClasses))
                 {
-                    var o = Resolve(type, code, variant);
-                    var block = (Block)Activator.CreateInstance(api.BlockClasses[Get(o, "class", "Block")]);
-                    Fill(api, block, o, loc.Domain, code, variant);
                     block.BlockId = world.BlockList.Count;
                     block.EntityClass = Get<string>(o, "entityClass");
                     block.BlockMaterial = Get(o, "blockmaterial", EnumBlockMaterial.Stone);
@@ -155,14 +151,23 @@ namespace GameStandIn
                         .Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
                     world.BlockList.Add(block);
                 }
-            foreach (var (loc, type) in assets.PatchedTypes("itemtypes"))
+            foreach (var (item, _) in Create<Item>(api, assets, "itemtypes", api.ItemClasses))
+            {
+                item.ItemId = world.ItemList.Count + 1;
+                world.ItemList.Add(item);
+            }
+        }
+
+        /// <summary>One collectible of its registered class per variant of each type in the folder, with its resolved JSON.</summary>
+        static IEnumerable<(T, JObject)> Create<T>(CoreApiBase api, AssetManager assets, string folder, Dictionary<string, Type> classes) where T : CollectibleObject
+        {
+            foreach (var (loc, type) in assets.PatchedTypes(folder))
                 foreach (var (code, variant) in Variants(type))
                 {
                     var o = Resolve(type, code, variant);
-                    var item = (Item)Activator.CreateInstance(api.ItemClasses[Get(o, "class", "Item")]);
-                    Fill(api, item, o, loc.Domain, code, variant);
-                    item.ItemId = world.ItemList.Count + 1;
-                    world.ItemList.Add(item);
+                    var c = (T)Activator.CreateInstance(classes[Get(o, "class", typeof(T).Name)]);
+                    Fill(api, c, o, loc.Domain, code, variant);
+                    yield return (c, o);
                 }
         }
     }
