@@ -62,12 +62,22 @@ public class BackpackGroundAccessTests
     public void G2_PickBlockAndRightClickOpensTheBag()
     {
         using var host = Scene();
-        host.GiveStack(0, "stick", 1);
-        host.KeyDown(GlKeys.Q);
-        host.RightClick();
-        host.KeyUp(GlKeys.Q);
+        void PickBlockRightClick() { host.KeyDown(GlKeys.Q); host.RightClick(); host.KeyUp(GlKeys.Q); }
+        PickBlockRightClick();
         Assert.Equal("Linen bag", Title(host));
         Assert.NotNull(ServerBag(host));
+        Assert.True(host.ServerPlayer.InventoryManager.ActiveHotbarSlot.Empty);
+        host.ClickSlot(0);
+        Assert.Equal(5, host.ServerPlayer.InventoryManager.MouseItemSlot.StackSize);
+
+        // Opened again over the dialog that B opened: the bag stays open on both sides.
+        host.PressKey(GlKeys.B);
+        host.PressKey(GlKeys.B);
+        host.Tick(0);
+        PickBlockRightClick();
+        Assert.Contains(DialogInventory(host).InventoryID, host.ServerPlayer.Inventories.Opened.Keys);
+        host.ClickSlot(0);
+        Assert.Equal(5, ServerBag(host).Attributes.GetTreeAttribute("backpack").GetTreeAttribute("slots").GetItemstack("slot-0").StackSize);
     }
 
     [Fact]

@@ -500,13 +500,10 @@ namespace BackpackGroundAccess
                 BlockSelection blockSel,
                 ref EnumHandling handling)
             {
-                // On the server the cast fails and the method returns false with handling
-                // untouched, so the block's normal interaction runs there.
                 var capi = world.Api as ICoreClientAPI;
-                if (capi == null) return false;
                 // Acts only while the pick-block hotkey is held. Plain interaction is left to the
-                // block.
-                if (!capi.Input.IsHotKeyPressed("pickblock")) return false;
+                // block. The server can't read that key; it checks below that it opened the bag.
+                if (capi != null && !capi.Input.IsHotKeyPressed("pickblock")) return false;
 
                 var be = world.BlockAccessor.GetBlockEntity(blockSel.Position);
                 if (be == null) return false;
@@ -526,9 +523,15 @@ namespace BackpackGroundAccess
                 var held = stack?.Collectible?.GetCollectibleInterface<IHeldBag>();
                 if (held == null) return false;
 
-                // Stops the block's normal interaction from also running on the client for this
-                // click.
+                // On the server the open request arrives before this click: while the player has this
+                // bag open, the block's normal interaction (which would take the bag) is kept out.
+                var sys = world.Api.ModLoader.GetModSystem<BackpackGroundAccessModSystem>();
+                if (capi == null && !sys.serverOpen.ContainsKey(BuildInvId(blockSel.Position, cellIndex, byPlayer.PlayerUID))) return false;
+                // Stops the block's normal interaction from also running for this click.
                 handling = EnumHandling.PreventDefault;
+                if (capi == null) return true;
+                // The open dialog closes before the request, so its close reaches the server first.
+                sys.clientOpenDlg?.TryClose();
                 // The channel is looked up by code because this behavior holds no reference to the
                 // mod system.
                 capi.Network.GetChannel(ChannelCode).SendPacket(new OpenReq
