@@ -142,5 +142,28 @@ public class BetterChiselTests
         host.ClientPlayer.Inventories.Hotbar[0].Itemstack.Attributes.SetInt("betterchisel:sizeX", 8);
         Assert.Equal(8 * 4 * 4, be.GetChiselSize(host.ClientPlayer));
         Assert.Contains(Boxes(host), b => b.X1 == 1 / 16f && b.X2 == 9 / 16f);
+
+        // Carved down to a slab of voxels off the grid: every voxel stays in a box and goes with left clicks.
+        foreach (var (from, to, snap, boxStarts) in new[] { (3, 8, true, new[] { 0f, 0.25f, 0.5f }), (14, 15, false, new[] { 0.75f }) })
+        {
+            using var carved = Chiseled(EnumGameMode.Creative, 1, 16, 16);
+            foreach (var x in Enumerable.Range(0, 16).Where(x => x < from || x > to))
+            {
+                AimAtVoxel(carved, x, 0, 0, BlockFacing.UP);
+                carved.LeftClick();
+            }
+            foreach (var p in new[] { carved.ServerPlayer, carved.ClientPlayer })
+            {
+                p.Inventories.Hotbar[0].Itemstack.Attributes.SetInt("betterchisel:sizeX", 4);
+                p.Inventories.Hotbar[0].Itemstack.Attributes.SetBool("betterchisel:snapToGrid", snap);
+            }
+            Assert.Equal(boxStarts, Boxes(carved).Select(b => b.X1).Distinct().Order());
+            foreach (var _ in boxStarts)
+            {
+                carved.AimAt(Pos, BlockFacing.UP, null, 0);
+                carved.LeftClick();
+            }
+            Assert.Equal(0, carved.ServerWorld.GetBlockId(Pos));
+        }
     }
 }

@@ -98,9 +98,9 @@ static class BlockEntityChiselPatch
         for (int j = 0; j < entity.VoxelCuboids.Count; j++)
         {
             BlockEntityMicroBlock.FromUint(entity.VoxelCuboids[j], cuboid);
-            for (int c = cuboid.X1; c < cuboid.X2; c += i.X)
-                for (int d = cuboid.Y1; d < cuboid.Y2; d += i.Y)
-                    for (int e = cuboid.Z1; e < cuboid.Z2; e += i.Z)
+            for (int c = cuboid.X1 - cuboid.X1 % i.X; c < cuboid.X2; c += i.X)
+                for (int d = cuboid.Y1 - cuboid.Y1 % i.Y; d < cuboid.Y2; d += i.Y)
+                    for (int e = cuboid.Z1 - cuboid.Z1 % i.Z; e < cuboid.Z2; e += i.Z)
                     {
                         if (selection.SnapToGrid)
                         {
@@ -133,8 +133,8 @@ static class BlockEntityChiselPatch
             float edge = pos + size;
             if (edge > 1f)
             {
-                pos = 0f;
-                return size;
+                pos = 1f - size;
+                return 1f;
             }
             return edge;
         }
