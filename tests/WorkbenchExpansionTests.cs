@@ -35,12 +35,13 @@ public class WorkbenchExpansionTests
         return host;
     }
 
-    /// <summary>Opens the bench by its right half and moves the chiseled block, the chisel and the granite into slots 0, 1, 2.</summary>
-    static void Load(StandInHost host)
+    /// <summary>Opens the bench by its right half and moves the chiseled block, the chisel and the granite into slots 0, 1, 2
+    /// (the chiseled block first, or last).</summary>
+    static void Load(StandInHost host, bool blockLast = false)
     {
         host.AimAt(Right, BlockFacing.SOUTH);
         host.RightClick();
-        foreach (var (from, to) in new[] { (2, 0), (0, 1), (3, 2) })
+        foreach (var (from, to) in blockLast ? new[] { (0, 1), (3, 2), (2, 0) } : new[] { (2, 0), (0, 1), (3, 2) })
         {
             host.ClickSlot(from, hotbar: true);
             host.ClickSlot(to);
@@ -69,7 +70,7 @@ public class WorkbenchExpansionTests
     public void W2_ChiseledBlockChiselAndMaterialsArmTheCopy()
     {
         using var host = Bench();
-        Load(host);
+        Load(host, blockLast: true);
         Assert.True(ServerBench(host).copyChiseledBlock);
         Assert.Equal("Copy needs: 1x rock-granite", DialogText(host, "outputText"));
 
@@ -77,6 +78,24 @@ public class WorkbenchExpansionTests
         host.ClickSlot(3, hotbar: true);
         Assert.False(ServerBench(host).copyChiseledBlock);
         Assert.Equal("Copy needs: 1x rock-granite (1 missing)", DialogText(host, "outputText"));
+
+        // Armed again, then the chiseled block swapped for a chiseled planks block with no planks present.
+        host.ClickSlot(3, hotbar: true);
+        host.ClickSlot(2);
+        Assert.True(ServerBench(host).copyChiseledBlock);
+        var planks = new BlockPos(3, 1, 1);
+        host.SetBlock("planks-oak-ud", planks);
+        host.GiveStack(5, "chisel-copper");
+        host.SelectSlot(5);
+        host.AimAt(planks, BlockFacing.UP);
+        host.LeftClick();
+        host.LeftClick();
+        host.SelectSlot(4);
+        host.PickBlock();
+        host.ClickSlot(4, hotbar: true);
+        host.ClickSlot(0);
+        Assert.Equal("Copy needs: 1x planks-oak-ud (1 missing)", DialogText(host, "outputText"));
+        Assert.False(ServerBench(host).copyChiseledBlock);
     }
 
     [Fact]

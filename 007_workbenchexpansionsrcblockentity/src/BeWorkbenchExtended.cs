@@ -212,6 +212,11 @@ namespace workbenchexpansion.src.blockentity
 
         private void OnSlotModified(int slotId)
         {
+            if (slotId == 0 && inventory.HasChiseledBlockOnInputZero)
+            {
+                inventory.UpdateChisselCopyRequirements();
+            }
+
             if (Api is ICoreClientAPI)
             {
                 clientDialog?.Update(inputCraftTime, MaxCraftingTime());
@@ -219,11 +224,6 @@ namespace workbenchexpansion.src.blockentity
             else if (Api is ICoreServerAPI)
             {
                 FindMatchingRecipe();
-            }
-
-            if (slotId == 0 && inventory.HasChiseledBlockOnInputZero)
-            {
-                inventory.UpdateChisselCopyRequirements();
             }
 
             ResetCraftTime();
