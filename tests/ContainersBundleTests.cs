@@ -73,11 +73,13 @@ public class ContainersBundleTests
     public void B2_EachContainerKindOpensWithTheConfigsSize()
     {
         using var host = Start(configText: "{ \"wickerBasketSlots\": 8, \"wickerBasketColumns\": 2 }");
-        var kinds = new[] { ("wickerbasket", 8, 2), ("woodenbox", 10, 4), ("longcrate", 12, 4), ("linencrate", 24, 6), ("cupboard", 36, 9), ("exquisitechest", 49, 7) };
+        var kinds = new[] { ("wickerbasket", 8, 2, "Wicker basket"), ("woodenbox", 10, 4, "Wooden box"), ("longcrate", 12, 4, "Long crate"),
+            ("linencrate", 24, 6, "Linen crate"), ("cupboard", 36, 9, "Cupboard"), ("exquisitechest", 49, 7, "Exquisite chest") };
         int x = 0;
-        foreach (var (code, slots, columns) in kinds)
+        foreach (var (code, slots, columns, title) in kinds)
         {
             var pos = PlaceAndOpen(host, code, x += 2);
+            Assert.Equal(title, host.TopDialog.SingleComposer.Elements.OfType<GuiElementDialogTitleBar>().Single().Text);
             var grid = host.TopDialog.SingleComposer.Elements.OfType<GuiElementItemSlotGrid>().Single();
             Assert.Equal((slots, columns), (grid.Inventory.Count, grid.Columns));
             var serverInventory = host.ServerWorld.GetBlockEntity<BlockEntityCBContainer>(pos).Inventory;
@@ -105,6 +107,11 @@ public class ContainersBundleTests
         host.ClickSlot(1, hotbar: true);
         host.ClickSlot(5);
         Assert.Equal(20, Level());
+        host.RenderApi.Rendered.Clear();
+        host.RenderFrame();
+        var contents = new Matrixf { Values = host.RenderApi.Rendered.Single().ModelMatrix };
+        Assert.Equal(1.0625f, contents.TransformPoint(0, 0, 0).Y + (float)host.ClientPlayer.Entity.CameraPos.Y, 0.001f);
+        Assert.Equal(0.2f * 0.875f, contents.TransformPoint(0, 1, 0).Y - contents.TransformPoint(0, 0, 0).Y, 0.001f);
 
         host.ClickSlot(0);
         host.ClickSlot(1, hotbar: true);
@@ -112,6 +119,9 @@ public class ContainersBundleTests
         host.ClickSlot(2, hotbar: true);
         Assert.Equal(0, Level());
         Assert.Equal(64, host.ServerPlayer.Inventories.Hotbar[2].StackSize);
+        host.RenderApi.Rendered.Clear();
+        host.RenderFrame();
+        Assert.Empty(host.RenderApi.Rendered);
     }
 
     static BlockPos Place(StandInHost host, string code, int x)
@@ -130,10 +140,12 @@ public class ContainersBundleTests
         using var host = Start();
         var kinds = new[] { ("lblstationarybasket", new Vec3f(0.5f, 0.225f, 0.15375f)), ("labeledtrunk", new Vec3f(0, 0.35f, 0.0925f)), ("cupboardwithlabel", new Vec3f(0.5f, 1.665f, -0.0175f)) };
         var expected = new Dictionary<BlockPos, Vec3f>();
+        var colors = new Dictionary<string, int> { ["charcoal"] = ColorUtil.ColorFromRgba(30, 30, 30, 255), ["ochre"] = ColorUtil.ColorFromRgba(170, 100, 40, 255) };
         foreach (var (code, offset) in kinds)
         {
             var pos = Place(host, code, expected.Count * 3);
-            host.GiveStack(0, "charcoal");
+            var pigment = expected.Count == 1 ? "ochre" : "charcoal";
+            host.GiveStack(0, pigment);
             host.AimAt(pos, BlockFacing.NORTH);
             host.KeyDown(GlKeys.ShiftLeft);
             host.RightClick();
@@ -142,8 +154,11 @@ public class ContainersBundleTests
             host.ClickButton("Save");
             Assert.Equal("Tools", host.ServerWorld.GetBlockEntity<BlockEntityCBLabeledContainer>(pos).text);
             Assert.Equal("Tools", host.ClientWorld.GetBlockEntity<BlockEntityCBLabeledContainer>(pos).text);
+            Assert.Equal(colors[pigment], host.ServerWorld.GetBlockEntity<BlockEntityCBLabeledContainer>(pos).color);
+            Assert.Equal(colors[pigment], host.ClientWorld.GetBlockEntity<BlockEntityCBLabeledContainer>(pos).color);
             expected[pos] = offset;
         }
+        Assert.Equal(colors.Values.Order(), host.Client.EventApi.Renderers.Keys.OfType<ChestLabelRenderer>().Select(r => r.Color).Distinct().Order());
 
         List<BlockPos> Drawn()
         {

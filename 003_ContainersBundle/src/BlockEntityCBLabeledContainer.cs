@@ -3,6 +3,7 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 
 namespace ContainersBundle;
@@ -38,6 +39,9 @@ public class BlockEntityCBLabeledContainer : BlockEntityCBContainer
         {
             return base.OnPlayerRightClick(byPlayer, blockSel);
         }
+
+        // The label is written in the pigment's colour
+        color = ColorUtil.ColorFromRgba(pigment["color"]["red"].AsInt(), pigment["color"]["green"].AsInt(), pigment["color"]["blue"].AsInt(), 255);
 
         if (Api is ICoreClientAPI capi && editDialog == null)
         {

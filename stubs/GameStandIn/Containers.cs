@@ -236,7 +236,11 @@ namespace Vintagestory.GameContent
         }
     }
 
-    public class ModelTransform { }
+    public class ModelTransform
+    {
+        public Vec3f Translation = new();
+        public Vec3f ScaleXYZ = new(1, 1, 1);
+    }
 
     /// <summary>Draws a chest's label text on a quad in front of it.</summary>
     public class ChestLabelRenderer : IRenderer
@@ -250,6 +254,7 @@ namespace Vintagestory.GameContent
         float QuadHeight = 0.45f;
         MeshRef quadModelRef = new();
         public string Text;
+        public int Color;
 
         public ChestLabelRenderer(BlockPos pos, ICoreClientAPI api)
         {
@@ -264,6 +269,7 @@ namespace Vintagestory.GameContent
         public void SetNewText(string text, int color)
         {
             Text = text;
+            Color = color;
             loadedTexture = string.IsNullOrEmpty(text) ? null : new LoadedTexture { TextureId = text.GetHashCode() & 0xffff, Width = 8 * text.Length, Height = 16 };
         }
 

@@ -6,7 +6,11 @@ namespace Vintagestory.API.Client
 {
     public enum EnumBlendMode { Standard, Additive, Multiply, PremultipliedAlpha, Overlay }
 
-    public class MeshRef { }
+    public class MeshRef : IDisposable
+    {
+        public bool Disposed { get; private set; }
+        public void Dispose() => Disposed = true;
+    }
 
     public class LoadedTexture
     {
@@ -38,6 +42,7 @@ namespace Vintagestory.API.Client
         void GlDisableCullFace();
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
         IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null);
+        MeshRef UploadMesh(MeshData data);
         void RenderMesh(MeshRef meshRef);
     }
 

@@ -313,6 +313,7 @@ namespace GameStandIn
         public void GlDisableCullFace() { }
         public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
         public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => shader;
+        public MeshRef UploadMesh(MeshData data) => new();
         public void RenderMesh(MeshRef meshRef) => Rendered.Add(new RenderedMesh(meshRef, (float[])shader.ModelMatrix?.Clone(), shader.Tex2D));
     }
 }
