@@ -5,6 +5,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
 
 namespace VSRoofing
 {
@@ -32,7 +33,13 @@ namespace VSRoofing
             ("slope-5", a => a.SetInt("vsroofing.slope", 5)),
             ("placement-lower", a => a.SetInt("vsroofing.placement", (int)AutoSlopePlacement.Lower)),
             ("placement-middle", a => a.SetInt("vsroofing.placement", (int)AutoSlopePlacement.Middle)),
-            ("placement-upper", a => a.SetInt("vsroofing.placement", (int)AutoSlopePlacement.Upper))
+            ("placement-upper", a => a.SetInt("vsroofing.placement", (int)AutoSlopePlacement.Upper)),
+            ("advanced-slopes-ridge", a => { a.SetInt("vsroofing.page", (int)ToolModePage.AdvancedSlopes); a.SetInt("vsroofing.roofType", (int)AutoRoofType.Ridge); }),
+            ("orientation-north", a => a.SetInt("vsroofing.orientation", BlockFacing.NORTH.Index)),
+            ("orientation-east", a => a.SetInt("vsroofing.orientation", BlockFacing.EAST.Index)),
+            ("orientation-south", a => a.SetInt("vsroofing.orientation", BlockFacing.SOUTH.Index)),
+            ("orientation-west", a => a.SetInt("vsroofing.orientation", BlockFacing.WEST.Index)),
+            ("orientation-player", a => a.RemoveAttribute("vsroofing.orientation"))
         };
 
         public CollectibleBehaviorRoofingTool(CollectibleObject collObj) : base(collObj)
@@ -72,6 +79,8 @@ namespace VSRoofing
             if (world.Side != EnumAppSide.Server) return;
 
             ItemStack stack = slot.Itemstack;
+            // A stack on which no mode was picked places what the first mode, shown as current, places
+            if (!stack.Attributes.HasAttribute("vsroofing.roofType")) Modes[0].apply(stack.Attributes);
             ItemStack offhand = null;
             if (frame.Offhand.Quantity > 0)
             {
