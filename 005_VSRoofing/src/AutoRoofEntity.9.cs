@@ -117,6 +117,7 @@ namespace VSRoofing
               // usable slot.
               return !(foundMaterial = true);
             }
+            foundMaterial = false;
             return true;
           });
           if (!foundMaterial)

@@ -121,7 +121,7 @@ namespace GameStandIn
                 (CollectibleBehavior b, JsonObject props) => b.Initialize(props));
             c.Code = new AssetLocation(domain, code);
             c.Class = Get<string>(o, "class");
-            c.Variant = variant;
+            c.Variant = new(variant);
             c.Attributes = o["attributes"] is JObject a ? new JsonObject(a) : null;
             c.MaxStackSize = Get(o, "maxstacksize", c.MaxStackSize);
             c.Durability = Get(o, "durability", 0);
