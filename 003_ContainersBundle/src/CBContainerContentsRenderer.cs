@@ -22,7 +22,6 @@ partial class CBContainerContentsRenderer : IRenderer
         this.pos = pos;
         // A full container's contents fill its inside, one voxel in from each side
         defaultTransform = new ModelTransform { Translation = new Vec3f(0.0625f, 0.0625f, 0.0625f), ScaleXYZ = new Vec3f(0.875f, 0.875f, 0.875f) };
-        transform = defaultTransform;
     }
 
     public double RenderOrder => 0.5;

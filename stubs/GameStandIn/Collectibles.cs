@@ -72,7 +72,7 @@ namespace Vintagestory.API.Common
         public byte[] LightHsv = new byte[3];
         public CollectibleBehavior[] CollectibleBehaviors = new CollectibleBehavior[0];
         public string Class;
-        public RelaxedReadOnlyDictionary<string, string> Variant = new();
+        public VariantDictionary<string, string> Variant = new();
         public object GrindingProps;
         public bool IsMissing;
         protected ICoreAPI api;

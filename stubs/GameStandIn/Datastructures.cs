@@ -8,10 +8,10 @@ namespace Vintagestory.API.Datastructures
     public interface IAttribute { }
 
     /// <summary>A dictionary whose indexer answers the default value for a missing key, as a block's Variant does.</summary>
-    public class RelaxedReadOnlyDictionary<TKey, TValue> : Dictionary<TKey, TValue>
+    public class VariantDictionary<TKey, TValue> : Dictionary<TKey, TValue>
     {
-        public RelaxedReadOnlyDictionary() { }
-        public RelaxedReadOnlyDictionary(IDictionary<TKey, TValue> values) : base(values) { }
+        public VariantDictionary() { }
+        public VariantDictionary(IDictionary<TKey, TValue> values) : base(values) { }
         public new TValue this[TKey key] => TryGetValue(key, out var value) ? value : default;
     }
 

@@ -8,8 +8,7 @@ namespace Vintagestory.API.Client
 
     public class MeshRef : IDisposable
     {
-        public bool Disposed { get; private set; }
-        public void Dispose() => Disposed = true;
+        public void Dispose() { }
     }
 
     public class LoadedTexture
