@@ -105,6 +105,11 @@ public class BackpackGroundAccessTests
         var inv = DialogInventory(host);
         Assert.True(inv[0].Empty);
         Assert.Equal(5, inv[3].StackSize);
+
+        // The storage broken with the view open: the bag drops, and the view gives nothing more.
+        host.LeftClick();
+        host.ClickSlot(3);
+        Assert.True(host.ServerPlayer.InventoryManager.MouseItemSlot.Empty);
     }
 
     [Fact]

@@ -124,6 +124,9 @@ namespace BackpackGroundAccess
             // is rejected. This matches CanPlayerAccess and the dialog's auto-close.
             if (plrEntity.Pos.XYZ.DistanceTo(req.Pos.ToVec3d().Add(0.5, 0.5, 0.5)) > 4.0) return;
 
+            // A bag inside a land claim opens only for players who may use blocks there.
+            if (!api.World.Claims.TryAccess(fromPlayer, req.Pos, EnumBlockAccessFlags.Use)) return;
+
             var be = api.World.BlockAccessor.GetBlockEntity(req.Pos);
             if (be == null) return;
 
@@ -470,14 +473,26 @@ namespace BackpackGroundAccess
 
             /// <summary>
             /// Uses the same 4-block limit as the open request, from the player to the host block
-            /// centre. The position argument is not used.
+            /// centre, and requires the bag to still lie in its cell. The position argument is not used.
             /// </summary>
             public override bool CanPlayerAccess(IPlayer player, Vintagestory.API.Common.Entities.EntityPos ignored)
             {
                 if (player?.Entity == null) return false;
+                if (bagSlot.Itemstack?.Collectible?.GetCollectibleInterface<IHeldBag>() != heldBag) return false;
                 var a = player.Entity.Pos.XYZ;
                 var b = hostPos.ToVec3d().Add(0.5, 0.5, 0.5);
                 return (float)a.DistanceTo(b) <= 4.0f;
+            }
+
+            /// <summary>
+            /// The slots are read again from the bag stack first, since another player's view of the
+            /// same bag may have changed it.
+            /// </summary>
+            public override object ActivateSlot(int slotId, ItemSlot sourceSlot)
+            {
+                slots.Clear();
+                slots.AddRange(heldBag.GetOrCreateSlots(bagSlot.Itemstack, this, 0, Api.World));
+                return base.ActivateSlot(slotId, sourceSlot);
             }
 
             /// <summary>
