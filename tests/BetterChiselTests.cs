@@ -1,6 +1,7 @@
 using BetterChisel.Patch;
 using BetterChisel.Util;
 using GameStandIn;
+using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
@@ -66,6 +67,8 @@ public class BetterChiselTests
             Assert.Equal(new[] { "1x1x1", "2x2x2", "4x4x4", "8x8x8", "Resizable", "Rotate", "Flip", "Set name" }, chisel.ToolModes.Select(m => m.Name));
             Assert.IsType<ResizableChiselMode>(chisel.ToolModes[4].Data);
         }
+        // Both sides start in one process: the chisel is patched once.
+        Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(ItemChisel), "OnLoaded")).Prefixes);
     }
 
     [Fact]

@@ -30,14 +30,16 @@ namespace BetterChisel
         {
             ResizableSystemClient = new ResizableChiselSystemClient(api);
             harmony = new Harmony(ModID);
-            harmony.PatchAll();
+            // In single-player both sides start in one process; the patches are applied once.
+            if (!Harmony.HasAnyPatches(ModID)) harmony.PatchAll();
         }
 
         public override void StartServerSide(ICoreServerAPI api)
         {
             _ = new ResizableChiselSystemServer(api);
             harmony = new Harmony(ModID);
-            harmony.PatchAll();
+            // In single-player both sides start in one process; the patches are applied once.
+            if (!Harmony.HasAnyPatches(ModID)) harmony.PatchAll();
         }
 
         public override void AssetsFinalize(ICoreAPI api)

@@ -72,7 +72,7 @@ namespace BetterChisel.Selection
 
         public static ChiselSelectionPreset FromCode(string code)
         {
-            return PresetsByCode[code];
+            return code == Custom.Code ? Custom : PresetsByCode[code];
         }
 
         public static ChiselSelectionPreset FromSelection(CuboidSelection selection)
