@@ -141,9 +141,10 @@ namespace VSRoofing
                     // Check if ridge changed
                     for (int direction = 0; direction < 4; direction++)
                     {
-                        // A direction differs if it gained or lost a ridge side or if its value
-                        // changed.
-                        if ((RidgeInfo[direction] == null && oldRidgeInfo[direction] != null) || (RidgeInfo[direction] != null && oldRidgeInfo[direction] == null) || !RidgeInfo[direction].Equals(oldRidgeInfo[direction]))
+                        // A direction differs if it gained or lost a ridge side, if its value
+                        // changed, or if its connection corners changed.
+                        if ((RidgeInfo[direction] == null && oldRidgeInfo[direction] != null) || (RidgeInfo[direction] != null && oldRidgeInfo[direction] == null) || !RidgeInfo[direction].Equals(oldRidgeInfo[direction])
+                            || !RidgeConnectInfo[direction].Equals(oldRidgeConnectInfo[direction]))
                         {
                             ridgeSlopeChanged = true;
                             break;

@@ -245,7 +245,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
                     var reverse = BlockFacing.FromCode(CornerInfo?.Direction).GetCW() == BlockFacing.FromCode(Block.Variant["side"]);
                     if (Info.Slope <= 3)
                     {
-                        float modifier = cols / halfRows;
+                        float modifier = (float)cols / halfRows;
                         for (int row = 0; row < halfRows; row++)
                         {
                             int currentSlope = (int)Math.Round((row + 1) * modifier / 2);

@@ -24,7 +24,7 @@ namespace VSRoofing
                 if (Info.Slope <= 3)
                 {
                     // Slope 1 - 9px up, Slope 2 - 12px up, Slope 3 - 12px up
-                    float sM = slopeColumns / mRows;
+                    float sM = (float)slopeColumns / mRows;
 
                     for (int i = 0; i < mRows; i++)
                     {

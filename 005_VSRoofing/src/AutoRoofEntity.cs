@@ -325,7 +325,8 @@ namespace VSRoofing {
                 }
             }
 
-            tree.SetInt("Frame", FrameStack.Id);
+            if (FrameStack != null)
+                tree.SetInt("Frame", FrameStack.Id);
             if (Offhand != null)
                 tree.SetItemstack("Offhand", Offhand);
 

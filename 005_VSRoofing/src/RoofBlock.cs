@@ -320,7 +320,7 @@ namespace VSRoofing
             {
                 return be.GetCollisionBoxesAutoRoof(blockAccessor, pos);
             }
-            return base.GetSelectionBoxes(blockAccessor, pos);
+            return base.GetCollisionBoxes(blockAccessor, pos);
         }
 
         public override Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos)
@@ -329,7 +329,7 @@ namespace VSRoofing
             {
                 return be.GetCollisionBoxesAutoRoof(blockAccessor, pos);
             }
-            return base.GetSelectionBoxes(blockAccessor, pos);
+            return base.GetParticleCollisionBoxes(blockAccessor, pos);
         }
 
         public override bool DoParticalSelection(IWorldAccessor world, BlockPos pos)
@@ -573,7 +573,7 @@ namespace VSRoofing
             string variantName = RoofVariant(be.Materials);
             AutoRoofVariant variant = AutoRoofVariants[variantName];
             AutoRoofMaterialCollection last = be.Materials.Last();
-            if (world.Side == EnumAppSide.Server && byPlayer.WorldData.CurrentGameMode == EnumGameMode.Survival && variant.ReturnMaterials)
+            if (world.Side == EnumAppSide.Server && byPlayer != null && byPlayer.WorldData.CurrentGameMode == EnumGameMode.Survival && variant.ReturnMaterials)
             {
                 world.SpawnItemEntity(last.Primary, pos.ToVec3d());
                 if (last.Additional != null)
