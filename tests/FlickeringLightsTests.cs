@@ -69,8 +69,9 @@ public class FlickeringLightsTests
 
         using (var host = new StandInHost(data))
         {
-            host.Start("006_FlickeringLights");
             FlickerGetLightHsvPatch.TorchMinFactor = 0.75f;
+            host.Start("006_FlickeringLights");
+            Assert.Equal(0.4f, FlickerGetLightHsvPatch.TorchMinFactor);
             host.PressKey(GlKeys.L);
             Assert.Equal(0.4f, FlickerGetLightHsvPatch.TorchMinFactor);
             Assert.Equal(700, FlickerGetLightHsvPatch.LanternCycleMinMs);

@@ -27,6 +27,8 @@ namespace
                 return;
             }
             new FlickeringLightsInputHandler(Client);
+            // The saved settings apply from the start, before the dialog is first opened.
+            FlickeringLightsConfigDialog.LoadSettings(Client);
             var harmony = new Harmony("com.lansatia.flickeringlights");
 
             var mOrig = AccessTools.Method(typeof(CollectibleObject), "GetLightHsv", new Type[] {
@@ -45,7 +47,12 @@ namespace
             _patched = true;
         }
 
-        public override void Dispose() => FlickeringLightsConfigDialog.Reset();
+        public override void Dispose()
+        {
+            FlickeringLightsConfigDialog.Reset();
+            // Leaving the world unpatches, so a world joined later in the same process patches once.
+            if (_patched) new Harmony("com.lansatia.flickeringlights").UnpatchAll("com.lansatia.flickeringlights");
+        }
     }
 
     public static class FlickerGetLightHsvPatch

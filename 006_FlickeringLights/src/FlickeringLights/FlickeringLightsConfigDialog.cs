@@ -18,11 +18,11 @@ internal class FlickeringLightsConfigDialog : GuiDialogGeneric
 
     private FlickeringLightsConfigDialog(ICoreClientAPI capi) : base("Flickering Lights Settings", capi)
     {
-        LoadSettings();
+        LoadSettings(capi);
         ComposeDialog();
     }
 
-    private void LoadSettings()
+    internal static void LoadSettings(ICoreClientAPI capi)
     {
         FlickerGetLightHsvPatch.TorchMinFactor = capi.Settings.Float.Get(TorchMinKey, FlickerGetLightHsvPatch.TorchMinFactor);
         FlickerGetLightHsvPatch.TorchMaxFactor = capi.Settings.Float.Get(TorchMaxKey, FlickerGetLightHsvPatch.TorchMaxFactor);
