@@ -27,8 +27,9 @@ internal static class ModConfig
                     GenerateConfig(api, serverConfig);
                 }
             }
-            catch
+            catch (Exception e)
             {
+                api.Logger.Error("ContainersBundleConfig.json could not be read and is written anew with defaults: {0}", e.Message);
                 GenerateConfig(api);
                 serverConfig = LoadConfig(api);
             }

@@ -353,7 +353,7 @@ namespace workbenchexpansion.src.blockentity
             foreach (var val in playersGrinding.Keys.ToArray())
             {
                 IPlayer plr = Api.World.PlayerByUid(val);
-                if (!clientIds.Contains(plr.ClientId))
+                if (plr == null || !clientIds.Contains(plr.ClientId))
                 {
                     playersGrinding.Remove(val);
                 }
@@ -406,6 +406,12 @@ namespace workbenchexpansion.src.blockentity
             base.OnBlockRemoved();
             if (ambientSound != null) { ambientSound.Stop(); ambientSound.Dispose(); }
             if (clientDialog != null) { clientDialog.TryClose(); clientDialog?.Dispose(); clientDialog = null; }
+        }
+
+        public override void OnBlockUnloaded()
+        {
+            base.OnBlockUnloaded();
+            if (ambientSound != null) { ambientSound.Stop(); ambientSound.Dispose(); }
         }
 
         public override void OnBlockBroken(IPlayer byPlayer = null)
