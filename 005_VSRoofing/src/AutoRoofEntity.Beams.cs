@@ -36,12 +36,12 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 		{
 			case AutoRoofType.Standard:
 
-				// left is the rise of one slope step and right is its run. Slope 1 gives 1/3 and
+				// rise and run are the height and depth of one slope step. Slope 1 gives 1/3 and
 				// 1, Slope 3 gives 1 and 1, and Slope 5 gives 1 and 1/3. The slope line therefore
-				// always runs from (right*frontOff, botOff*left) to that point plus (right, left)
+				// always runs from (run*frontOff, botOff*rise) to that point plus (run, rise)
 				// in X and Y.
-				var left = 1.0f / Math.Max(4 - Info.Slope, 1);
-				var right = 1.0f / Math.Max(Info.Slope - 2, 1);
+				var rise = 1.0f / Math.Max(4 - Info.Slope, 1);
+				var run = 1.0f / Math.Max(Info.Slope - 2, 1);
 				// Shallow slopes (1, 2) are lifted by a table entry chosen by Slope and Placement,
 				// and steep slopes (4, 5) are pushed forward by one. Slope 3 uses neither, so it
 				// runs from (0,0) to (1,1). Indexing the table needs Slope in 1..5 and a Placement
@@ -64,8 +64,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						{
 							Beam beam = new Beam()
 							{
-								Start = new Vec3f(right * frontOff, botOff * left, leftZ),
-								End = new Vec3f(right * frontOff + right, botOff * left + left, leftZ)
+								Start = new Vec3f(run * frontOff, botOff * rise, leftZ),
+								End = new Vec3f(run * frontOff + run, botOff * rise + rise, leftZ)
 							};
 
 							// The rotation turns the local +X slope direction toward the facing
@@ -82,8 +82,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						{
 							Beam beam = new Beam()
 							{
-								Start = new Vec3f(right * frontOff, botOff * left, rightZ),
-								End = new Vec3f(right * frontOff + right, botOff * left + left, rightZ)
+								Start = new Vec3f(run * frontOff, botOff * rise, rightZ),
+								End = new Vec3f(run * frontOff + run, botOff * rise + rise, rightZ)
 							};
 
 							beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -104,8 +104,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							// runs across Z.
 							Beam beam = new Beam()
 							{
-								Start = new Vec3f(right * frontOff, botOff * left, backLeft),
-								End = new Vec3f(right * frontOff,  botOff * left, backRight)
+								Start = new Vec3f(run * frontOff, botOff * rise, backLeft),
+								End = new Vec3f(run * frontOff,  botOff * rise, backRight)
 							};
 
 							beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -120,8 +120,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							// that goes into the secondary list.
 							Beam beam = new Beam()
 							{
-								Start = new Vec3f(right * frontOff + right, botOff * left + left, backLeft),
-								End = new Vec3f(right * frontOff + right, botOff * left + left, backRight)
+								Start = new Vec3f(run * frontOff + run, botOff * rise + rise, backLeft),
+								End = new Vec3f(run * frontOff + run, botOff * rise + rise, backRight)
 							};
 
 							beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -141,28 +141,28 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						BlockFacing face = BlockFacing.FromCode(Block.Variant["side"]).GetCCW();
 						bool ClockWiseOuter =  face == BlockFacing.FromCode(CornerInfo?.Direction);
 
-						// left2/right2 are the X values and left3/right3 the Y values of the
+						// startX/endX are the X values and startY/endY the Y values of the
 						// slope's lower and upper ends.
-						var left2 = right * frontOff;
-						var right2 = right * frontOff + right;
-						var left3 = botOff * left;
-						var right3 = botOff * left + left;
+						var startX = run * frontOff;
+						var endX = run * frontOff + run;
+						var startY = botOff * rise;
+						var endY = botOff * rise + rise;
 
 						// Z copies X so the hip runs diagonally in plan, and the clockwise case
 						// mirrors it to 1 - X. For Slope 3 the hip goes from (0,0,0) to (1,1,1),
 						// or from (0,0,1) to (1,1,0) when clockwise.
-						var left4 = left2;
-						var right4 = right2;
+						var startZ = startX;
+						var endZ = endX;
 
 						if(ClockWiseOuter) {
-							left4 = 1.0f - left4;
-							right4 = 1.0f - right4;
+							startZ = 1.0f - startZ;
+							endZ = 1.0f - endZ;
 						}
 
 						Beam beam2 = new Beam()
 						{
-							Start = new Vec3f(left2, left3, left4),
-							End = new Vec3f(right2, right3, right4)
+							Start = new Vec3f(startX, startY, startZ),
+							End = new Vec3f(endX, endY, endZ)
 						};
 
 						beam2.Start = Utils.RotateAboutCenter(beam2.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -174,8 +174,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 
 						beam2 = new Beam()
 						{
-							Start = new Vec3f(right * frontOff, botOff * left,  leftZ),
-							End = new Vec3f(right * frontOff + right, botOff * left + left, leftZ)   
+							Start = new Vec3f(run * frontOff, botOff * rise,  leftZ),
+							End = new Vec3f(run * frontOff + run, botOff * rise + rise, leftZ)   
 						};
 
 						
@@ -197,8 +197,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							// only when CornerRightBeam is set.
 							beam2 = new Beam()
 							{
-								Start = new Vec3f(right * frontOff, botOff * left, rightZ),
-								End = new Vec3f(right * frontOff + right, botOff * left + left, rightZ)    
+								Start = new Vec3f(run * frontOff, botOff * rise, rightZ),
+								End = new Vec3f(run * frontOff + run, botOff * rise + rise, rightZ)    
 							};
 
 							beam2.Start = Utils.RotateAboutCenter(beam2.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -218,21 +218,21 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							// the two spans.
 							if (!ClockWiseOuter) 
 							{
-								left2 = right2 = right * frontOff;
-								left4 = 1.0f;
-								right4 = right * frontOff;
+								startX = endX = run * frontOff;
+								startZ = 1.0f;
+								endZ = run * frontOff;
 							}
 							else 
 							{
-								left2 = right2 = right * frontOff;
-								left4 = 0.0f;
-								right4 = 1.0f - right * frontOff;
+								startX = endX = run * frontOff;
+								startZ = 0.0f;
+								endZ = 1.0f - run * frontOff;
 							}
 
 							beam2 = new Beam()
 							{
-								Start = new Vec3f(left2, botOff * left, left4),
-								End = new Vec3f(right2, botOff * left,  right4)
+								Start = new Vec3f(startX, botOff * rise, startZ),
+								End = new Vec3f(endX, botOff * rise,  endZ)
 							};
 
 							beam2.Start = Utils.RotateAboutCenter(beam2.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -242,21 +242,21 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 
 							if (!ClockWiseOuter) 
 							{
-								left2 = right2 = right * frontOff;
-								left4 = 0.0f;
-								right4 = 1.0f - right * frontOff;
+								startX = endX = run * frontOff;
+								startZ = 0.0f;
+								endZ = 1.0f - run * frontOff;
 							}
 							else 
 							{
-								left2 = right2 = right * frontOff;
-								left4 = 1.0f;
-								right4 = right * frontOff;
+								startX = endX = run * frontOff;
+								startZ = 1.0f;
+								endZ = run * frontOff;
 							}
 
 							beam2 = new Beam()
 							{
-								Start = new Vec3f(left2, botOff * left, left4),
-								End = new Vec3f(right2, botOff * left, right4)
+								Start = new Vec3f(startX, botOff * rise, startZ),
+								End = new Vec3f(endX, botOff * rise, endZ)
 							};
 
 							// This bottom beam is rotated by the corner's direction rather than
@@ -272,12 +272,12 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 					#endregion
 					#region Inner
 					// An inner corner needs CornerInfo to hold a value, because .Value throws
-					// InvalidOperationException when it is empty. slope1, slope2 and the two step
+					// InvalidOperationException when it is empty. pairRise, pairRun and the two step
 					// offsets repeat the rise, run and offset derivation for the paired slope.
 					case AutoSlopeCornerType.Inner:
 						var pairCorner = CornerInfo.Value;
-						var slope1 = 1.0f / Math.Max(4 - pairCorner.Slope, 1);
-						var slope2 = 1.0f / Math.Max(pairCorner.Slope - 2, 1);
+						var pairRise = 1.0f / Math.Max(4 - pairCorner.Slope, 1);
+						var pairRun = 1.0f / Math.Max(pairCorner.Slope - 2, 1);
 						var botOffStep2 = pairCorner.Slope < 3 ? HEIGHT_DEPTH_OFFSET[pairCorner.Slope - 1, (int)pairCorner.Placement] : 0;
 						var frontOffStep2 = pairCorner.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - pairCorner.Slope, (int)pairCorner.Placement] : 0;
 						var isClockWiseInner = (BlockFacing.FromCode(Block.Variant["side"]).GetCCW() == BlockFacing.FromCode(pairCorner.Direction));
@@ -316,7 +316,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 									// ends at the top of the left edge. It is kept only if Start.X
 									// < End.X, so a crossing at or past the top adds nothing.
 									beam2.Start = Utils.SolveVectorAtZValue(_start, _end, leftZ);
-									beam2.End = new Vec3f(right * frontOff + right, botOff * left + left, leftZ);
+									beam2.End = new Vec3f(run * frontOff + run, botOff * rise + rise, leftZ);
 
 									if (beam2.Start.X < beam2.End.X) 
 									{
@@ -327,8 +327,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								}
 								else if(Info.Placement == AutoSlopePlacement.Upper || Info.Placement == AutoSlopePlacement.Middle && (int)pairCorner.Placement  == 0) {
 									beam2 = new Beam();
-									beam2.Start = new Vec3f(right * frontOff, botOff * left,  leftZ);
-									beam2.End = new Vec3f(right * frontOff + right, botOff * left + left, leftZ);
+									beam2.Start = new Vec3f(run * frontOff, botOff * rise,  leftZ);
+									beam2.End = new Vec3f(run * frontOff + run, botOff * rise + rise, leftZ);
 
 									beam2.Start = Utils.RotateAboutCenter(beam2.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 									beam2.End = Utils.RotateAboutCenter(beam2.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -344,9 +344,9 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								// the front offset and forces it onto the X = 0 face. It then
 								// joins that point to the pair's upper point, whose Z is measured
 								// from 1 because the pair rises across Z.
-								beam2.Start = Utils.SolveVectorAtXValue(_start, _end, right * frontOff);
+								beam2.Start = Utils.SolveVectorAtXValue(_start, _end, run * frontOff);
 								beam2.Start.X = 0.0f;
-								beam2.End = new Vec3f(0.0f, botOffStep2 * slope1 + slope1, 1.0f - (slope2 * frontOffStep2 + slope2));
+								beam2.End = new Vec3f(0.0f, botOffStep2 * pairRise + pairRise, 1.0f - (pairRun * frontOffStep2 + pairRun));
 
 								beam2.Start = Utils.RotateAboutCenter(beam2.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam2.End = Utils.RotateAboutCenter(beam2.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -360,8 +360,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								// Without a corner line, the pair's whole slope is drawn on the X
 								// = 0 face. This happens only when the pair is Upper, or when the
 								// pair is Middle and the piece is Upper.
-								beam2.Start = new Vec3f(0.0f, botOffStep2 * slope1, 1.0f - (slope2 * frontOffStep2));
-								beam2.End = new Vec3f(0.0f, botOffStep2 * slope1 + slope1, 1.0f - (slope2 * frontOffStep2 + slope2));
+								beam2.Start = new Vec3f(0.0f, botOffStep2 * pairRise, 1.0f - (pairRun * frontOffStep2));
+								beam2.End = new Vec3f(0.0f, botOffStep2 * pairRise + pairRise, 1.0f - (pairRun * frontOffStep2 + pairRun));
 
 								beam2.Start = Utils.RotateAboutCenter(beam2.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam2.End = Utils.RotateAboutCenter(beam2.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -376,7 +376,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 
 							if(hasSolutionInner) {
 								beam3.Start = Utils.SolveVectorAtZValue(_end, _start, leftZ);
-								beam3.End = new Vec3f(right * frontOff + right, botOff * left + left, 0.0f);
+								beam3.End = new Vec3f(run * frontOff + run, botOff * rise + rise, 0.0f);
 
 								beam3.Start = Utils.RotateAboutCenter(beam3.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam3.End = Utils.RotateAboutCenter(beam3.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -388,8 +388,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								// or when it is Middle and its pair is Lower.
 								if(Info.Placement == AutoSlopePlacement.Upper || (Info.Placement == AutoSlopePlacement.Middle && CornerInfo?.Placement == AutoSlopePlacement.Lower)) 
 								{
-									beam3.Start = new Vec3f(right * frontOff, botOff * left,  leftZ);
-									beam3.End = new Vec3f(right * frontOff + right, botOff * left + left, leftZ);
+									beam3.Start = new Vec3f(run * frontOff, botOff * rise,  leftZ);
+									beam3.End = new Vec3f(run * frontOff + run, botOff * rise + rise, leftZ);
 
 									beam3.Start = Utils.RotateAboutCenter(beam3.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 									beam3.End = Utils.RotateAboutCenter(beam3.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -404,7 +404,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							if (hasSolutionInner && Info.Slope < 3)
 							{
 								beam4.Start = Utils.SolveVectorAtXValue(_start, _end, leftZ);
-								beam4.End = new Vec3f(leftZ, botOffStep2 * slope1 + slope1, slope2 * frontOffStep2 + slope2);
+								beam4.End = new Vec3f(leftZ, botOffStep2 * pairRise + pairRise, pairRun * frontOffStep2 + pairRun);
 
 								beam4.Start = Utils.RotateAboutCenter(beam4.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam4.End = Utils.RotateAboutCenter(beam4.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -415,8 +415,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								// Without a corner line, the pair's slope on the X = 0 face is
 								// drawn in one case only: both slopes are 1, the pair is Upper and
 								// the piece is Middle.
-								beam4.Start = new Vec3f(leftZ, botOffStep2 * slope1, slope2 * frontOffStep2);
-								beam4.End = new Vec3f(leftZ, botOffStep2 * slope1 + slope1, slope2 * frontOffStep2 + slope2);
+								beam4.Start = new Vec3f(leftZ, botOffStep2 * pairRise, pairRun * frontOffStep2);
+								beam4.End = new Vec3f(leftZ, botOffStep2 * pairRise + pairRise, pairRun * frontOffStep2 + pairRun);
 
 								beam4.Start = Utils.RotateAboutCenter(beam4.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam4.End = Utils.RotateAboutCenter(beam4.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -431,8 +431,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							// because in that case the right edge is not taken by the corner.
 							var beam3 = new Beam();
 
-							beam3.Start = new Vec3f(right * frontOff, botOff * left,  1.0f);
-							beam3.End = new Vec3f(right * frontOff + right, botOff * left + left, 1.0f);
+							beam3.Start = new Vec3f(run * frontOff, botOff * rise,  1.0f);
+							beam3.End = new Vec3f(run * frontOff + run, botOff * rise + rise, 1.0f);
 
 							beam3.Start = Utils.RotateAboutCenter(beam3.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 							beam3.End = Utils.RotateAboutCenter(beam3.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -446,8 +446,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							// beam in the primary list.
 							Beam beam = new Beam()
 							{
-								Start = new Vec3f(right * frontOff + right, botOff * left + left, 0),
-								End = new Vec3f(right * frontOff + right, botOff * left + left, 1.0f)
+								Start = new Vec3f(run * frontOff + run, botOff * rise + rise, 0),
+								End = new Vec3f(run * frontOff + run, botOff * rise + rise, 1.0f)
 							};
 
 							beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -467,12 +467,12 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							var z = isClockWiseInner ? leftZ : rightZ;
 
 							var b2_x = leftZ;
-							var b2_z = right * frontOff + right;
+							var b2_z = run * frontOff + run;
 
 							Beam beam = new Beam()
 							{
-								Start = new Vec3f(b2_x, botOffStep2 * slope1 + slope1, x),
-								End = new Vec3f(b2_z, botOffStep2 * slope1 + slope1, z)
+								Start = new Vec3f(b2_x, botOffStep2 * pairRise + pairRise, x),
+								End = new Vec3f(b2_z, botOffStep2 * pairRise + pairRise, z)
 							};
 							
 							beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -494,15 +494,15 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						{
 							var info = (AutoSlopeInfo)_top;
 
-							var left_1 = 1.0f / Math.Max(4 - info.Slope, 1);
-							var right_1 = 1.0f / Math.Max(info.Slope - 2, 1);
+							var rise_1 = 1.0f / Math.Max(4 - info.Slope, 1);
+							var run_1 = 1.0f / Math.Max(info.Slope - 2, 1);
 							var botOff_1 = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
 							var frontOff_1 = info.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - info.Slope, (int)info.Placement] : 0;
 							// These are the diamond extents: the full run and rise for steep
 							// slopes, and half of them for Slope 3 or less. For example, Slope 2
 							// gives a run of 1/2 and a rise of 1/4.
-							var addDiamond_ = info.Slope > 3 ? right_1 : right_1 / 2;
-							var addDiamondTop_ = info.Slope > 3 ? left_1 : left_1 / 2;
+							var addDiamond_ = info.Slope > 3 ? run_1 : run_1 / 2;
+							var addDiamondTop_ = info.Slope > 3 ? rise_1 : rise_1 / 2;
 
 							(Vec3f ridgeStart, Vec3f ridgeEnd) = Utils.CreateInnerCornerBeam(Info, info, false, new Cuboidf(0,0,0,1,1,0.5f));
 
@@ -528,7 +528,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								beam_123.Start.X = beam_123.Start.X > 1.0f ? 1.0f : beam_123.Start.X;
 								beam_123.End = beam_123.Start.Clone();
 								beam_123.End.X = 0;
-								beam_123.Start.Y = beam_123.End.Y = botOff_1 * left_1 + addDiamondTop_;
+								beam_123.Start.Y = beam_123.End.Y = botOff_1 * rise_1 + addDiamondTop_;
 
 								beam_123.Start = Utils.RotateAboutCenter(beam_123.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam_123.End = Utils.RotateAboutCenter(beam_123.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -542,7 +542,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								// This beam joins the corner line's crossing at Z = 0 to the top
 								// of the own slope's left edge.
 								beam23.Start = Utils.SolveVectorAtZValue(ridgeStart, ridgeEnd, 0f);
-								beam23.End = new Vec3f(right * frontOff + right, botOff * left + left, 0.0f);
+								beam23.End = new Vec3f(run * frontOff + run, botOff * rise + rise, 0.0f);
 								beam23.Start = Utils.RotateAboutCenter(beam23.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam23.End = Utils.RotateAboutCenter(beam23.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 
@@ -557,8 +557,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								{
 									var beam23 = new Beam();
 
-									beam23.Start = new Vec3f(right * frontOff, botOff * left,  0.0f);
-									beam23.End = new Vec3f(right * frontOff + right, botOff * left + left, 0.0f);
+									beam23.Start = new Vec3f(run * frontOff, botOff * rise,  0.0f);
+									beam23.End = new Vec3f(run * frontOff + run, botOff * rise + rise, 0.0f);
 
 									beam23.Start = Utils.RotateAboutCenter(beam23.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 									beam23.End = Utils.RotateAboutCenter(beam23.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -574,8 +574,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 									// run, and is drawn only for two shallow slopes with the
 									// neighbour Upper.
 									var beam234 = new Beam();
-									beam234.Start = new Vec3f(1.0f, botOff_1 * left_1, frontOff_1 * right_1);
-									beam234.End = new Vec3f(1.0f, botOff_1 * left_1 + addDiamondTop_,  frontOff_1 * right_1 + addDiamond_);
+									beam234.Start = new Vec3f(1.0f, botOff_1 * rise_1, frontOff_1 * run_1);
+									beam234.End = new Vec3f(1.0f, botOff_1 * rise_1 + addDiamondTop_,  frontOff_1 * run_1 + addDiamond_);
 									beam234.Start = Utils.RotateAboutCenter(beam234.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 									beam234.End = Utils.RotateAboutCenter(beam234.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 
@@ -591,12 +591,12 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							// top half made none.
 							var info = (AutoSlopeInfo)_bot;
 
-							var left_2 = 1.0f / Math.Max(4 - info.Slope, 1);
-							var right_2 = 1.0f / Math.Max(info.Slope - 2, 1);
+							var rise_2 = 1.0f / Math.Max(4 - info.Slope, 1);
+							var run_2 = 1.0f / Math.Max(info.Slope - 2, 1);
 							var botOff_2 = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
 							var frontOff_2 = info.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - info.Slope, (int)info.Placement] : 0;
-							var addDiamond_2 = info.Slope > 3 ? right_2 : right_2 / 2;
-							var addDiamondTop_2 = info.Slope > 3 ? left_2 : left_2 / 2;
+							var addDiamond_2 = info.Slope > 3 ? run_2 : run_2 / 2;
+							var addDiamondTop_2 = info.Slope > 3 ? rise_2 : rise_2 / 2;
 
 							(Vec3f ridgeStart, Vec3f ridgeEnd) = Utils.CreateInnerCornerBeam(Info, info, true, new Cuboidf(0,0, 0.5f, 1,1,1));
 
@@ -620,7 +620,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 									beam2_1.Start.X = beam2_1.Start.X > 1.0f ? 1.0f : beam2_1.Start.X;
 									beam2_1.End = beam2_1.Start.Clone();
 									beam2_1.End.X = 0;
-									beam2_1.Start.Y = beam2_1.End.Y = botOff_2 * left_2 + addDiamondTop_2;
+									beam2_1.Start.Y = beam2_1.End.Y = botOff_2 * rise_2 + addDiamondTop_2;
 
 									beam2_1.Start = Utils.RotateAboutCenter(beam2_1.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 									beam2_1.End = Utils.RotateAboutCenter(beam2_1.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -638,8 +638,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 									// This diamond is placed on the X = rightZ face. Its start Z
 									// is measured from 1 because the bottom neighbour lies toward
 									// the Z = 1 side.
-									beam234.Start = new Vec3f(rightZ, botOff_2 * left_2,  1.0f - frontOff_2 * right_2);
-									beam234.End = new Vec3f(rightZ, botOff_2 * left_2 + addDiamondTop_2,  frontOff_2 * right_2 + addDiamond_2);
+									beam234.Start = new Vec3f(rightZ, botOff_2 * rise_2,  1.0f - frontOff_2 * run_2);
+									beam234.End = new Vec3f(rightZ, botOff_2 * rise_2 + addDiamondTop_2,  frontOff_2 * run_2 + addDiamond_2);
 									beam234.Start = Utils.RotateAboutCenter(beam234.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 									beam234.End = Utils.RotateAboutCenter(beam234.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 
@@ -658,16 +658,16 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							{
 								var info = (AutoSlopeInfo)_bot;
 
-								var left_3 = 1.0f / Math.Max(4 - info.Slope, 1);
-								var right_3 = 1.0f / Math.Max(info.Slope - 2, 1);
+								var rise_3 = 1.0f / Math.Max(4 - info.Slope, 1);
+								var run_3 = 1.0f / Math.Max(info.Slope - 2, 1);
 								var botOff_3 = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
-								// Here addDiamond_3 is a rise, not a run: the full left_3 for
+								// Here addDiamond_3 is a rise, not a run: the full rise_3 for
 								// steep slopes and half of it otherwise.
-								var addDiamond_3 = info.Slope > 3 ? left_3 : left_3 / 2;
+								var addDiamond_3 = info.Slope > 3 ? rise_3 : rise_3 / 2;
 
 								var beam34 = new Beam();
-								beam34.Start = new Vec3f(right * frontOff, botOff_3 * left_3 + addDiamond_3,  0.5f);
-								beam34.End = new Vec3f(right * frontOff + right, botOff_3 * left_3 + addDiamond_3, 0.5f);
+								beam34.Start = new Vec3f(run * frontOff, botOff_3 * rise_3 + addDiamond_3,  0.5f);
+								beam34.End = new Vec3f(run * frontOff + run, botOff_3 * rise_3 + addDiamond_3, 0.5f);
 
 								beam34.Start = Utils.RotateAboutCenter(beam34.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam34.End = Utils.RotateAboutCenter(beam34.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -678,14 +678,14 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							{
 								var info = (AutoSlopeInfo)_top;
 
-								var left_3 = 1.0f / Math.Max(4 - info.Slope, 1);
-								var right_3 = 1.0f / Math.Max(info.Slope - 2, 1);
+								var rise_3 = 1.0f / Math.Max(4 - info.Slope, 1);
+								var run_3 = 1.0f / Math.Max(info.Slope - 2, 1);
 								var botOff_3 = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
-								var addDiamond_3 = info.Slope > 3 ? left_3 : left_3 / 2;
+								var addDiamond_3 = info.Slope > 3 ? rise_3 : rise_3 / 2;
 
 								var beam34 = new Beam();
-								beam34.Start = new Vec3f(right * frontOff, botOff_3 * left_3 + addDiamond_3,  0.5f);
-								beam34.End = new Vec3f(right * frontOff + right, botOff_3 * left_3 + addDiamond_3, 0.5f);
+								beam34.Start = new Vec3f(run * frontOff, botOff_3 * rise_3 + addDiamond_3,  0.5f);
+								beam34.End = new Vec3f(run * frontOff + run, botOff_3 * rise_3 + addDiamond_3, 0.5f);
 
 								beam34.Start = Utils.RotateAboutCenter(beam34.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 								beam34.End = Utils.RotateAboutCenter(beam34.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -700,8 +700,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							// The ridge-corner top beam spans the whole Z width at the own slope's
 							// upper point.
 							var beam4 = new Beam();
-							beam4.Start = new Vec3f(right * frontOff + right, botOff * left + left, leftZ);
-							beam4.End = new Vec3f(right * frontOff + right, botOff * left + left, rightZ);
+							beam4.Start = new Vec3f(run * frontOff + run, botOff * rise + rise, leftZ);
+							beam4.End = new Vec3f(run * frontOff + run, botOff * rise + rise, rightZ);
 							beam4.Start = Utils.RotateAboutCenter(beam4.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 							beam4.End = Utils.RotateAboutCenter(beam4.End, RoofBlock.GetBaseRotation(Block.Variant["side"]));
 
@@ -715,8 +715,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 			case AutoRoofType.Eave:
 				// An eave uses the same rise, run and offset derivation as a straight slope, but
 				// its beams cover only the upper half of the slope line.
-				var left5 = 1.0f / Math.Max(4 - Info.Slope, 1);
-				var right5 = 1.0f / Math.Max(Info.Slope - 2, 1);
+				var rise5 = 1.0f / Math.Max(4 - Info.Slope, 1);
+				var run5 = 1.0f / Math.Max(Info.Slope - 2, 1);
 				var botOff5 = Info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[Info.Slope - 1, (int)Info.Placement] : 0;
 				var frontOff5 = Info.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - Info.Slope, (int)Info.Placement] : 0;
 
@@ -733,8 +733,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						{
 							Beam beam = new Beam()
 							{
-								Start = new Vec3f(right5 * frontOff5 + right5 / 2, botOff5 * left5 + left5 / 2, z2_1),
-								End = new Vec3f(right5 * frontOff5 + right5, botOff5 * left5 + left5, z2_1)
+								Start = new Vec3f(run5 * frontOff5 + run5 / 2, botOff5 * rise5 + rise5 / 2, z2_1),
+								End = new Vec3f(run5 * frontOff5 + run5, botOff5 * rise5 + rise5, z2_1)
 							};
 
 							beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -747,8 +747,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						{
 							Beam beam = new Beam()
 							{
-								Start = new Vec3f(right5 * frontOff5 + right5 / 2, botOff5 * left5 + left5 / 2, z2_2),
-								End = new Vec3f(right5 * frontOff5 + right5, botOff5 * left5 + left5, z2_2)
+								Start = new Vec3f(run5 * frontOff5 + run5 / 2, botOff5 * rise5 + rise5 / 2, z2_2),
+								End = new Vec3f(run5 * frontOff5 + run5, botOff5 * rise5 + rise5, z2_2)
 							};
 
 							beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -767,23 +767,23 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						BlockFacing face = BlockFacing.FromCode(Block.Variant["side"]).GetCCW();
 						bool ClockWiseOuter =  face == BlockFacing.FromCode(CornerInfo?.Direction);
 
-						var left2 = right5 * frontOff5 + right5 / 2;
-						var right2 = right5 * frontOff5 + right5;
-						var left3 = botOff5 * left5 + left5 / 2;
-						var right3 = botOff5 * left5 + left5;
+						var startX = run5 * frontOff5 + run5 / 2;
+						var endX = run5 * frontOff5 + run5;
+						var startY = botOff5 * rise5 + rise5 / 2;
+						var endY = botOff5 * rise5 + rise5;
 
-						var left4 = left2;
-						var right4 = right2;
+						var startZ = startX;
+						var endZ = endX;
 
 						if(ClockWiseOuter) {
-							left4 = 1.0f - left4;
-							right4 = 1.0f - right4;
+							startZ = 1.0f - startZ;
+							endZ = 1.0f - endZ;
 						}
 
 						Beam eaveBeam = new Beam()
 						{
-							Start = new Vec3f(left2, left3, left4),
-							End = new Vec3f(right2, right3, right4)
+							Start = new Vec3f(startX, startY, startZ),
+							End = new Vec3f(endX, endY, endZ)
 						};
 
 						eaveBeam.Start = Utils.RotateAboutCenter(eaveBeam.Start, RoofBlock.GetBaseRotation(Block.Variant["side"]));
@@ -857,21 +857,21 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 					{
 						var info = (AutoSlopeInfo)current;
 
-						var left_ = 1.0f / Math.Max(4 - info.Slope, 1);
-						var right_ = 1.0f / Math.Max(info.Slope - 2, 1);
+						var rise_ = 1.0f / Math.Max(4 - info.Slope, 1);
+						var run_ = 1.0f / Math.Max(info.Slope - 2, 1);
 						var botOff_ = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
 						var frontOff_ = info.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - info.Slope, (int)info.Placement] : 0;
 
 						// Middle correction
 						if(info.Slope == 5 && info.Placement == AutoSlopePlacement.Middle)
 						{
-							left_ = left_ / 2;
-							right_ = right_ / 2;
+							rise_ = rise_ / 2;
+							run_ = run_ / 2;
 							frontOff_ *= 2;
 						}
 
-						var addDiamond_ = info.Slope > 3 ? right_ : right_ / 2;
-						var addDiamondTop_ = info.Slope > 3 ? left_ : left_ / 2;
+						var addDiamond_ = info.Slope > 3 ? run_ : run_ / 2;
+						var addDiamondTop_ = info.Slope > 3 ? rise_ : rise_ / 2;
 						// midOff is the Z where a ridge beam ends: 1/3 for Slope 5 and 0.5
 						// otherwise.
 						var midOff = info.Slope > 4 ? 0.33333333333f : 0.5f;
@@ -896,8 +896,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						if((int)RidgeRoofInfo[i] == 0 || RidgeRoofInfo[i] == EaveVariant.Left) {
 							Beam beam_ = new Beam()
 							{
-								Start = new Vec3f(right_ * frontOff_, botOff_ * left_, midOff_2),
-								End = new Vec3f(right_ * frontOff_ + addDiamond_, botOff_ * left_ + addDiamondTop_, midOff_3)
+								Start = new Vec3f(run_ * frontOff_, botOff_ * rise_, midOff_2),
+								End = new Vec3f(run_ * frontOff_ + addDiamond_, botOff_ * rise_ + addDiamondTop_, midOff_3)
 							};
 
 							beam_.Start = Utils.RotateAboutCenter(beam_.Start, RoofBlock.GetBaseRotation(BlockFacing.ALLFACES[i].Opposite.Code));
@@ -924,8 +924,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 
 								beam_ = new Beam()
 								{
-									Start = new Vec3f(right_ * frontOff_, botOff_ * left_, 1),
-									End = new Vec3f(right_ * frontOff_ + addDiamond_, botOff_ * left_ + addDiamondTop_, 1)
+									Start = new Vec3f(run_ * frontOff_, botOff_ * rise_, 1),
+									End = new Vec3f(run_ * frontOff_ + addDiamond_, botOff_ * rise_ + addDiamondTop_, 1)
 								};
 
 								beam_.Start = Utils.RotateAboutCenter(beam_.Start, RoofBlock.GetBaseRotation(BlockFacing.ALLFACES[i].Opposite.Code));
@@ -944,17 +944,17 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						{
 							var info = RidgeConnectInfo[i].Item1.Value;
 
-							var left_ = 1.0f / Math.Max(4 - info.Slope, 1);
-							var right_ = 1.0f / Math.Max(info.Slope - 2, 1);
+							var rise_ = 1.0f / Math.Max(4 - info.Slope, 1);
+							var run_ = 1.0f / Math.Max(info.Slope - 2, 1);
 							var botOff_ = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
 							var frontOff_ = info.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - info.Slope, (int)info.Placement] : 0;
-							var addDiamond_ = info.Slope > 3 ? right_ : right_ / 2;
-							var addDiamondTop_ = info.Slope > 3 ? left_ : left_ / 2;
+							var addDiamond_ = info.Slope > 3 ? run_ : run_ / 2;
+							var addDiamondTop_ = info.Slope > 3 ? rise_ : rise_ / 2;
 							var midOff = info.Slope > 4 ? 0.33333333333f : 0.5f;
 
 							var beam34 = new Beam();
-							beam34.Start = new Vec3f(right_ * frontOff_, botOff_ * left_, 0);
-							beam34.End = new Vec3f(right_ * frontOff_ + addDiamond_, botOff_ * left_ + addDiamondTop_,  midOff);
+							beam34.Start = new Vec3f(run_ * frontOff_, botOff_ * rise_, 0);
+							beam34.End = new Vec3f(run_ * frontOff_ + addDiamond_, botOff_ * rise_ + addDiamondTop_,  midOff);
 							beam34.Start = Utils.RotateAboutCenter(beam34.Start, RoofBlock.GetBaseRotation(BlockFacing.ALLFACES[i].Opposite.Code));
 							beam34.End = Utils.RotateAboutCenter(beam34.End, RoofBlock.GetBaseRotation(BlockFacing.ALLFACES[i].Opposite.Code));
 							primaryList.Add(beam34);
@@ -984,14 +984,14 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						{
 							var info = (AutoSlopeInfo)nextRef;
 
-							var left_ = 1.0f / Math.Max(4 - info.Slope, 1);
-							var right_ = 1.0f / Math.Max(info.Slope - 2, 1);
+							var rise_ = 1.0f / Math.Max(4 - info.Slope, 1);
+							var run_ = 1.0f / Math.Max(info.Slope - 2, 1);
 							var botOff_ = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
-							var addDiamond_ = info.Slope > 3 ? left_ : left_ / 2;
+							var addDiamond_ = info.Slope > 3 ? rise_ : rise_ / 2;
 
 							var beam34 = new Beam();
-							beam34.Start = new Vec3f(0.5f, botOff_ * left_ + addDiamond_,  0.5f);
-							beam34.End = new Vec3f(1f, botOff_ * left_ + addDiamond_, 0.5f);
+							beam34.Start = new Vec3f(0.5f, botOff_ * rise_ + addDiamond_,  0.5f);
+							beam34.End = new Vec3f(1f, botOff_ * rise_ + addDiamond_, 0.5f);
 							// This beam is rotated by facing i itself, not its opposite, so it
 							// points toward the empty side.
 							beam34.Start = Utils.RotateAboutCenter(beam34.Start, RoofBlock.GetBaseRotation(BlockFacing.ALLFACES[i].Code));

@@ -400,36 +400,36 @@ namespace VSRoofing
                     {
                         int cornerVal = 2;
                         // Without ridge info, both sloped sides use this block's own slope
-                        AutoSlopeInfo?[] RidgeShapedChiselBoxes = new AutoSlopeInfo?[4];
-                        RidgeShapedChiselBoxes[BlockFacing.FromCode(Block.Variant["side"]).GetCW().Index] = Info;
-                        RidgeShapedChiselBoxes[BlockFacing.FromCode(Block.Variant["side"]).GetCCW().Index] = Info;
+                        AutoSlopeInfo?[] ridgeSlopes = new AutoSlopeInfo?[4];
+                        ridgeSlopes[BlockFacing.FromCode(Block.Variant["side"]).GetCW().Index] = Info;
+                        ridgeSlopes[BlockFacing.FromCode(Block.Variant["side"]).GetCCW().Index] = Info;
                         if (!EmptyRidge())
                         {
-                            RidgeShapedChiselBoxes = RidgeInfo;
+                            ridgeSlopes = RidgeInfo;
                         }
                         for (int b = 0; b < 4; b++)
                         {
-                            if (RidgeShapedChiselBoxes[b] != null)
+                            if (ridgeSlopes[b] != null)
                             {
                                 var ChiselBox = new
                                 {
-                                    chieselObject = (AutoSlopeInfo)RidgeShapedChiselBoxes[b],
-                                    ccwOblique = RidgeShapedChiselBoxes[BlockFacing.ALLFACES[b].GetCCW().Index],
-                                    cwOblique = RidgeShapedChiselBoxes[BlockFacing.ALLFACES[b].GetCW().Index],
-                                    sliceOffset = Math.Max(4 - ((AutoSlopeInfo)RidgeShapedChiselBoxes[b]).Slope, 1) * cornerVal,
-                                    columnOffset = Math.Max(((AutoSlopeInfo)RidgeShapedChiselBoxes[b]).Slope - 2, 1) * cornerVal,
-                                    offsetMultiplier = Math.Abs(((AutoSlopeInfo)RidgeShapedChiselBoxes[b]).Slope - 3) + 1,
-                                    sliceDepthOffset = COL_DEPTH_HEIGHT_OFFSET[((AutoSlopeInfo)RidgeShapedChiselBoxes[b]).Slope - 1, (int)((AutoSlopeInfo)RidgeShapedChiselBoxes[b]).Placement].Item1 * 16,
-                                    columnDepthOffset = COL_DEPTH_HEIGHT_OFFSET[((AutoSlopeInfo)RidgeShapedChiselBoxes[b]).Slope - 1, (int)((AutoSlopeInfo)RidgeShapedChiselBoxes[b]).Placement].Item2 * 16
+                                    sideInfo = (AutoSlopeInfo)ridgeSlopes[b],
+                                    ccwOblique = ridgeSlopes[BlockFacing.ALLFACES[b].GetCCW().Index],
+                                    cwOblique = ridgeSlopes[BlockFacing.ALLFACES[b].GetCW().Index],
+                                    sliceOffset = Math.Max(4 - ((AutoSlopeInfo)ridgeSlopes[b]).Slope, 1) * cornerVal,
+                                    columnOffset = Math.Max(((AutoSlopeInfo)ridgeSlopes[b]).Slope - 2, 1) * cornerVal,
+                                    offsetMultiplier = Math.Abs(((AutoSlopeInfo)ridgeSlopes[b]).Slope - 3) + 1,
+                                    sliceDepthOffset = COL_DEPTH_HEIGHT_OFFSET[((AutoSlopeInfo)ridgeSlopes[b]).Slope - 1, (int)((AutoSlopeInfo)ridgeSlopes[b]).Placement].Item1 * 16,
+                                    columnDepthOffset = COL_DEPTH_HEIGHT_OFFSET[((AutoSlopeInfo)ridgeSlopes[b]).Slope - 1, (int)((AutoSlopeInfo)ridgeSlopes[b]).Placement].Item2 * 16
                                 };
                                 int iStart = 0;
                                 int j = 0;
                                 while (iStart < 16 / cornerVal)
                                 {
-                                    float x1 = ChiselBox.chieselObject.Slope <= 3 ? (j * ChiselBox.sliceOffset / 16f) : ((j * ChiselBox.sliceOffset) + ChiselBox.sliceDepthOffset) / 16;
-                                    float x2 = ChiselBox.chieselObject.Slope <= 3 ? 0.5f : j == (16 / cornerVal - 1) / ChiselBox.offsetMultiplier ? 0.5f : ((j * ChiselBox.sliceOffset) + ChiselBox.sliceOffset + ChiselBox.sliceDepthOffset) / 16;
-                                    float y1 = ChiselBox.chieselObject.Slope <= 3 ? ((j * ChiselBox.columnOffset) + (j == 0 ? 0 : ChiselBox.columnDepthOffset)) / 16 : 0;
-                                    float y2 = ChiselBox.chieselObject.Slope <= 3 ? ((j * ChiselBox.columnOffset) + ChiselBox.columnOffset + ChiselBox.columnDepthOffset) / 16 : ((j * ChiselBox.columnOffset) + ChiselBox.columnOffset) / 16f;
+                                    float x1 = ChiselBox.sideInfo.Slope <= 3 ? (j * ChiselBox.sliceOffset / 16f) : ((j * ChiselBox.sliceOffset) + ChiselBox.sliceDepthOffset) / 16;
+                                    float x2 = ChiselBox.sideInfo.Slope <= 3 ? 0.5f : j == (16 / cornerVal - 1) / ChiselBox.offsetMultiplier ? 0.5f : ((j * ChiselBox.sliceOffset) + ChiselBox.sliceOffset + ChiselBox.sliceDepthOffset) / 16;
+                                    float y1 = ChiselBox.sideInfo.Slope <= 3 ? ((j * ChiselBox.columnOffset) + (j == 0 ? 0 : ChiselBox.columnDepthOffset)) / 16 : 0;
+                                    float y2 = ChiselBox.sideInfo.Slope <= 3 ? ((j * ChiselBox.columnOffset) + ChiselBox.columnOffset + ChiselBox.columnDepthOffset) / 16 : ((j * ChiselBox.columnOffset) + ChiselBox.columnOffset) / 16f;
 
                                     // Double counted pieces on the ridge corners
                                     float z1 = 0;
@@ -453,7 +453,7 @@ namespace VSRoofing
 
                                     Cuboidf resultingBox = new(x1, y1, z1, x2, y2, z2);
                                     result.Add(resultingBox.RotatedCopy(0, RoofBlock.GetBaseRotation(BlockFacing.ALLFACES[b].Opposite.Code), 0, new Vec3d(0.5, 0.5, 0.5)).ClampTo(new(0, 0, 0), new(1, 1, 1)));
-                                    if (ChiselBox.chieselObject.Slope < 4 && iStart >= 16 / cornerVal / 2 / (4 - ChiselBox.chieselObject.Slope))// Only slopes 1, 2, 3 stop halfway; full ridges (slope 4 and up) don't.
+                                    if (ChiselBox.sideInfo.Slope < 4 && iStart >= 16 / cornerVal / 2 / (4 - ChiselBox.sideInfo.Slope))// Only slopes 1, 2, 3 stop halfway; full ridges (slope 4 and up) don't.
                                     {
                                         break;
                                     }

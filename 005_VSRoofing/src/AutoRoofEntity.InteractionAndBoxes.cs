@@ -341,13 +341,13 @@ namespace VSRoofing
     /// </summary>
     private bool IsValidFillMaterial(Block block)
     {
-      bool num1 = block.Attributes?["canChisel"].Exists ?? false;
-      bool num2 = block.Attributes?["canChisel"].AsBool(false) ?? false;
-      if (num2)
+      bool hasCanChisel = block.Attributes?["canChisel"].Exists ?? false;
+      bool canChisel = block.Attributes?["canChisel"].AsBool(false) ?? false;
+      if (canChisel)
       {
         return true;
       }
-      if (num1 && !num2)
+      if (hasCanChisel && !canChisel)
       {
         return false;
       }
@@ -606,9 +606,7 @@ namespace VSRoofing
               }
             }
           }
-          float _y1 = y1;
-          float _y2 = y2;
-          list.Add(new Cuboidf(z1, _y1, x1, x2, _y2, z2));
+          list.Add(new Cuboidf(z1, y1, x1, x2, y2, z2));
           break;
         }
         // Other roof types get no selection boxes.

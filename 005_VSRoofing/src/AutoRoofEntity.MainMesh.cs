@@ -47,7 +47,7 @@ namespace VSRoofing
             if (Materials.Count() > 0 && HasSlopeSupport(RoofBlock.RoofVariant(Materials)))
             {
                 MeshData mesh;
-                ICoreClientAPI capi = (Api as ICoreClientAPI);
+                ICoreClientAPI capi = Api as ICoreClientAPI;
                 AutoRoofVariant aRoofVariant = RoofBlock.AutoRoofVariants[RoofBlock.RoofVariant(Materials)];
                 ITexPositionSource texSource = new MaterialsTextureSource(capi, Materials, aRoofVariant, Pos, false, SnowCovered);
 
@@ -129,7 +129,7 @@ namespace VSRoofing
                         AutoSlopeInfo info = (AutoSlopeInfo)slopes[BlockFacing.ALLFACES[i].Index];
                         AutoSlopeInfo? ccw = slopes[BlockFacing.ALLFACES[i].GetCCW().Index];
                         AutoSlopeInfo? cw = slopes[BlockFacing.ALLFACES[i].GetCW().Index];
-                        ICoreClientAPI capi = (Api as ICoreClientAPI);
+                        ICoreClientAPI capi = Api as ICoreClientAPI;
                         bool loadConnections = (ccw != null || cw != null || ((int)RidgeRoofInfo[i] > 0 && (int)RidgeRoofInfo[i] < 3));
                         Shape shape = GetOrCreateRoofShape(capi, roofVariant, info, loadConnections, SnowCovered);
                         ITexPositionSource texSource = new MaterialsTextureSource(capi, Materials, roofVariant, Pos, false, SnowCovered);
@@ -156,21 +156,21 @@ namespace VSRoofing
                     else
                     {
                         (AutoSlopeCornerInfo? ccwCorner, AutoSlopeCornerInfo? cwCorner) = RidgeConnectInfo[i];
-                        if (ccwCorner != null && slopes[BlockFacing.FromCode((ccwCorner)?.Direction).Index] == null) 
+                        if (ccwCorner != null && slopes[BlockFacing.FromCode(ccwCorner?.Direction).Index] == null) 
                         {
-                            ICoreClientAPI capi = (Api as ICoreClientAPI);
-                            AutoSlopeCornerInfo? other = RidgeConnectInfo[BlockFacing.FromCode((ccwCorner)?.Direction).Index].cwCorner;
+                            ICoreClientAPI capi = Api as ICoreClientAPI;
+                            AutoSlopeCornerInfo? other = RidgeConnectInfo[BlockFacing.FromCode(ccwCorner?.Direction).Index].cwCorner;
                             Shape cornerRidgeMesh = GetOrCreateRoofShape(capi, roofVariant, (AutoSlopeCornerInfo)ccwCorner, true, SnowCovered);
                             ITexPositionSource texSource = new MaterialsTextureSource(capi, Materials, roofVariant, Pos, false, SnowCovered);
-                            tesselator.TesselateShape("vsroofing", cornerRidgeMesh, out MeshData cornerMesh, texSource, new Vec3f(0, RoofBlock.GetBaseRotation(BlockFacing.FromCode((ccwCorner)?.Direction).Opposite.Code), 0), 0, 0, 0, null, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)ccwCorner, other, false));
-                            Vec3f cornerOffset = RoofBlock.GetShapeTranslation(BlockFacing.FromCode((ccwCorner)?.Direction).Opposite.Code);
+                            tesselator.TesselateShape("vsroofing", cornerRidgeMesh, out MeshData cornerMesh, texSource, new Vec3f(0, RoofBlock.GetBaseRotation(BlockFacing.FromCode(ccwCorner?.Direction).Opposite.Code), 0), 0, 0, 0, null, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)ccwCorner, other, false));
+                            Vec3f cornerOffset = RoofBlock.GetShapeTranslation(BlockFacing.FromCode(ccwCorner?.Direction).Opposite.Code);
                             if (cornerOffset != null)
                             {
                                 cornerMesh.Translate(cornerOffset);
                             }
                             if (roofVariant.Shape.Offset.Length() != 0)
                             {
-                                Vec3f offset = roofVariant.Shape.Offset.RotatedCopy(RoofBlock.GetBaseRotation(BlockFacing.FromCode((ccwCorner)?.Direction).Opposite.Code));
+                                Vec3f offset = roofVariant.Shape.Offset.RotatedCopy(RoofBlock.GetBaseRotation(BlockFacing.FromCode(ccwCorner?.Direction).Opposite.Code));
                                 cornerMesh.Translate(offset);
                             }
                             if (result == null)
@@ -182,21 +182,21 @@ namespace VSRoofing
                                 result.AddMeshData(cornerMesh);
                             }
                         }
-                        if (cwCorner != null && slopes[BlockFacing.FromCode((cwCorner)?.Direction).Index] == null)
+                        if (cwCorner != null && slopes[BlockFacing.FromCode(cwCorner?.Direction).Index] == null)
                         {
-                            ICoreClientAPI capi = (Api as ICoreClientAPI);
-                            AutoSlopeCornerInfo? other = RidgeConnectInfo[BlockFacing.FromCode((cwCorner)?.Direction).Index].ccwCorner;
+                            ICoreClientAPI capi = Api as ICoreClientAPI;
+                            AutoSlopeCornerInfo? other = RidgeConnectInfo[BlockFacing.FromCode(cwCorner?.Direction).Index].ccwCorner;
                             Shape cornerRidgeMesh = GetOrCreateRoofShape(capi, roofVariant, (AutoSlopeCornerInfo)cwCorner, true, SnowCovered);
                             ITexPositionSource texSource = new MaterialsTextureSource(capi, Materials, roofVariant, Pos, false, SnowCovered);
-                            tesselator.TesselateShape("vsroofing", cornerRidgeMesh, out MeshData cornerMesh, texSource, new Vec3f(0, RoofBlock.GetBaseRotation(BlockFacing.FromCode((cwCorner)?.Direction).Opposite.Code), 0), 0, 0, 0, null, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)cwCorner, other, true));
-                            Vec3f cornerOffset = RoofBlock.GetShapeTranslation(BlockFacing.FromCode((cwCorner)?.Direction).Opposite.Code);
+                            tesselator.TesselateShape("vsroofing", cornerRidgeMesh, out MeshData cornerMesh, texSource, new Vec3f(0, RoofBlock.GetBaseRotation(BlockFacing.FromCode(cwCorner?.Direction).Opposite.Code), 0), 0, 0, 0, null, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)cwCorner, other, true));
+                            Vec3f cornerOffset = RoofBlock.GetShapeTranslation(BlockFacing.FromCode(cwCorner?.Direction).Opposite.Code);
                             if (cornerOffset != null)
                             {
                                 cornerMesh.Translate(cornerOffset);
                             }
                             if (roofVariant.Shape.Offset.Length() != 0)
                             {
-                                Vec3f offset = roofVariant.Shape.Offset.RotatedCopy(RoofBlock.GetBaseRotation(BlockFacing.FromCode((cwCorner)?.Direction).Opposite.Code));
+                                Vec3f offset = roofVariant.Shape.Offset.RotatedCopy(RoofBlock.GetBaseRotation(BlockFacing.FromCode(cwCorner?.Direction).Opposite.Code));
                                 cornerMesh.Translate(offset);
                             }
                             if (result == null)

@@ -362,7 +362,7 @@ namespace VSRoofing
                     cornerInfo = new AutoSlopeCornerInfo()
                     {
                         Slope = attachedBelowCO?.Slope ?? 3,
-                        Placement = (AutoSlopePlacement)(attachedBelowCO?.Placement ?? AutoSlopePlacement.Middle),
+                        Placement = attachedBelowCO?.Placement ?? AutoSlopePlacement.Middle,
                         Direction = attachedBelowCODirection
                     };
                 }
@@ -387,7 +387,7 @@ namespace VSRoofing
                     cornerInfo = new AutoSlopeCornerInfo()
                     {
                         Slope = attachedCO?.Slope ?? 3,
-                        Placement = (AutoSlopePlacement)(attachedCO?.Placement ?? AutoSlopePlacement.Middle),
+                        Placement = attachedCO?.Placement ?? AutoSlopePlacement.Middle,
                         Direction = attachedCODirection
                     };
                     return (info, cornerType, (cornerInfo, extraCornerInfo));
@@ -453,7 +453,7 @@ namespace VSRoofing
                 cornerInfo = new AutoSlopeCornerInfo()
                 {
                     Slope = attachedBelowCO?.Slope ?? 3,
-                    Placement = (AutoSlopePlacement)(attachedBelowCO?.Placement ?? AutoSlopePlacement.Middle),
+                    Placement = attachedBelowCO?.Placement ?? AutoSlopePlacement.Middle,
                     Direction = attachedBelowCODirection
                 };
             }
