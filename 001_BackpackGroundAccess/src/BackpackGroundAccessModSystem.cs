@@ -222,12 +222,11 @@ namespace BackpackGroundAccess
             var be = capi.World.BlockAccessor.GetBlockEntity(bsel.Position);
             if (be == null) return;
 
-            var t = be.GetType();
-            var fn = t.FullName ?? "";
+            var typeName = be.GetType().FullName ?? "";
             // Only block entities whose type name mentions GroundStorage or GroundStorable, or
             // that pass HasGroundStorageSlots, are considered.
-            bool isGroundLike = fn.IndexOf("GroundStorage", StringComparison.OrdinalIgnoreCase) >= 0
-                             || fn.IndexOf("GroundStorable", StringComparison.OrdinalIgnoreCase) >= 0
+            bool isGroundLike = typeName.IndexOf("GroundStorage", StringComparison.OrdinalIgnoreCase) >= 0
+                             || typeName.IndexOf("GroundStorable", StringComparison.OrdinalIgnoreCase) >= 0
                              || HasGroundStorageSlots(be);
             if (!isGroundLike) return;
 
@@ -426,12 +425,10 @@ namespace BackpackGroundAccess
             private readonly List<ItemSlotBagContent> slots = new List<ItemSlotBagContent>();
             private readonly Action onRequireSave;
             private readonly BlockPos hostPos;
-            private readonly ICoreAPI capi;
 
             public InventoryHeldBagOnGround(string instanceId, ICoreAPI api, ItemSlot bagSlot, BlockPos hostPos, Action onRequireSave)
                 : base("groundbag", instanceId, api)
             {
-                this.capi = api;
                 this.bagSlot = bagSlot ?? throw new ArgumentNullException(nameof(bagSlot));
                 this.hostPos = hostPos;
                 this.onRequireSave = onRequireSave;
@@ -441,8 +438,7 @@ namespace BackpackGroundAccess
 
                 // Slots are created from the bag stack and bound to this inventory, starting at
                 // slot id 0.
-                var created = heldBag.GetOrCreateSlots(bagSlot.Itemstack, this, 0, api.World);
-                slots.AddRange(created);
+                slots.AddRange(heldBag.GetOrCreateSlots(bagSlot.Itemstack, this, 0, api.World));
 
                 // Each modified slot is written back into the bag stack, then the host block
                 // entity is marked dirty. Indices outside the slot list are ignored.
@@ -479,9 +475,9 @@ namespace BackpackGroundAccess
             {
                 if (player?.Entity == null) return false;
                 if (bagSlot.Itemstack?.Collectible?.GetCollectibleInterface<IHeldBag>() != heldBag) return false;
-                var a = player.Entity.Pos.XYZ;
-                var b = hostPos.ToVec3d().Add(0.5, 0.5, 0.5);
-                return (float)a.DistanceTo(b) <= 4.0f;
+                var playerPos = player.Entity.Pos.XYZ;
+                var hostCentre = hostPos.ToVec3d().Add(0.5, 0.5, 0.5);
+                return (float)playerPos.DistanceTo(hostCentre) <= 4.0f;
             }
 
             /// <summary>

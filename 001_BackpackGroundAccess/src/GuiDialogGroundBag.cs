@@ -59,9 +59,9 @@ namespace BackpackGroundAccess
         {
             var player = capi.World?.Player?.Entity;
             if (player == null) return;
-            var a = player.Pos.XYZ;
-            var b = hostPos.ToVec3d().Add(0.5, 0.5, 0.5);
-            if (a.DistanceTo(b) > autoCloseMeters) TryClose();
+            var playerPos = player.Pos.XYZ;
+            var hostCentre = hostPos.ToVec3d().Add(0.5, 0.5, 0.5);
+            if (playerPos.DistanceTo(hostCentre) > autoCloseMeters) TryClose();
         }
 
         private void Compose()
