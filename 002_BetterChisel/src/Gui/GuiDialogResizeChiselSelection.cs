@@ -369,16 +369,16 @@ namespace BetterChisel.Gui
                 GuiElementTextButton CreateButton(string text,
                     ActionConsumable onClick, EnumButtonStyle style = EnumButtonStyle.Normal)
                 {
-                    var text1 = CairoFont.SmallButtonText(style);
+                    var normalFont = CairoFont.SmallButtonText(style);
 
-                    var text2 = CairoFont.SmallButtonText(style);
+                    var pressedFont = CairoFont.SmallButtonText(style);
 
-                    text2.Color = (double[])GuiStyle.ActiveButtonTextColor.Clone();
+                    pressedFont.Color = (double[])GuiStyle.ActiveButtonTextColor.Clone();
 
-                    var button = new GuiElementTextButton(composer.Api, text, text1, text2,
+                    var button = new GuiElementTextButton(composer.Api, text, normalFont, pressedFont,
                         onClick, buttonBounds, EnumButtonStyle.Normal);
 
-                    button.SetOrientation(text1.Orientation);
+                    button.SetOrientation(normalFont.Orientation);
 
                     buttonBounds = buttonBounds.RightCopy(5);
 
@@ -391,14 +391,14 @@ namespace BetterChisel.Gui
                 ElementBounds labelBounds = rowBounds.FlatCopy()
                     .WithFixedWidth(120);
 
-                ElementBounds sliderBounds = labelBounds.RightCopy(15, -5)
+                ElementBounds switchBounds = labelBounds.RightCopy(15, -5)
                     .WithFixedSize(30, 30);
 
-                var slider = new GuiElementSwitch(composer.Api, onToggled, sliderBounds, 30, 4);
-                slider.SetValue(getDefaultValue(selection));
+                var toggle = new GuiElementSwitch(composer.Api, onToggled, switchBounds, 30, 4);
+                toggle.SetValue(getDefaultValue(selection));
 
                 composer.AddStaticText(text, font, labelBounds)
-                    .AddInteractiveElement(slider);
+                    .AddInteractiveElement(toggle);
 
                 rowBounds = rowBounds.BelowCopy(0, 20);
 

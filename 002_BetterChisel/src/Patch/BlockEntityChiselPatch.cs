@@ -83,30 +83,30 @@ static class BlockEntityChiselPatch
     static void RegenSelectionVoxelBoxes(BlockEntityChisel entity, ChiselSelection selection, bool mustLoad)
     {
         var self = Traverse.Create(entity);
-        var f_selectionBoxesVoxels = self.Field<Cuboidf[]>("selectionBoxesVoxels");
-        if (f_selectionBoxesVoxels.Value is null && !mustLoad)
+        var selectionBoxesVoxels = self.Field<Cuboidf[]>("selectionBoxesVoxels");
+        if (selectionBoxesVoxels.Value is null && !mustLoad)
             return;
 
         var tmpCuboids = Traverse.Create<BlockEntityMicroBlock>().Property("tmpCuboids", null).GetValue<CuboidWithMaterial[]>();
         var cuboid = tmpCuboids[0];
 
-        var i = selection.SnapToGrid ? selection.ToVec3i() : One;
-        var sx = (float)selection.SizeX / 16f;
-        var sy = (float)selection.SizeY / 16f;
-        var sz = (float)selection.SizeZ / 16f;
+        var step = selection.SnapToGrid ? selection.ToVec3i() : One;
+        var sx = selection.SizeX / 16f;
+        var sy = selection.SizeY / 16f;
+        var sz = selection.SizeZ / 16f;
         var cuboids = new HashSet<Cuboidf>();
         for (int j = 0; j < entity.VoxelCuboids.Count; j++)
         {
             BlockEntityMicroBlock.FromUint(entity.VoxelCuboids[j], cuboid);
-            for (int c = cuboid.X1 - cuboid.X1 % i.X; c < cuboid.X2; c += i.X)
-                for (int d = cuboid.Y1 - cuboid.Y1 % i.Y; d < cuboid.Y2; d += i.Y)
-                    for (int e = cuboid.Z1 - cuboid.Z1 % i.Z; e < cuboid.Z2; e += i.Z)
+            for (int x = cuboid.X1 - cuboid.X1 % step.X; x < cuboid.X2; x += step.X)
+                for (int y = cuboid.Y1 - cuboid.Y1 % step.Y; y < cuboid.Y2; y += step.Y)
+                    for (int z = cuboid.Z1 - cuboid.Z1 % step.Z; z < cuboid.Z2; z += step.Z)
                     {
                         if (selection.SnapToGrid)
                         {
-                            var lx = (float)Math.Floor((float)c / (float)selection.SizeX) * sx;
-                            var ly = (float)Math.Floor((float)d / (float)selection.SizeY) * sy;
-                            var lz = (float)Math.Floor((float)e / (float)selection.SizeZ) * sz;
+                            var lx = (float)Math.Floor((float)x / selection.SizeX) * sx;
+                            var ly = (float)Math.Floor((float)y / selection.SizeY) * sy;
+                            var lz = (float)Math.Floor((float)z / selection.SizeZ) * sz;
                             float hx = lx + sx, hy = ly + sy, hz = lz + sz;
 
                             if (hx <= 1 && hy <= 1 && hz <= 1)
@@ -114,9 +114,9 @@ static class BlockEntityChiselPatch
                         }
                         else
                         {
-                            var lx = (float)c / 16f;
-                            var ly = (float)d / 16f;
-                            var lz = (float)e / 16f;
+                            var lx = x / 16f;
+                            var ly = y / 16f;
+                            var lz = z / 16f;
                             var hx = Expand(ref lx, sx);
                             var hy = Expand(ref ly, sy);
                             var hz = Expand(ref lz, sz);
@@ -125,7 +125,7 @@ static class BlockEntityChiselPatch
                     }
         }
 
-        f_selectionBoxesVoxels.Value = cuboids.ToArray();
+        selectionBoxesVoxels.Value = cuboids.ToArray();
         return;
 
         static float Expand(ref float pos, float size)

@@ -55,9 +55,9 @@ public class ResizableChiselMode : ChiselMode
         {
             var cb = new CuboidWithMaterial();
             var mats = 0;
-            foreach (var uint_ in entity.VoxelCuboids)
+            foreach (var voxelCuboid in entity.VoxelCuboids)
             {
-                BlockEntityMicroBlock.FromUint(uint_, cb);
+                BlockEntityMicroBlock.FromUint(voxelCuboid, cb);
                 if (cb.Material == materialId)
                     mats += cb.SizeXYZ;
             }
@@ -71,7 +71,7 @@ public class ResizableChiselMode : ChiselMode
             }
         }
 
-        if (!_SetVoxel(entity, voxelPos, selection, add, materialId))
+        if (!SetVoxels(entity, voxelPos, selection, add, materialId))
             return false;
 
         if (entity.Api.Side == EnumAppSide.Client && !add)
@@ -94,7 +94,7 @@ public class ResizableChiselMode : ChiselMode
         return true;
     }
 
-    static bool _SetVoxel(BlockEntityChisel entity, Vec3i pos, ChiselSelection selection, bool add, byte materialId)
+    static bool SetVoxels(BlockEntityChisel entity, Vec3i pos, ChiselSelection selection, bool add, byte materialId)
     {
         int toX = Math.Min(pos.X + selection.SizeX, 16);
         int toY = Math.Min(pos.Y + selection.SizeY, 16);
