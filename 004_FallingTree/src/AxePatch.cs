@@ -13,11 +13,11 @@ namespace FallingTree
         // ---- Tunables (kept local to avoid scattered constants) ----
         private const float TargetHSpeed = 0.4f;  // max horizontal fall speed
         private const float MinTargetHSpeed = 0.1f; 
-        public static void Apply(Harmony h, ICoreAPI api)
+        public static void Apply(Harmony harmony, ICoreAPI api)
         {
             // Only patch OnBlockBrokenWith
             var onBlockBrokenWith = AccessTools.Method(typeof(ItemAxe), "OnBlockBrokenWith");
-            h.Patch(onBlockBrokenWith,
+            harmony.Patch(onBlockBrokenWith,
                 prefix: new HarmonyMethod(typeof(AxePatch), nameof(OnBlockBrokenWith_Prefix)));
         }
 
@@ -65,21 +65,21 @@ namespace FallingTree
             bool damageOncePerInteraction = DurabilityPolicy.OnceMode;
 
             // Fall direction: entity yaw, else clicked face normal, else +X
-            double ffx = 1, ffz = 0;
+            double dirX = 1, dirZ = 0;
             if (byEntity is EntityAgent agent)
             {
                 double yaw = agent.SidedPos.Yaw;
-                ffx = Math.Sin(yaw);
-                ffz = Math.Cos(yaw);
+                dirX = Math.Sin(yaw);
+                dirZ = Math.Cos(yaw);
             }
             else if (blockSel?.Face != null)
             {
                 var n = blockSel.Face.Normali;
-                ffx = n.X; ffz = n.Z;
+                dirX = n.X; dirZ = n.Z;
             }
-            else { ffx = 1; ffz = 0; }
-            double len = Math.Sqrt(ffx * ffx + ffz * ffz);
-            if (len > 1e-6) { ffx /= len; ffz /= len; } else { ffx = 1; ffz = 0; }
+            else { dirX = 1; dirZ = 0; }
+            double len = Math.Sqrt(dirX * dirX + dirZ * dirZ);
+            if (len > 1e-6) { dirX /= len; dirZ /= len; } else { dirX = 1; dirZ = 0; }
 
             while (dislodged.Count > 0)
             {
@@ -93,8 +93,8 @@ namespace FallingTree
 
                 if (!(isWood | isLeaf) || !toolStillOk)
                 {
-                    float q = isLeaf ? leavesShake : dropsitself ? woodShake : 1f;
-                    world.BlockAccessor.BreakBlock(pos, byPlayer, q);
+                    float dropQuantity = isLeaf ? leavesShake : dropsitself ? woodShake : 1f;
+                    world.BlockAccessor.BreakBlock(pos, byPlayer, dropQuantity);
                 }
                 else // Add falling entities instead
                 {
@@ -105,22 +105,22 @@ namespace FallingTree
 
                     if (existing == null)
                     {
-                        var fb = new EntityBlockFalling(block, world.BlockAccessor.GetBlockEntity(pos), pos, null, 1f, true, 0f);
+                        var fallingBlock = new EntityBlockFalling(block, world.BlockAccessor.GetBlockEntity(pos), pos, null, 1f, true, 0f);
 
-                            fb.WatchedAttributes.SetBool("fallingtree:dropOnImpact", true);
-                            fb.WatchedAttributes.SetBool("fallingtree:sideways", true);
-                            fb.WatchedAttributes.SetFloat("fallingtree:dirX", (float)ffx);
-                            fb.WatchedAttributes.SetFloat("fallingtree:dirZ", (float)ffz);
-                            fb.WatchedAttributes.SetInt("fallingtree:cutY", cutY);
+                            fallingBlock.WatchedAttributes.SetBool("fallingtree:dropOnImpact", true);
+                            fallingBlock.WatchedAttributes.SetBool("fallingtree:sideways", true);
+                            fallingBlock.WatchedAttributes.SetFloat("fallingtree:dirX", (float)dirX);
+                            fallingBlock.WatchedAttributes.SetFloat("fallingtree:dirZ", (float)dirZ);
+                            fallingBlock.WatchedAttributes.SetInt("fallingtree:cutY", cutY);
 
                             // Per-block downward speed by height
                             float heightNorm = GameMath.Clamp((pos.Y - minYInSet) / (float)fallHeightApprox, 0f, 1f);
                             float hspeed = MinTargetHSpeed + (TargetHSpeed - MinTargetHSpeed) * heightNorm;
-                            fb.WatchedAttributes.SetFloat("fallingtree:hspeed", hspeed);
+                            fallingBlock.WatchedAttributes.SetFloat("fallingtree:hspeed", hspeed);
 
-                            if (isLeaf) fb.WatchedAttributes.SetBool("fallingtree:isLeaves", true);
+                            if (isLeaf) fallingBlock.WatchedAttributes.SetBool("fallingtree:isLeaves", true);
 
-                            world.SpawnEntity(fb);
+                            world.SpawnEntity(fallingBlock);
                     }
 
                     if (isWood) anyWood = true;
