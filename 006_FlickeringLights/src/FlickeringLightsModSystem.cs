@@ -5,8 +5,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 
-namespace
-    FlickeringLights
+namespace FlickeringLights
 {
     public class FlickeringLightsModSystem : ModSystem
     {
