@@ -25,7 +25,6 @@ namespace workbenchexpansion.src.blockentity
         protected ILoadedSound ambientSound;
 
         private Dictionary<string, long> craftingPlayers = new Dictionary<string, long>();
-        private Dictionary<string, long> playersGrinding = new Dictionary<string, long>();
 
         protected GuiDialogBlockEntityWorkbenchExtended clientDialog;
 
@@ -40,7 +39,7 @@ namespace workbenchexpansion.src.blockentity
         {
             get
             {
-                if (playersGrinding.Count <= 0) return 0;
+                if (craftingPlayers.Count <= 0) return 0;
                 return craftSpeed;
             }
         }
@@ -98,11 +97,11 @@ namespace workbenchexpansion.src.blockentity
         {
             if (playerCrafting)
             {
-                playersGrinding[player.PlayerUID] = Api.World.ElapsedMilliseconds;
+                craftingPlayers[player.PlayerUID] = Api.World.ElapsedMilliseconds;
             }
             else
             {
-                playersGrinding.Remove(player.PlayerUID);
+                craftingPlayers.Remove(player.PlayerUID);
             }
 
             UpdateCraftingState();
@@ -114,7 +113,7 @@ namespace workbenchexpansion.src.blockentity
         {
             if (Api?.World == null) return;
 
-            bool craftingState = playersGrinding.Count > 0;
+            bool craftingState = craftingPlayers.Count > 0;
 
             if (craftingState != prevCraftState)
             {
@@ -142,9 +141,9 @@ namespace workbenchexpansion.src.blockentity
             {
                 if (CraftSpeed > 0 || prevInputCraftTime != inputCraftTime)
                 {
-                    foreach (var val in Inventory.Slots)
+                    foreach (var slot in Inventory.Slots)
                     {
-                        if (val.Itemstack?.Collectible.GrindingProps != null)
+                        if (slot.Itemstack?.Collectible.GrindingProps != null)
                         {
                             MarkDirty(false);
                             break;
@@ -154,11 +153,11 @@ namespace workbenchexpansion.src.blockentity
             }
             prevInputCraftTime = inputCraftTime;
 
-            foreach (var val in playersGrinding)
+            foreach (var crafter in craftingPlayers)
             {
-                if (Api.World.ElapsedMilliseconds - val.Value > 1000)
+                if (Api.World.ElapsedMilliseconds - crafter.Value > 1000)
                 {
-                    playersGrinding.Remove(val.Key);
+                    craftingPlayers.Remove(crafter.Key);
                     return;
                 }
             }
@@ -187,7 +186,7 @@ namespace workbenchexpansion.src.blockentity
             ItemStack stack = inventory[0].Itemstack.Clone();
             stack.StackSize = 1;
             inventory.FillOutput(stack, Pos);
-            inventory.ConsumeMaterialsCopyChiselBlock(1, 20, Api.World.PlayerByUid(playersGrinding.Keys.First()));
+            inventory.ConsumeMaterialsCopyChiselBlock(1, 20, Api.World.PlayerByUid(craftingPlayers.Keys.First()));
         }
 
         private void CraftRecipe()
@@ -350,12 +349,12 @@ namespace workbenchexpansion.src.blockentity
 
             List<int> clientIds = new List<int>((tree["clientIdsGrinding"] as IntArrayAttribute).value);
 
-            foreach (var val in playersGrinding.Keys.ToArray())
+            foreach (var uid in craftingPlayers.Keys.ToArray())
             {
-                IPlayer plr = Api.World.PlayerByUid(val);
+                IPlayer plr = Api.World.PlayerByUid(uid);
                 if (plr == null || !clientIds.Contains(plr.ClientId))
                 {
-                    playersGrinding.Remove(val);
+                    craftingPlayers.Remove(uid);
                 }
                 else
                 {
@@ -366,7 +365,7 @@ namespace workbenchexpansion.src.blockentity
             for (int j = 0; j < clientIds.Count; j++)
             {
                 IPlayer plr = worldForResolving.AllPlayers.FirstOrDefault(p => p.ClientId == clientIds[j]);
-                if (plr != null) playersGrinding.Add(plr.PlayerUID, worldForResolving.ElapsedMilliseconds);
+                if (plr != null) craftingPlayers.Add(plr.PlayerUID, worldForResolving.ElapsedMilliseconds);
             }
 
             UpdateCraftingState();
@@ -390,9 +389,9 @@ namespace workbenchexpansion.src.blockentity
 
             List<int> clientIds = new List<int>();
 
-            foreach (var val in playersGrinding)
+            foreach (var crafter in craftingPlayers)
             {
-                IPlayer plr = Api.World.PlayerByUid(val.Key);
+                IPlayer plr = Api.World.PlayerByUid(crafter.Key);
                 if (plr != null)
                 {
                     clientIds.Add(plr.ClientId);
