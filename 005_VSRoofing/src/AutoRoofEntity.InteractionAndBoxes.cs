@@ -386,12 +386,12 @@ namespace VSRoofing
           list = [];
           if (RoofCornerType == AutoSlopeCornerType.Standard || RoofCornerType == AutoSlopeCornerType.Outer)
           {
-            // stepX and stepZ scale the stair's rise and run by slope. Slope 1 gives stepX 1/3 and
-            // stepZ 1, slope 3 gives 1 and 1, and slope 5 gives 1 and 1/3.
-            float stepX = 1.0f / Math.Max(4 - Info.Slope, 1);
-            float stepZ = 1.0f / Math.Max(Info.Slope - 2, 1);
-            float diffX = stepX / 2;
-            float diffZ = stepZ / 2;
+            // rise and run are the stair's steps by slope. Slope 1 gives rise 1/3 and run 1,
+            // slope 3 gives 1 and 1, and slope 5 gives 1 and 1/3.
+            float rise = 1.0f / Math.Max(4 - Info.Slope, 1);
+            float run = 1.0f / Math.Max(Info.Slope - 2, 1);
+            float diffX = rise / 2;
+            float diffZ = run / 2;
             // A standard roof gets two half-step boxes, for i = 0 and 1; an eave starts at 1 and
             // keeps only the upper box.
             for (int i = RoofType == AutoRoofType.Standard ? 0 : 1; i < 2; ++i)
@@ -403,13 +403,13 @@ namespace VSRoofing
               // and slope 3 uses neither.
               float height = Info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[Info.Slope - 1, (int)Info.Placement] : 0;
               float depth = Info.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - Info.Slope, (int)Info.Placement] : 0;
-              float x1 = diffZ_2 + (depth * stepZ);
-              float y1 = diffX_2 + (height * stepX);
+              float x1 = diffZ_2 + (depth * run);
+              float y1 = diffX_2 + (height * rise);
               // Side eaves cover only half the width: Left spans z from 0 to 0.5, Right from 1 to
               // 0.5, and no eave spans the full block.
               float z1 = SideEaveVariant == EaveVariant.None ? 0 : SideEaveVariant == EaveVariant.Left ? 0 : 1;
-              float x2 = diffZ_2 + diffZ + (depth * stepZ);
-              float y2 = diffX_2 + diffX + (height * stepX);
+              float x2 = diffZ_2 + diffZ + (depth * run);
+              float y2 = diffX_2 + diffX + (height * rise);
               float z2 = SideEaveVariant == EaveVariant.None ? 1 : 0.5f;
               // An outer corner joins two roof faces. The z range is bounded by the box's own x
               // offset or its mirror, and a mirrored copy is rotated toward the corner's direction
@@ -459,14 +459,14 @@ namespace VSRoofing
             // inner selects which end of z the two boxes reach, depending on whether the corner
             // lies counter-clockwise of the side.
             bool inner = BlockFacing.FromCode(Block.Variant["side"]).GetCCW() == BlockFacing.FromCode(CornerInfo?.Direction);
-            float stepX_1 = 1.0f / Math.Max(4 - Info.Slope, 1);
-            float stepZ_1 = 1.0f / Math.Max(Info.Slope - 2, 1);
-            float diffX_1 = stepX_1 / 2;
-            float diffZ_1 = stepZ_1 / 2;
-            float stepX_2 = 1.0f / Math.Max(4 - info.Slope, 1);
-            float stepZ_2 = 1.0f / Math.Max(info.Slope - 2, 1);
-            float diffX_2 = stepX_2 / 2;
-            float diffZ_2 = stepZ_2 / 2;
+            float rise_1 = 1.0f / Math.Max(4 - Info.Slope, 1);
+            float run_1 = 1.0f / Math.Max(Info.Slope - 2, 1);
+            float diffX_1 = rise_1 / 2;
+            float diffZ_1 = run_1 / 2;
+            float rise_2 = 1.0f / Math.Max(4 - info.Slope, 1);
+            float run_2 = 1.0f / Math.Max(info.Slope - 2, 1);
+            float diffX_2 = rise_2 / 2;
+            float diffZ_2 = run_2 / 2;
             for (int i = RoofType == AutoRoofType.Standard ? 0 : 1; i < 2; ++i)
             {
               float diffX = diffX_1 * i;
@@ -477,12 +477,12 @@ namespace VSRoofing
               float diffZ_2_1 = diffZ_2 * i;
               float height_1 = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
               float depth_1 = info.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - info.Slope, (int)info.Placement] : 0;
-              float x1 = diffZ + (depth_0 * stepZ_1);
-              float y1 = diffX + (height_0 * stepX_1);
-              float z1 = inner ? 1 - (diffZ_2_1 + diffZ_2 + (depth_1 * stepZ_2)) : 0;
-              float x2 = diffZ + diffZ_1 + (depth_0 * stepZ_1);
-              float y2 = diffX + diffX_1 + (height_0 * stepX_1);
-              float z2 = inner ? 1 : diffZ_2_1 + diffZ_2 + (depth_1 * stepZ_2);
+              float x1 = diffZ + (depth_0 * run_1);
+              float y1 = diffX + (height_0 * rise_1);
+              float z1 = inner ? 1 - (diffZ_2_1 + diffZ_2 + (depth_1 * run_2)) : 0;
+              float x2 = diffZ + diffZ_1 + (depth_0 * run_1);
+              float y2 = diffX + diffX_1 + (height_0 * rise_1);
+              float z2 = inner ? 1 : diffZ_2_1 + diffZ_2 + (depth_1 * run_2);
               list.Add(new Cuboidf(x1, y1, z1, x2, y2, z2)
                 .RotatedCopy(
                   0,
@@ -491,12 +491,12 @@ namespace VSRoofing
                   new Vec3d(0.5, 0.5, 0.5)
                 )
               );
-              float x1_2 = diffZ_2_1 + (depth_1 * stepZ_2);
-              float y1_2 = diffX_2_1 + (height_1 * stepX_2);
-              float z1_2 = inner ? 0 : 1 - (diffZ + diffZ_1 + (depth_0 * stepZ_1));
-              float x2_2 = diffZ_2_1 + diffZ_2 + (depth_1 * stepZ_2);
-              float y2_2 = diffX_2_1 + diffX_2 + (height_1 * stepX_2);
-              float z2_2 = inner ? diffZ + diffZ_1 + (depth_0 * stepZ_1) : 1;
+              float x1_2 = diffZ_2_1 + (depth_1 * run_2);
+              float y1_2 = diffX_2_1 + (height_1 * rise_2);
+              float z1_2 = inner ? 0 : 1 - (diffZ + diffZ_1 + (depth_0 * run_1));
+              float x2_2 = diffZ_2_1 + diffZ_2 + (depth_1 * run_2);
+              float y2_2 = diffX_2_1 + diffX_2 + (height_1 * rise_2);
+              float z2_2 = inner ? diffZ + diffZ_1 + (depth_0 * run_1) : 1;
               list.Add(new Cuboidf(x1_2, y1_2, z1_2, x2_2, y2_2, z2_2)
                 .RotatedCopy(
                   0,
@@ -519,7 +519,7 @@ namespace VSRoofing
           // y1 and y2 start at 0 and 1 and each side can only widen them, so the ridge box always
           // spans at least the full block height.
           list = [];
-          float stepX = 1.0f;
+          float rise = 1.0f;
           float x1 = 0;
           float y1 = 0;
           float z1 = 0;
@@ -547,21 +547,21 @@ namespace VSRoofing
             if (info != null)
             {
               AutoSlopeInfo _info = info.Value;
-              stepX = 1.0f / Math.Max(4 - _info.Slope, 1);
+              rise = 1.0f / Math.Max(4 - _info.Slope, 1);
               float height = _info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[_info.Slope - 1, (int)_info.Placement] * 2 : 0;
               // Slopes up to 3, and slope 5 in the middle placement, use half steps with a doubled
-              // offset. For example, slope 2 gives stepX 1/2, halved to 1/4, so that side reaches
+              // offset. For example, slope 2 gives rise 1/2, halved to 1/4, so that side reaches
               // from height*1/4 up a further 1/4.
               if (_info.Slope <= 3)
               {
-                stepX /= 2;
+                rise /= 2;
               }
               else if (_info.Slope == 5 && _info.Placement == AutoSlopePlacement.Middle)
               {
-                stepX /= 2;
+                rise /= 2;
               }
-              float diffX = height * stepX;
-              float diffX_2 = height * stepX + stepX;
+              float diffX = height * rise;
+              float diffX_2 = height * rise + rise;
               y1 = Math.Min(y1, diffX);
               y2 = Math.Max(y2, diffX_2);
             }
@@ -631,25 +631,25 @@ namespace VSRoofing
           if (RoofCornerType == AutoSlopeCornerType.Standard)
           {
             List<Cuboidf> list = [];
-            float stepX = 1.0f / Math.Max(4 - Info.Slope, 1);
-            float stepZ = 1.0f / Math.Max(Info.Slope - 2, 1);
+            float rise = 1.0f / Math.Max(4 - Info.Slope, 1);
+            float run = 1.0f / Math.Max(Info.Slope - 2, 1);
             // Each beam strip is 1/16 of a block wide, or 2/16 when RoofInfo marks a beam on that
             // side.
             float sizeLR = RoofInfo.LeftBeam ? 2.0f / 16 : 1.0f / 16;
             float sizeRR = RoofInfo.RightBeam ? 2.0f / 16 : 1.0f / 16;
-            float diffX = stepX / 2;
-            float diffZ = stepZ / 2;
+            float diffX = rise / 2;
+            float diffZ = run / 2;
             for (int i = RoofType == AutoRoofType.Standard ? 0 : 1; i < 2; ++i)
             {
               float diffX_2 = diffX * i;
               float diffZ_2 = diffZ * i;
               float height = Info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[Info.Slope - 1, (int)Info.Placement] : 0;
               float depth = Info.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - Info.Slope, (int)Info.Placement] : 0;
-              float x1 = diffZ_2 + (depth * stepZ);
-              float y1 = diffX_2 + (height * stepX);
+              float x1 = diffZ_2 + (depth * run);
+              float y1 = diffX_2 + (height * rise);
               float z1 = 0;
-              float x2 = diffZ_2 + diffZ + (depth * stepZ);
-              float y2 = diffX_2 + diffX + (height * stepX);
+              float x2 = diffZ_2 + diffZ + (depth * run);
+              float y2 = diffX_2 + diffX + (height * rise);
               float z2 = 1f;
               z2 = sizeLR;
               // The left strip spans z from 0 to sizeLR and the right one from 1-sizeRR to 1; both
