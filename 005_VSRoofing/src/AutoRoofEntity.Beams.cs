@@ -308,7 +308,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						if(isClockWiseInner) {
 							// A left-edge trim rafter is considered only when the paired slope is
 							// shallow (Slope 1 or 2) and its Placement index is below 2.
-							if (pairCorner.Slope < 3 && (int)pairCorner.Placement < 2) 
+							if (pairCorner.Slope < 3 && pairCorner.Placement < AutoSlopePlacement.Upper) 
 							{
 								if(hasSolutionInner) {
 									beam2 = new Beam();
@@ -325,7 +325,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 										primaryList.Add(beam2);
 									}
 								}
-								else if(Info.Placement == AutoSlopePlacement.Upper || Info.Placement == AutoSlopePlacement.Middle && (int)pairCorner.Placement  == 0) {
+								else if(Info.Placement == AutoSlopePlacement.Upper || Info.Placement == AutoSlopePlacement.Middle && pairCorner.Placement == AutoSlopePlacement.Lower) {
 									beam2 = new Beam();
 									beam2.Start = new Vec3f(run * frontOff, botOff * rise,  leftZ);
 									beam2.End = new Vec3f(run * frontOff + run, botOff * rise + rise, leftZ);
@@ -567,7 +567,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 
 								// Diamond connection
 
-								if((Info.Slope < 3 && info.Slope < 3) && (int)Info.Placement >= 0 && info.Placement == AutoSlopePlacement.Upper) 
+								if((Info.Slope < 3 && info.Slope < 3) && Info.Placement >= AutoSlopePlacement.Lower && info.Placement == AutoSlopePlacement.Upper) 
 								{
 									// The diamond connection stands on the X = 1 face. It rises
 									// from the neighbour's bottom point by its diamond rise and
@@ -632,7 +632,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							}
 							else 
 							{
-								if((Info.Slope < 3 && info.Slope < 3) && (int)Info.Placement >= 0 && info.Placement == AutoSlopePlacement.Upper) 
+								if((Info.Slope < 3 && info.Slope < 3) && Info.Placement >= AutoSlopePlacement.Lower && info.Placement == AutoSlopePlacement.Upper) 
 								{
 									var beam234 = new Beam();
 									// This diamond is placed on the X = rightZ face. Its start Z
@@ -652,14 +652,13 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						// index below 2 gets a flat beam along X at Z = 0.5. The height comes from
 						// the bottom neighbour unless it is Upper, otherwise from the top
 						// neighbour.
-						if(!isSolution && Info.Slope < 3 && (int)Info.Placement < 2) 
+						if(!isSolution && Info.Slope < 3 && Info.Placement < AutoSlopePlacement.Upper) 
 						{
 							if (_bot != null && ((AutoSlopeInfo)_bot).Placement != AutoSlopePlacement.Upper)
 							{
 								var info = (AutoSlopeInfo)_bot;
 
 								var rise_3 = 1.0f / Math.Max(4 - info.Slope, 1);
-								var run_3 = 1.0f / Math.Max(info.Slope - 2, 1);
 								var botOff_3 = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
 								// Here addDiamond_3 is a rise, not a run: the full rise_3 for
 								// steep slopes and half of it otherwise.
@@ -679,7 +678,6 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								var info = (AutoSlopeInfo)_top;
 
 								var rise_3 = 1.0f / Math.Max(4 - info.Slope, 1);
-								var run_3 = 1.0f / Math.Max(info.Slope - 2, 1);
 								var botOff_3 = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
 								var addDiamond_3 = info.Slope > 3 ? rise_3 : rise_3 / 2;
 
@@ -893,7 +891,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						// The enum's zero value or Left allows the left beam. It is rotated by the
 						// opposite of facing i, so a slope stored for one facing rises from the
 						// other side.
-						if((int)RidgeRoofInfo[i] == 0 || RidgeRoofInfo[i] == EaveVariant.Left) {
+						if(RidgeRoofInfo[i] == EaveVariant.None || RidgeRoofInfo[i] == EaveVariant.Left) {
 							Beam beam_ = new Beam()
 							{
 								Start = new Vec3f(run_ * frontOff_, botOff_ * rise_, midOff_2),
@@ -906,7 +904,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 							primaryList.Add(beam_);
 						}
 
-						if((int)RidgeRoofInfo[i] == 0 || RidgeRoofInfo[i] == EaveVariant.Right) {
+						if(RidgeRoofInfo[i] == EaveVariant.None || RidgeRoofInfo[i] == EaveVariant.Right) {
 							Beam beam_ = new Beam();
 
 							// A right edge beam is drawn only when the counter-clockwise slot is
@@ -917,7 +915,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 								// counter-clockwise side holds a corner of the same slope.
 								// continue ends this slot, and nothing else in it would run after
 								// this point.
-								if (RidgeConnectInfo[BlockFacing.ALLFACES[i].GetCCW().Index].Item2 != null && ((AutoSlopeCornerInfo?)RidgeConnectInfo[BlockFacing.ALLFACES[i].GetCCW().Index].Item2)?.Slope == info.Slope) 
+								if (RidgeConnectInfo[BlockFacing.ALLFACES[i].GetCCW().Index].Item2 != null && RidgeConnectInfo[BlockFacing.ALLFACES[i].GetCCW().Index].Item2?.Slope == info.Slope) 
 								{
 									continue;
 								}
@@ -980,12 +978,11 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
 						// A flat beam from the centre to the X = 1 edge at Z 0.5 is drawn for
 						// reference slopes below 5. Its height is the reference's bottom plus half
 						// its rise, or the full rise for Slope 4.
-						if (nextRef != null && (((AutoSlopeInfo?)nextRef)?.Slope < 5 && !nextRightSet)) 
+						if (nextRef != null && (nextRef?.Slope < 5 && !nextRightSet)) 
 						{
 							var info = (AutoSlopeInfo)nextRef;
 
 							var rise_ = 1.0f / Math.Max(4 - info.Slope, 1);
-							var run_ = 1.0f / Math.Max(info.Slope - 2, 1);
 							var botOff_ = info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[info.Slope - 1, (int)info.Placement] : 0;
 							var addDiamond_ = info.Slope > 3 ? rise_ : rise_ / 2;
 

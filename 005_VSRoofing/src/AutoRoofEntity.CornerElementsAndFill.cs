@@ -101,10 +101,10 @@ namespace VSRoofing
                         xM = (int)Info.Placement * slopeColumns;
                         break;
                     case 2:
-                        xM = (int)Info.Placement == 0 ? 0 : slopeColumns;
+                        xM = Info.Placement == AutoSlopePlacement.Lower ? 0 : slopeColumns;
                         break;
                     case 4:
-                        xM = (int)Info.Placement == 0 ? 0 : -slopeColumns / 2;
+                        xM = Info.Placement == AutoSlopePlacement.Lower ? 0 : -slopeColumns / 2;
                         break;
                     case 5:
                         xM = -(int)Info.Placement * slopeColumns / 3;
@@ -267,10 +267,10 @@ namespace VSRoofing
                     xM = (int)Info.Placement * slopeColumns;
                     break;
                 case 2:
-                    xM = (int)Info.Placement == 0 ? 0 : slopeColumns;
+                    xM = Info.Placement == AutoSlopePlacement.Lower ? 0 : slopeColumns;
                     break;
                 case 4:
-                    xM = (int)Info.Placement == 0 ? 0 : -slopeColumns / 2f;
+                    xM = Info.Placement == AutoSlopePlacement.Lower ? 0 : -slopeColumns / 2f;
                     break;
                 case 5:
                     xM = -(int)Info.Placement * slopeColumns / 3f;

@@ -650,8 +650,7 @@ namespace VSRoofing
               float z1 = 0;
               float x2 = diffZ_2 + diffZ + (depth * run);
               float y2 = diffX_2 + diffX + (height * rise);
-              float z2 = 1f;
-              z2 = sizeLR;
+              float z2 = sizeLR;
               // The left strip spans z from 0 to sizeLR and the right one from 1-sizeRR to 1; both
               // follow the same stair steps as the selection boxes.
               list.Add(new Cuboidf(x1, y1, z1, x2, y2, z2)

@@ -44,7 +44,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
                     var reverse = BlockFacing.FromCode(CornerInfo?.Direction).GetCW() == BlockFacing.FromCode(Block.Variant["side"]);
                     if (Info.Slope <= 3)
                     {
-                        var factor = (float)cols / (float)slopes;
+                        var factor = (float)cols / slopes;
                         for (int row = 0; row < slopes; row++)
                         {
                             var currentSlope = (int)Math.Round((row + 1) * factor);
@@ -66,7 +66,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
                     }
                     else
                     {
-                        var modifier = (float)cols / ((float)slopes * (Info.Slope - 2));
+                        var modifier = cols / ((float)slopes * (Info.Slope - 2));
                         for (int row = 0; row < slopes; row++)
                         {
                             var currentSlope = (int)Math.Round((row + 1) * modifier + (2 - (int)Info.Placement) * cols / (8 - Info.Slope));
@@ -110,8 +110,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
                     var blockVerticalFactor = corner.Slope switch
                     {
                         1 => (int)corner.Placement * cornerCols,
-                        2 => (int)corner.Placement == 0 ? 0 : cornerCols,
-                        4 => (int)corner.Placement == 0 ? 0 : -cornerCols / 2.0f,
+                        2 => corner.Placement == AutoSlopePlacement.Lower ? 0 : cornerCols,
+                        4 => corner.Placement == AutoSlopePlacement.Lower ? 0 : -cornerCols / 2.0f,
                         5 => -(int)corner.Placement * cornerCols / 3.0f,
                         _ => 0.0f
                     };
@@ -171,8 +171,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
                         var blockVerticalFactor = corner.Slope switch
                         {
                             1 => (int)corner.Placement * cornerCols,
-                            2 => (int)corner.Placement == 0 ? 0 : cornerCols,
-                            4 => (int)corner.Placement == 0 ? 0 : -cornerCols / 2.0f,
+                            2 => corner.Placement == AutoSlopePlacement.Lower ? 0 : cornerCols,
+                            4 => corner.Placement == AutoSlopePlacement.Lower ? 0 : -cornerCols / 2.0f,
                             5 => -(int)corner.Placement * cornerCols / 3.0f,
                             _ => 0.0f
                         };
@@ -295,8 +295,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
                     float blockHorizontalOffset = inner.Slope switch
                     {
                         1 => (int)inner.Placement * cols,
-                        2 => (int)inner.Placement == 0 ? 0 : cols,
-                        4 => (int)inner.Placement == 0 ? 0 : -cols / 2.0f,
+                        2 => inner.Placement == AutoSlopePlacement.Lower ? 0 : cols,
+                        4 => inner.Placement == AutoSlopePlacement.Lower ? 0 : -cols / 2.0f,
                         5 => -(int)inner.Placement * cols / 3.0f,
                         _ => 0f
                     };
@@ -423,8 +423,8 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
             var cornerFactor = Info.Slope switch
             {
                 1 => (int)Info.Placement * cornerCols,
-                2 => (int)Info.Placement == 0 ? 0 : cornerCols,
-                4 => (int)Info.Placement == 0 ? 0 : -cornerCols / 2.0f,
+                2 => Info.Placement == AutoSlopePlacement.Lower ? 0 : cornerCols,
+                4 => Info.Placement == AutoSlopePlacement.Lower ? 0 : -cornerCols / 2.0f,
                 5 => -(int)Info.Placement * cornerCols / 3.0f,
                 _ => 0f
             };
