@@ -216,7 +216,7 @@ namespace BackpackGroundAccess
 
         private void TryOpenUnderCrosshair(ICoreClientAPI capi)
         {
-            var bsel = (capi.World.Player as IClientPlayer)?.CurrentBlockSelection;
+            var bsel = capi.World.Player?.CurrentBlockSelection;
             if (bsel == null) return;
 
             var be = capi.World.BlockAccessor.GetBlockEntity(bsel.Position);
@@ -423,7 +423,6 @@ namespace BackpackGroundAccess
             /// inventory's slot ids.
             /// </summary>
             private readonly List<ItemSlotBagContent> slots = new List<ItemSlotBagContent>();
-            private readonly Action onRequireSave;
             private readonly BlockPos hostPos;
 
             public InventoryHeldBagOnGround(string instanceId, ICoreAPI api, ItemSlot bagSlot, BlockPos hostPos, Action onRequireSave)
@@ -431,7 +430,6 @@ namespace BackpackGroundAccess
             {
                 this.bagSlot = bagSlot ?? throw new ArgumentNullException(nameof(bagSlot));
                 this.hostPos = hostPos;
-                this.onRequireSave = onRequireSave;
 
                 heldBag = bagSlot.Itemstack?.Collectible?.GetCollectibleInterface<IHeldBag>();
                 if (heldBag == null) throw new InvalidOperationException("Item is not an IHeldBag.");
