@@ -259,10 +259,9 @@ namespace workbenchexpansion.src.blockentity
 
             if (Api.World is IServerWorldAccessor && IsLeftPart())
             {
-                BlockPos invPos = new BlockPos(Pos.X, Pos.Y, Pos.Z);
                 (Api as ICoreServerAPI).Network.SendBlockEntityPacket(
                     (IServerPlayer)byPlayer,
-                    invPos,
+                    Pos,
                     (int)EnumBlockEntityPacketId.Open,
                     null
                 );
@@ -300,11 +299,10 @@ namespace workbenchexpansion.src.blockentity
         {
             if (packetid < 1000)
             {
-                BlockPos invPos = new BlockPos(Pos.X, Pos.Y, Pos.Z);
                 Inventory.InvNetworkUtil.HandleClientPacket(player, packetid, data);
 
                 // Tell server to save this chunk to disk again
-                Api.World.BlockAccessor.GetChunkAtBlockPos(invPos).MarkModified();
+                Api.World.BlockAccessor.GetChunkAtBlockPos(Pos).MarkModified();
                 return;
             }
 
